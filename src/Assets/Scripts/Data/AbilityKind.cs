@@ -1,0 +1,9 @@
+using UnityEngine;
+
+
+namespace Data {
+    public enum AbilityKind {
+        active,
+        passive,
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+
+namespace Torvovik.UI {
+    public enum BuffKind {
+        Good, Bad, Neutral
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+
+namespace Data {
+    public enum ProjectileEffectKind {
+        AOE_RADIUS
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+
+namespace Torvovik {
+    public enum StartupPlayMode {
+        Torvovik, TestMode
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+
+namespace Data {
+    public enum WorldDatumStatus : byte {
+        Private, Public
+    }
+}

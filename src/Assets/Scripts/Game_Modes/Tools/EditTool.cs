@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace GameModes.Tools {
+    public enum EditTool {
+        Tile, Eraser, Move,
+		Wire, Picker, Fill
+    }
+    public interface IWorldEditorTileProperty {
+        GameObject GameObject { get; }
+    }
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace GameModes.UI {
+    public enum WorldSaveState {
+        NotSaved, Saving, Saved, SavedLocal, SavingLocal
+    }
+}

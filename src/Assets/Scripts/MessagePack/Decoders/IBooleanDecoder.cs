@@ -1,0 +1,7 @@
+namespace MessagePack.Decoders
+{
+    internal interface IBooleanDecoder
+    {
+        bool Read();
+    }
+}

@@ -1,0 +1,7 @@
+namespace MessagePack.Decoders
+{
+    internal interface IByteDecoder
+    {
+        byte Read(byte[] bytes, int offset, out int readSize);
+    }
+}

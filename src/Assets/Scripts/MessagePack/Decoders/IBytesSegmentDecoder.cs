@@ -1,0 +1,9 @@
+using System;
+
+namespace MessagePack.Decoders
+{
+    internal interface IBytesSegmentDecoder
+    {
+        ArraySegment<byte> Read(byte[] bytes, int offset, out int readSize);
+    }
+}

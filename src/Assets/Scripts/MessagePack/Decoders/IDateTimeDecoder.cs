@@ -1,0 +1,9 @@
+using System;
+
+namespace MessagePack.Decoders
+{
+    internal interface IDateTimeDecoder
+    {
+        DateTime Read(byte[] bytes, int offset, out int readSize);
+    }
+}

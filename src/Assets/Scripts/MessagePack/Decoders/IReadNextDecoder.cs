@@ -1,0 +1,7 @@
+namespace MessagePack.Decoders
+{
+    internal interface IReadNextDecoder
+    {
+        int Read(byte[] bytes, int offset);
+    }
+}

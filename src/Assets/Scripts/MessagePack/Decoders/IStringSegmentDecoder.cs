@@ -1,0 +1,9 @@
+using System;
+
+namespace MessagePack.Decoders
+{
+    internal interface IStringSegmentDecoder
+    {
+        ArraySegment<byte> Read(byte[] bytes, int offset, out int readSize);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace MessagePack.Decoders
+{
+    internal interface IUInt32Decoder
+    {
+        UInt32 Read(byte[] bytes, int offset, out int readSize);
+    }
+}

@@ -1,0 +1,7 @@
+namespace MessagePack
+{
+    public static class ReservedMessagePackExtensionTypeCode
+    {
+        public const sbyte DateTime = -1;
+    }
+}

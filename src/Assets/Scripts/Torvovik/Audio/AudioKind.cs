@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Torvovik.Audio
+{
+    public enum AudioKind
+    {
+        SFX, Music, UI
+    }
+}

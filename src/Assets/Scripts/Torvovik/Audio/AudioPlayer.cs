@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Torvovik.Audio
+{
+    public delegate void AudioPlayerFinishedHandler();
+}

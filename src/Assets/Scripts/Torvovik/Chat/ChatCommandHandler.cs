@@ -1,0 +1,7 @@
+using UnityEngine;
+using Data;
+
+namespace Torvovik.Client
+{
+    public delegate void ChatCommandHandler(string command, string[] values);
+}

@@ -1,0 +1,6 @@
+using Data;
+
+namespace Torvovik.Client
+{
+    public delegate void LeftChatChannelHandler(ChatChannelDatum chatChannel);
+}

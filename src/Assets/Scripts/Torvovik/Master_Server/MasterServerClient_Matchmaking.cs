@@ -1,0 +1,10 @@
+using VALVOLIX.DVN;
+using Torvovik.Network;
+using VALVOLIX.DB;
+using JetBrains.Annotations;
+using UnityEngine;
+using VALVOLIX.Utils;
+
+namespace Torvovik.MasterServer {
+    public delegate void MatchmakerCreatedHandler(Matchmaker matchmaker);
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+using UnityEngine.UI;
+using Torvovik;
+
+namespace Torvovik.UI
+{
+    public delegate string NotificationGetTextHandler(string currentText);
+}

@@ -1,0 +1,7 @@
+namespace Torvovik.UI
+{
+    public enum PopupKind
+    {
+        YesNo
+    }
+}

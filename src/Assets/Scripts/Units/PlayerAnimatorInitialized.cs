@@ -1,0 +1,6 @@
+using UnityEngine.UI;
+
+namespace Units
+{
+    public delegate void PlayerAnimatorInitialized();
+}

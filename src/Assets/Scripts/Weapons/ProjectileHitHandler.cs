@@ -1,0 +1,5 @@
+using UnityEngine;
+
+namespace Weapons {
+    public delegate void ProjectileHitHandler(Vector2 point);
+}

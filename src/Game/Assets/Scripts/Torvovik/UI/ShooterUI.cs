@@ -1,0 +1,11 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Torvovik.UI
+{
+    public class ShooterUI : MonoBehaviour
+    {
+        public Image weaponImage;
+        public Text projectilesText;
+    }
+}

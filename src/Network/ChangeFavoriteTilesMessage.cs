@@ -1,0 +1,17 @@
+using VALVOLIX.DVN;
+using MessagePack;
+using Torvovik.Models;
+using UnityEngine;
+using Newtonsoft.Json;
+using Torvovik.DB.Models;
+
+namespace Torvovik.Network
+{
+    [MessagePackObject]
+    public class ChangeFavoriteTilesMessage : DVNMessageBase
+    {
+        [MessagePack.Key(1)] public byte[] favoriteTiles;
+        public override DVNMessageKind MessageId => DVNMessageKind.ChangeFavoriteTilesMessage;
+        public ChangeFavoriteTilesMessage() {}
+    }
+}

@@ -1,0 +1,18 @@
+using VALVOLIX.DVN;
+using MessagePack;
+using Torvovik.Models;
+using UnityEngine;
+using Newtonsoft.Json;
+using Torvovik.DB.Models;
+
+namespace Torvovik.Network
+{
+    [MessagePackObject]
+    public class DBLoadProfileMessage : DVNMessageBase
+    {
+        [MessagePack.Key(1)] public string id;
+        
+        public override DVNMessageKind MessageId => DVNMessageKind.DBLoadProfileMessage;
+        public DBLoadProfileMessage() {}
+    }
+}

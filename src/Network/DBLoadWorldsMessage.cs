@@ -1,0 +1,18 @@
+using VALVOLIX.DVN;
+using MessagePack;
+using Torvovik.Models;
+using UnityEngine;
+using Newtonsoft.Json;
+using Torvovik.DB.Models;
+
+namespace Torvovik.Network
+{
+    [MessagePackObject]
+    public class DBLoadWorldsMessage : DVNMessageBase
+    {
+        [MessagePack.Key(1)] public string url;
+        
+        public override DVNMessageKind MessageId => DVNMessageKind.DBLoadWorldsMessage;
+        public DBLoadWorldsMessage() {}
+    }
+}

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+using UnityEngine;
+using UnityEngine.U2D;
+
+namespace VALVOLIX {
+    public static class DVResources<T> where T : Object {
+        private static readonly Dictionary<string, T> CachedResources = new Dictionary<string, T>();
+        private static readonly Dictionary<string, T[]> CachedArrayResources = new Dictionary<string, T[]>();
+
+        public static T Load(string path) {
+            if(!CachedResources.TryGetValue(path, out var assetAsset)) {
+                assetAsset = Resources.Load<T>(path);
+                CachedResources.Add(path, assetAsset);
+            }
+            return assetAsset;
+        }
+
+        public static T[] LoadAll(string path) {
+            if(!CachedArrayResources.TryGetValue(path, out var assetAsset)) {
+                assetAsset = Resources.LoadAll<T>(path);
+                CachedArrayResources.Add(path, assetAsset);
+            }
+            return assetAsset;
+        }
+
+        public static void Clear() {
+            CachedResources.Clear();
+            CachedArrayResources.Clear();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Torvovik.UI
+{
+    public class SetImageColorUI : MonoBehaviour
+    {
+        public Toggle toggle;
+        public Image image;
+        public Color color;
+
+        private Color defaultColor;
+        
+        private void Awake()
+        {
+            defaultColor = image.color;
+            
+            toggle.onValueChanged.AddListener((bool b) => { image.color = b ? color : defaultColor; });
+        }
+    }
+}
