@@ -31,6 +31,8 @@ namespace VALVOLIX.Stats
             StatHolder.Update(Time.deltaTime);
         }
 
+        public List<DVStatEffect> AddStatEffect(DVStatEffectDatum datum, int sourceId) => AddStatEffect(datum, sourceId, null, 0);
+
         public virtual List<DVStatEffect> AddStatEffect(DVStatEffectDatum datum, int ownerId, Action<DVStatEffect> statEffectAction, float startTime)
         {
             var statEffectList = new List<DVStatEffect>();

@@ -168,7 +168,7 @@ namespace GameModes
 
             if (MatchDatum.IsLobby)
             {
-                WorldMenuUI.Instance.sidebarProfileUI.avatarUI.Init(UserAuthDatumHolder.UserAuthDatum.UserDatum.Apparel, playSFX: true);
+                WorldMenuUI.Instance.sidebarProfileUI.avatarUI.Init(UserAuthDatumHolder.UserAuthDatum.UserDatum.Apparel);
             }
 
             ScoreboardUI.Init(MatchDatum);
@@ -493,9 +493,9 @@ namespace GameModes
             World.GetAllIn(msg.rows[i], msg.columns[i], World.MainLayer, World.InsertableLayer).ForEach(delegate (DVTile tile)
             {
                 tile.ApplyEffect(
-                    force: true,
+                    interact: true,
                     time: DVTileWorld.TimeFromMilliseconds(msg.times[i]),
-                    syncValue: msg.syncValues[i]
+                    triggeredSyncValue: msg.syncValues[i]
                 );
             });
         }
@@ -792,7 +792,7 @@ namespace GameModes
             if (UserAuthDatumHolder.UserAuthDatum.UserDatum.Id == userDatum.Id)
             {
                 UserAuthDatumHolder.UserAuthDatum.UserDatum = userDatum;
-                WorldMenuUI.Instance.sidebarProfileUI.avatarUI.Init(userDatum.Apparel, playSFX: true);
+                WorldMenuUI.Instance.sidebarProfileUI.avatarUI.Init(userDatum.Apparel);
                 UserAuthDatumHolder.Auths[msg.id.ToString()] = UserAuthDatumHolder.UserAuthDatum;
             }
             else
@@ -1113,7 +1113,7 @@ namespace GameModes
                     var className = classId == 0 ? null : ClassBoxUI.GetClassName(PlayerDatum.GetClass(c => c.Id == classId));
                     lines.Add(ScoreboardUI.AddLine(
                         username: player.UsernameOrId,
-                        @class: className,
+                        className: className,
                         kills: scoreboardMessage.kills[index],
                         deaths: scoreboardMessage.deaths[index],
                         score: scoreboardMessage.scores[index]

@@ -1,9 +1,7 @@
 using VALVOLIX.DVN;
 using MessagePack;
-using Torvovik.Models;
 using UnityEngine;
 using Newtonsoft.Json;
-using Torvovik.DB.Models;
 
 namespace Torvovik.Network
 {

@@ -1,10 +1,8 @@
 using System;
 using VALVOLIX.DVN;
 using MessagePack;
-using Torvovik.Models;
 using UnityEngine;
 using Newtonsoft.Json;
-using Torvovik.DB.Models;
 
 namespace Torvovik.Network
 {

@@ -1,6 +1,5 @@
 using VALVOLIX.DVN;
 using MessagePack;
-using Torvovik.Models;
 using UnityEngine;
 using Newtonsoft.Json;
 

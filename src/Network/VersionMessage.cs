@@ -1,7 +1,5 @@
 using VALVOLIX.DVN;
-using Essentials;
 using MessagePack;
-using Torvovik.DB.Models;
 using UnityEngine;
 
 namespace Torvovik.Network

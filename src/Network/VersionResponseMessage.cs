@@ -1,11 +1,6 @@
 using VALVOLIX.DVN;
 using MessagePack;
 using Newtonsoft.Json;
-using Torvovik.Gameplay;
-using Torvovik.Models;
-using Torvovik.Tiles;
-using Torvovik.Units;
-using Torvovik.Userdata.Models;
 using UnityEngine;
 
 namespace Torvovik.Network

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using UnityEngine;
-using UnityEngine.U2D;
 
 namespace VALVOLIX {
     public static class DVResources<T> where T : Object {

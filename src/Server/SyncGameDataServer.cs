@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using VALVOLIX.DVN;
-using Databasing;
-using Databasing.ModelChanges;
 using Matches;
 using Torvovik.Server;
-using Torvovik.Units;
+using Units;
 using UnityEngine;
 
 namespace Torvovik.Server

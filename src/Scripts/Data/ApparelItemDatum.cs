@@ -1,12 +1,7 @@
 using VALVOLIX.Data;
-using VALVOLIX.Data.Stats;
 using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
 using VALVOLIX.IO;
-using VALVOLIX.Util;
-using Melvono;
-using Melvono.Lobby;
-using Melvono.UI;
 using Newtonsoft.Json;
 using Torvovik;
 using Torvovik.UI;
@@ -33,7 +28,7 @@ namespace Data
 			return "null_" + slot;
 		}
 
-		public static ApparelItemDatum GetOrDefault(ApparelSlot slot, string itemId, string itemCategory = null)
+		public static ApparelItemDatum GetOrDefault(ApparelSlot slot, string itemId = null, string itemCategory = null)
 		{
 			ApparelItemDatum result = itemId == null ? null : Find(
 				(item) => item.Id == itemId

@@ -1,5 +1,4 @@
 using VALVOLIX;
-using VALVOLIX.Data.Stats;
 using VALVOLIX.DVN.DB;
 using VALVOLIX.IO;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using VALVOLIX.Data.Stats;
 using VALVOLIX.DVN.DB;
 using Newtonsoft.Json;
 using System;

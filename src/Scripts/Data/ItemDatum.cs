@@ -1,7 +1,5 @@
 using VALVOLIX;
-using VALVOLIX.Data.Stats;
 using VALVOLIX.DVN;
-using Melvono.UI.TMProUI;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

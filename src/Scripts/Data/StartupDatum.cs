@@ -1,4 +1,3 @@
-using Melvono.Lobby;
 using Newtonsoft.Json;
 using System;
 

@@ -124,7 +124,7 @@ namespace Torvovik.Server
                         {
                             classId = userAuthDatum.UserDatum.ClassId;
                         }
-                        else if (userAuthDatum.UserDatum.Role != UserRole.Player)
+                        else if (userAuthDatum.UserDatum.Role != UserRole.Basic)
                         {
                             classId = userAuthDatum.AssignedClass == 0 ? PlayerDatum.Instance.Classes[Random.Range(1, PlayerDatum.Instance.Classes.Length)].Id : userAuthDatum.AssignedClass;
                         }

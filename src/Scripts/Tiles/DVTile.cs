@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Data;
 using VALVOLIX;
 using Matches;
-using Playfab.StreamEntities;
 using Tiles;
 using UnityEngine;
 using Weapons;

@@ -1,7 +1,6 @@
 using Data;
 using VALVOLIX;
 using Matches;
-using Physics.Collisions;
 using Torvovik;
 using UnityEngine;
 using Weapons;

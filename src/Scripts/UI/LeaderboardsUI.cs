@@ -4,10 +4,10 @@ using VALVOLIX;
 using VALVOLIX.DVN;
 using VALVOLIX.IO;
 using VALVOLIX.Utils;
-using Torvovik.Data;
-using Torvovik.Data.Stats;
+using Data;
+using Data.Stats;
 using Torvovik.Network;
-using Torvovik.Tiles;
+using Tiles;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -5,7 +5,7 @@ using VALVOLIX.DVN.DB;
 using VALVOLIX.IO;
 using VALVOLIX.UI;
 using VALVOLIX.Utils;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
 using UnityEngine;
 using UnityEngine.SceneManagement;

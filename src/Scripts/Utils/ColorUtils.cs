@@ -32,7 +32,7 @@ namespace VALVOLIX.Utils {
             return GetAlpha(color, (byte)a);
         }
 
-        public static string RichTextColorWrap(string text, uint hex) {
+        public static string RichTextColorWrap(this string text, uint hex) {
             return "<color=" + HexToString(hex) + ">" + text + "</color>";
         }
     }

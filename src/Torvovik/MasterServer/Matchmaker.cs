@@ -3,8 +3,8 @@ using VALVOLIX;
 using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
 using VALVOLIX.IO;
-using Torvovik.Data;
-using Torvovik.Matches;
+using Data;
+using Matches;
 using Torvovik.Network;
 
 namespace Torvovik.MasterServer
@@ -139,6 +139,7 @@ namespace Torvovik.MasterServer
 
         public void ArchiveMatchDB()
         {
+            Match?.Close();
             if (MatchDBDatum != null)
             {
                 MatchDBDatum.Archived = true;

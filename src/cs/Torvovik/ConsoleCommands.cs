@@ -4,7 +4,6 @@ using Torvovik.Network;
 using System.Linq;
 using UnityEngine;
 using Units;
-using Torvovik.World;
 using VALVOLIX.Data;
 
 namespace Torvovik
@@ -20,7 +19,7 @@ namespace Torvovik
             MatchCommand();
             RemovePlayerCorpsesCommand();
 
-            if (Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.Role >= Data.UserRole.dev)
+            if (Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.Role >= Data.UserRole.Developer)
             {
                 DevSendCommand();
                 DevBuffCommand();

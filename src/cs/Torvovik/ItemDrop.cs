@@ -1,4 +1,4 @@
-using Torvovik.Data;
+using Data;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -7,9 +7,9 @@ using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
 using VALVOLIX.IO;
 using VALVOLIX.Utils;
-using Torvovik.Data;
-using Torvovik.Data.Stats;
-using Torvovik.Matches;
+using Data;
+using Data.Stats;
+using Matches;
 using Torvovik.Network;
 using UnityEngine;
 

@@ -14,6 +14,7 @@ namespace Units {
 
         swim, swim_diagonal, swim_idle,
         climb, climb_sideways, climb_idle,
-        climb_h, climb_h_idle
+        climb_h, climb_h_idle,
+        swagger
     }
 }

@@ -10,8 +10,6 @@ using AI;
 
 namespace Tiles
 {
-    public delegate void DVTileUnitKilled(DVTileUnit unit);
-
     public class DVTileUnit : WorldUnit
     {
         public DVTile Tile { get; private set; }
@@ -223,7 +221,7 @@ namespace Tiles
             {
                 rows = new[] { Tile.Row },
                 columns = new[] { Tile.Column },
-                syncKinds = new[] { (int)DVWorldSyncAction.SET_UNITS_ALIVE },
+                syncKinds = new[] { (int)WorldSyncKind.TileUnitAlive },
                 syncValues = new[] { alive ? 1 : 0 }
             };
             if (Id != 0)

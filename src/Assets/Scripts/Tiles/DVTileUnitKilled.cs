@@ -1,6 +1,4 @@
 using JetBrains.Annotations;
-using Torvovik.Effects;
-using Torvovik.Model;
 using UnityEngine;
 
 namespace Tiles {

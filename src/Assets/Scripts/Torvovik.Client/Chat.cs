@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using VALVOLIX;
 using VALVOLIX.DVN;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
 
 namespace Torvovik.Client

@@ -4,7 +4,7 @@ using VALVOLIX;
 using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
 using VALVOLIX.IO;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
 
 namespace Torvovik.MasterServer

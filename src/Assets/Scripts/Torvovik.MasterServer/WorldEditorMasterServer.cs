@@ -2,7 +2,7 @@ using System;
 using VALVOLIX;
 using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
 
 namespace Torvovik.MasterServer
@@ -54,7 +54,7 @@ namespace Torvovik.MasterServer
 						{
 							WorldDatum worldDatum = DVJson.FromJson<WorldDatum>(json);
 							if (worldDatum.CreatorId == userAuthDatum.UserDatum.Id ||
-								userAuthDatum.UserDatum.Role >= UserDatumRole.Editor)
+								userAuthDatum.UserDatum.Role >= UserRole.Editor)
 							{
 								SetWorldDatumFromMessage(worldDatum, msg, mode, status);
 								PutWorld(msg.id, connection, worldDatum);

@@ -3,8 +3,6 @@ using System.Linq;
 using Data;
 using VALVOLIX;
 using VALVOLIX.Data;
-using VALVOLIX.Extensions;
-using VALVOLIX.Input;
 using VALVOLIX.IO;
 using VALVOLIX.DVN;
 using VALVOLIX.Stats;
@@ -132,7 +130,7 @@ namespace Units
                         rows = new int[1] { tile?.Row ?? 0 },
                         columns = new int[1] { tile?.Column ?? 0 },
                         ids = new int[1] { PlayerNetwork.Id },
-                        syncKinds = new int[1] { (int)WorldSyncKind.tile_grid_coin },
+                        syncKinds = new int[1] { (int)WorldSyncKind.PickupCoin },
                     },
                     this
                 );
@@ -156,7 +154,7 @@ namespace Units
                         rows = new int[1] { tile?.Row ?? 0 },
                         columns = new int[1] { tile?.Column ?? 0 },
                         ids = new int[1] { PlayerNetwork.Id },
-                        syncKinds = new int[1] { (int)WorldSyncKind.tile_grid_experience },
+                        syncKinds = new int[1] { (int)WorldSyncKind.PickupExperience },
                     },
                     this
                 );
@@ -180,7 +178,7 @@ namespace Units
                         rows = new int[1] { tile?.Row ?? 0 },
                         columns = new int[1] { tile?.Column ?? 0 },
                         ids = new int[1] { PlayerNetwork.Id },
-                        syncKinds = new int[1] { (int)WorldSyncKind.tile_grid_powerup },
+                        syncKinds = new int[1] { (int)WorldSyncKind.PickupPowerup },
                         syncValues = new int[1] { Powerup.GetRandom(Weapon.StatObject.Datum?.Art).Id },
                     },
                     this
@@ -205,7 +203,7 @@ namespace Units
                         rows = new int[1] { tile?.Row ?? 0 },
                         columns = new int[1] { tile?.Column ?? 0 },
                         ids = new int[1] { PlayerNetwork.Id },
-                        syncKinds = new int[1] { (int)WorldSyncKind.tile_grid_weapon },
+                        syncKinds = new int[1] { (int)WorldSyncKind.PickupWeapon },
                         syncValues = new int[1] { ShootingWeaponStatObject.GetRandomWeaponDatum().Id },
                     },
                     this

@@ -57,7 +57,7 @@ namespace Units
                 {
                     foreach (var ability in Abilities)
                     {
-                        if (ability.AbilityDatum.Kind != AbilityKind.primary) continue;
+                        if (ability.AbilityDatum.Kind != AbilityKind.active) continue;
                         WorldMenuUI.Instance.statusUI.classUI.Init(worldMode.PlayerController, ability);
                         break;
                     }

@@ -1,8 +1,6 @@
 using UnityEngine;
 using Data;
-using Torvovik.Model;
 using VALVOLIX.DVN;
-using VALVOLIX.DB;
 
 namespace Weapons {
     public delegate void ShootingWeaponAttacked();

@@ -8,9 +8,6 @@ using Torvovik.Network;
 using Torvovik.UI;
 using Tiles;
 using Units;
-using Units.ControllerKindData;
-using Units.Selection;
-using Units.Spawners;
 using UnityEngine;
 
 namespace GameModes

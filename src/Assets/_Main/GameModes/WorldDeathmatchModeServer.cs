@@ -6,9 +6,6 @@ using Matches;
 using Torvovik;
 using Tiles;
 using Units;
-using Units.ControllerKindData;
-using Units.Selection;
-using Units.Spawners;
 using UnityEngine;
 
 namespace GameModes

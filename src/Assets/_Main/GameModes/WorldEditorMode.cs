@@ -10,7 +10,6 @@ using GameModes.UI;
 using Torvovik;
 using Torvovik.Client;
 using Torvovik.Network;
-using Torvovik.Settings;
 using Torvovik.UI;
 using Tiles;
 using Units;
@@ -51,7 +50,7 @@ namespace GameModes
             addToPaletteConditions.Add(WorldEditorTileConditions);
 
             Torvovik.Main.MainClientToMasterServer.Chat.SendCommand(ChatCommandKind.Leave, "m");
-            ChatUI.Instance.SetOffset(new Vector2(0f, (56 + 48 * SavedSettingsData.UIScale)));
+            ChatUI.Instance.SetOffset(new Vector2(0f, (56 + 48 * Settings.SavedSettingsData.UIScale)));
             
             client = Torvovik.Main.ClientToMasterServer;
             if (client is not null)
@@ -73,7 +72,7 @@ namespace GameModes
 
         private static void ResizeWorldCommand(DVTileWorld world)
         {
-            if (Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.Role >= UserRole.Dev)
+            if (Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.Role >= UserRole.Developer)
             {
                 DVConsole.AddCommand((id, values) =>
                 {

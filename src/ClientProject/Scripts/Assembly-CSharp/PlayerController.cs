@@ -683,7 +683,7 @@ namespace Units
             {
                 rows = new[] { tile?.Row ?? 0 },
                 columns = new[] { tile?.Column ?? 0 },
-                syncKinds = new[] { (int)WorldSyncKind.Finish },
+                syncKinds = new[] { (int)WorldSyncKind.PickupFinish },
                 syncValues = new[] { SyncFrame - SpawnSyncFrame }
             });
         }
@@ -798,7 +798,7 @@ namespace Units
             {
                 rows = new[] { tile?.Row ?? 0 },
                 columns = new[] { tile?.Column ?? 0 },
-                syncKinds = new[] { (int)WorldSyncKind.Checkpoint },
+                syncKinds = new[] { (int)WorldSyncKind.PickupCheckpoint },
                 syncValues = new[] { tile != null ? 1 : 0 }
             });
         }
@@ -827,7 +827,7 @@ namespace Units
                     rows = new[] { tile?.Row ?? 0 },
                     columns = new[] { tile?.Column ?? 0 },
                     ids = new[] { PlayerNetwork.Id },
-                    syncKinds = new[] { (int)WorldSyncKind.Coin },
+                    syncKinds = new[] { (int)WorldSyncKind.PickupCoin },
                 });
             }
             
@@ -847,7 +847,7 @@ namespace Units
                     rows = new[] { tile?.Row ?? 0 },
                     columns = new[] { tile?.Column ?? 0 },
                     ids = new[] { PlayerNetwork.Id },
-                    syncKinds = new[] { (int)WorldSyncKind.Experience },
+                    syncKinds = new[] { (int)WorldSyncKind.PickupExperience },
                 });
             }
             
@@ -910,7 +910,7 @@ namespace Units
                     rows = new[] { tile?.Row ?? 0 },
                     columns = new[] { tile?.Column ?? 0 },
                     ids = new[] { PlayerNetwork.Id },
-                    syncKinds = new[] { (int)WorldSyncKind.Powerup },
+                    syncKinds = new[] { (int)WorldSyncKind.PickupPowerup },
                     syncValues = new[] { Powerup.GetRandom(Weapon.StatObject.Datum?.Art).Id },
                 });
             }
@@ -931,7 +931,7 @@ namespace Units
                     rows = new[] { tile?.Row ?? 0 },
                     columns = new[] { tile?.Column ?? 0 },
                     ids = new[] { PlayerNetwork.Id },
-                    syncKinds = new[] { (int)WorldSyncKind.Weapon },
+                    syncKinds = new[] { (int)WorldSyncKind.PickupWeapon },
                     syncValues = new[] { ShootingWeaponStatObject.GetRandomWeaponDatum().Id },
                 });
             }
@@ -988,32 +988,32 @@ namespace Units
 
                 if (angle < 22)
                 {
-                    PlayerAnimator.Play(isRunning ? front ? PlayerAnimation.run_weapon_up_front : PlayerAnimation.run_weapon_up : recoil ? PlayerAnimation.idle_weapon_up_recoil : PlayerAnimation.idle_weapon_up,
+                    PlayerAnimator.Play(isRunning ? front ? PlayerAnimation.run_aim_up : PlayerAnimation.run_backwards_aim_up : recoil ? PlayerAnimation.idle_shoot_up : PlayerAnimation.idle_aim_up,
                         WeaponHoldingAnimators);
                 }
                 else if (angle < 68)
                 {
                     PlayerAnimator.Play(
-                        isRunning ? front ? PlayerAnimation.run_weapon_diagonal_up_front : PlayerAnimation.run_weapon_diagonal_up :
-                        recoil ? PlayerAnimation.idle_weapon_diagonal_up_recoil : PlayerAnimation.idle_weapon_diagonal_up, WeaponHoldingAnimators);
+                        isRunning ? front ? PlayerAnimation.run_aim_45_up : PlayerAnimation.run_backwards_aim_45_up :
+                        recoil ? PlayerAnimation.idle_shoot_45_up : PlayerAnimation.idle_aim_45_up, WeaponHoldingAnimators);
                 }
                 else if (angle < 112)
                 {
                     PlayerAnimator.Play(
-                        isRunning ? front ? PlayerAnimation.run_weapon_sideways_front : PlayerAnimation.run_weapon_sideways :
-                        recoil ? PlayerAnimation.idle_weapon_sideways_recoil : PlayerAnimation.idle_weapon_sideways, WeaponHoldingAnimators);
+                        isRunning ? front ? PlayerAnimation.run_aim : PlayerAnimation.run_backwards_aim :
+                        recoil ? PlayerAnimation.idle_shoot : PlayerAnimation.idle_aim, WeaponHoldingAnimators);
                 }
                 else if (angle < 158)
                 {
                     PlayerAnimator.Play(
-                        isRunning ? front ? PlayerAnimation.run_weapon_diagonal_down_front : PlayerAnimation.run_weapon_diagonal_down : recoil
-                            ? PlayerAnimation.idle_weapon_diagonal_down_recoil
-                            : PlayerAnimation.idle_weapon_diagonal_down, WeaponHoldingAnimators);
+                        isRunning ? front ? PlayerAnimation.run_aim_45_down : PlayerAnimation.run_backwards_aim_45_down : recoil
+                            ? PlayerAnimation.idle_shoot_45_down
+                            : PlayerAnimation.idle_aim_45_down, WeaponHoldingAnimators);
                 }
                 else
                 {
                     PlayerAnimator.Play(
-                        isRunning ? front ? PlayerAnimation.run_weapon_down_front : PlayerAnimation.run_weapon_down : recoil ? PlayerAnimation.idle_weapon_down_recoil : PlayerAnimation.idle_weapon_down, WeaponHoldingAnimators);
+                        isRunning ? front ? PlayerAnimation.run_aim_down : PlayerAnimation.run_backwards_aim_down : recoil ? PlayerAnimation.idle_shoot_down : PlayerAnimation.idle_aim_down, WeaponHoldingAnimators);
                 }
 
                 weaponAnimation = true;

@@ -16,7 +16,7 @@ namespace Tiles
 
         [JsonIgnore] public Vector2 AsVector2 => new Vector2(Column, Row);
 
-        public DVTilePosition(int row, int column, int layer)
+        public DVTilePosition(int row, int column, int layer = 0)
         {
             Row = row;
             Column = column;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using VALVOLIX;
 using VALVOLIX.Data;
-using Tiles.Data;
+using Data;
 using UnityEngine;
 using Color = UnityEngine.Color;
 

@@ -2,7 +2,6 @@ using System;
 using VALVOLIX;
 using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
-using VALVOLIX.DVN.Json;
 using VALVOLIX.IO;
 using UnityEngine;
 using Torvovik.Network;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using VALVOLIX;
 using VALVOLIX.DVN;
-using VALVOLIX.Logging;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;

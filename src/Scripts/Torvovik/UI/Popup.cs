@@ -17,7 +17,7 @@ namespace Torvovik.UI
             this.text.SetText(text);
             switch (popupKind)
             {
-                case PopupKind.RestartWorld:
+                case PopupKind.YesNo:
                     Init(2,
                         (button, index) => { button.Init(index == 0 ? "YES" : "NO"); },
                         buttonClickListener);

@@ -7,7 +7,6 @@ using Data.Stats;
 using Torvovik.Network;
 using UnityEngine;
 using UnityEngine.UI;
-using Debug = VALVOLIX.Logging.Debug;
 
 namespace Torvovik.UI
 {

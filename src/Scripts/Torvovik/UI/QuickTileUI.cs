@@ -1,7 +1,6 @@
 using VALVOLIX;
 using GameModes.Tools;
 using GameModes.UI;
-using Data.Cards;
 using Tiles;
 using UnityEngine;
 using UnityEngine.UI;

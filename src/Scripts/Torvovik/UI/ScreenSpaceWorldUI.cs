@@ -1,11 +1,9 @@
 using VALVOLIX;
 using VALVOLIX.Utils;
 using Data;
-using Gameplay;
 using Tiles;
 using UnityEngine;
 using Color = UnityEngine.Color;
-using Debug = VALVOLIX.Logging.Debug;
 
 namespace Torvovik.UI
 {

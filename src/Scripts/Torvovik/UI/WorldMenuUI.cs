@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using VALVOLIX;
-using VALVOLIX.Logging;
 using GameModes.Tools;
 using GameModes.UI;
 using JetBrains.Annotations;

@@ -89,7 +89,7 @@ namespace Torvovik.Server
                                             rows = new int[] { 1000 },
                                             columns = new int[] { 1000 },
                                             ids = new int[] { playerServerController.PlayerNetwork.Id },
-                                            syncKinds = new int[] { (int)SyncKind.Buff },
+                                            syncKinds = new int[] { (int)WorldSyncKind.PickupPowerup },
                                             syncValues = new int[] { buffId }
                                         }, playerServerController);
                                         return;
@@ -149,7 +149,7 @@ namespace Torvovik.Server
                                             rows = new int[] { 1000 },
                                             columns = new int[] { 1000 },
                                             ids = new int[] { playerServerController.PlayerNetwork.Id },
-                                            syncKinds = new int[] { (int)SyncKind.RemoveBuff },
+                                            syncKinds = new int[] { (int)WorldSyncKind.RemoveBuff },
                                             syncValues = new int[] { buffId }
                                         }, playerServerController);
                                         return;
@@ -209,7 +209,7 @@ namespace Torvovik.Server
                                             rows = new int[] { 1000 },
                                             columns = new int[] { 1000 },
                                             ids = new int[] { playerServerController.PlayerNetwork.Id },
-                                            syncKinds = new int[] { (int)SyncKind.Weapon },
+                                            syncKinds = new int[] { (int)WorldSyncKind.PickupWeapon },
                                             syncValues = new int[] { weaponId }
                                         }, playerServerController);
                                         return;

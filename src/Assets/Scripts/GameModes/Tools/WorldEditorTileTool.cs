@@ -5,7 +5,6 @@ using GameModes.UI;
 using Torvovik;
 using Tiles;
 using UnityEngine;
-using Utils;
 using Debug = UnityEngine.Debug;
 
 namespace GameModes.Tools

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Torvovik;
 using Tiles;
-using Utils;
 
 namespace GameModes.Tools
 {

@@ -3,7 +3,6 @@ using GameModes.UI;
 using Torvovik;
 using Tiles;
 using UnityEngine;
-using Utils;
 
 namespace GameModes.Tools
 {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace GameModes.Tools {
     public enum EditTool {
         Tile, Eraser, Move,
-		Wire, Picker, Fill
+		Wire, Picker, Fill, None
     }
     public interface IWorldEditorTileProperty {
         GameObject GameObject { get; }

@@ -6,7 +6,6 @@ using UnityEngine;
 
 namespace Tiles
 {
-    public delegate void DVTileWorldChunksUpdatedHandler();
     public class DVTileWorldChunks
     {
         private DVTileWorld World { get; }

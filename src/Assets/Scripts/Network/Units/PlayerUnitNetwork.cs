@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Data;
 using VALVOLIX;
-using VALVOLIX.Attacks;
 using VALVOLIX.Data;
 using VALVOLIX.Stats;
 using Tiles;

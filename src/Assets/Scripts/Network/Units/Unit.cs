@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using VALVOLIX;
 using VALVOLIX.Data;
-using VALVOLIX.Powerups;
 using VALVOLIX.Stats;
 using UnityEngine;
 

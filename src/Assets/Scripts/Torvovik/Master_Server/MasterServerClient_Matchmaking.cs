@@ -1,6 +1,5 @@
 using VALVOLIX.DVN;
 using Torvovik.Network;
-using VALVOLIX.DB;
 using JetBrains.Annotations;
 using UnityEngine;
 using VALVOLIX.Utils;

@@ -2,7 +2,6 @@ using UnityEngine;
 using Torvovik.Client;
 using Data.Stats;
 using VALVOLIX.DVN;
-using VALVOLIX.DB;
 using Torvovik.Network;
 using UnityEngine.UI;
 using Torvovik.Audio;

@@ -1,6 +1,6 @@
 using VALVOLIX.Utils;
-using Torvovik.Data.Stats;
-using Torvovik.Units;
+using Data.Stats;
+using Units;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,5 @@
 using VALVOLIX.Stats;
-using VALVOLIX.Tiles;
-using Torvovik.Units;
+using Units;
 using UnityEngine;
 using UnityEngine.UI;
 

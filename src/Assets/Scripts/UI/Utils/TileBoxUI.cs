@@ -1,6 +1,6 @@
 using VALVOLIX;
-using Torvovik.Data;
-using Torvovik.Tiles;
+using Data;
+using Tiles;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

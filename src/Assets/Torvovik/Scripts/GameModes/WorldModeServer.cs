@@ -4,12 +4,10 @@ using VALVOLIX;
 using VALVOLIX.Data;
 using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
-using VALVOLIX.DVN.Data;
 using VALVOLIX.IO;
 using VALVOLIX.Stats;
 using Matches;
 using Newtonsoft.Json;
-using Torvovik.Main;
 using Torvovik.Network;
 using Torvovik.Server;
 using System;
@@ -22,6 +20,7 @@ using Weapons;
 
 namespace GameModes
 {
+	using static Torvovik.Main;
 	public class WorldModeServer : MonoBehaviour
 	{
 		public MainServer Server { get; private set; }
@@ -551,7 +550,7 @@ namespace GameModes
 
 		public void OnWorldSyncMessage(
 			WorldSyncMessage msg,
-			PlayerServerController playerServerController
+			PlayerServerController playerServerController = null
 			)
 		{
 			for (int i = 0, n = msg.syncKinds.Length; i < n; i++)
@@ -701,7 +700,7 @@ namespace GameModes
 				else
 				{
 					tileUnit.Kill();
-					if (tileUnit.Tile.Parameters.KilledEffect != TileEffect.NONE)
+					if (tileUnit.Tile.Parameters.KilledEffect != TileKilledEffect.NONE)
 					{
 						worldSyncHistory.ExpireConditions.Add(() => !tileUnit.IsKilled);
 					}

@@ -1,6 +1,3 @@
-using Matches = DOD.Networking.Room.Matches;
-using Data = DOD.Networking.Room.Tiles.Data;
-using GameModes = DOD.Networking.Room.GameModes;
 
 using DVJson = VALVOLIX.DVJson;
 using DVDataCompressor = VALVOLIX.IO.DVDataCompressor;
@@ -157,7 +154,7 @@ namespace Tiles
 
         public DVTile Get(DVTilePosition position) => Get(ToIndex(position.Row, position.Column), GetLayer(position.Layer));
 
-        public List<DVTile> GetAllIn(int index, DVTileWorldLayer[] layers)
+        public List<DVTile> GetAllIn(int index, params DVTileWorldLayer[] layers)
         {
             var tiles = new List<DVTile>();
 
@@ -174,7 +171,7 @@ namespace Tiles
             return tiles;
         }
 
-        public List<DVTile> GetAllIn(int row, int column, DVTileWorldLayer[] layers) => GetAllIn(ToIndex(row, column), layers);
+        public List<DVTile> GetAllIn(int row, int column, params DVTileWorldLayer[] layers) => GetAllIn(ToIndex(row, column), layers);
 
         public DVTile GetIf(int row, int column, Func<DVTile, bool> condition)
         {
@@ -867,7 +864,7 @@ namespace Tiles
         }
         #endregion
 
-        public void Load(Matches.MatchNetwork matchNetwork, Data.WorldDatum worldDatum, bool fullRefresh)
+        public void Load(Matches.MatchNetwork matchNetwork, Data.WorldDatum worldDatum, bool fullRefresh = false)
         {
             MatchNetwork = matchNetwork;
             WorldDatum = worldDatum;

@@ -1,4 +1,3 @@
-using Data = DOD.Networking.Room.Tiles.Data;
 using System.Collections.Generic;
 
 namespace Tiles

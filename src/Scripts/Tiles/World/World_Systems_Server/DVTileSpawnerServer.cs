@@ -37,7 +37,7 @@ namespace Tiles
                 if(playerServerController.IsAFK || playerServerController.UserAuthDatum == null)
                     continue;
 
-                if(playerServerController.UserAuthDatum.UserDatum.Role != default(Role))
+                if(playerServerController.UserAuthDatum.UserDatum.Role != default(UserRole))
                 {
                     amountPlayers++;
                 }
@@ -87,7 +87,7 @@ namespace Tiles
                     columns = new[] { pos.Column },
                     syncKinds = new[]
                     {
-                        Data.TileSync.Object
+                        (int)WorldSyncKind.SpawnTile
                     },
                     syncValues = new[] { tileId }
                 };

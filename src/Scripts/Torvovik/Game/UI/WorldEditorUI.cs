@@ -483,7 +483,7 @@ namespace GameModes.UI
 
         private void AddEditorUnlockCommand()
         {
-            if (UserAuthDatumHolder.UserAuthDatum.UserDatum.Role >= UserDatumRole.Moderator)
+            if (UserAuthDatumHolder.UserAuthDatum.UserDatum.Role >= UserRole.Moderator)
             {
                 DVConsole.AddCommand((id, values) =>
                 {

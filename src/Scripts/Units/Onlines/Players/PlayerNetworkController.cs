@@ -2,10 +2,7 @@ namespace Units {
     using Data;
     using VALVOLIX;
     using VALVOLIX.Data;
-    using VALVOLIX.DataImporter;
     using VALVOLIX.Stats;
-    using VALVOLIX.Tiles;
-    using VALVOLIX.Toasts;
     using VALVOLIX.Units;
     using Torvovik;
     using System;
@@ -670,7 +667,7 @@ namespace Units {
                     continue;
                 }
                 if(Row != tile.Row || Column != tile.Column) {
-                    if(tile.Parameters.Effect != TileEffect.None) {
+                    if(tile.Parameters.Effect != TileEffect.NONE) {
                         OnEffectEnd(tile, newTile);
                         activeTileEffects.Remove(tile);
                     }
@@ -678,7 +675,7 @@ namespace Units {
             }
         }
         private void ActivateTileEffect(bool interact, DVTile tile, int syncFrame) {
-            if(tile.Parameters.Effect != TileEffect.None) {
+            if(tile.Parameters.Effect != TileEffect.NONE) {
                 OnEffect(tile, interact, syncFrame);
             }
             if(!activeTileEffects.Contains(tile)) {

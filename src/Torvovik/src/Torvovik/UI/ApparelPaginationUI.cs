@@ -4,9 +4,9 @@ using VALVOLIX;
 using VALVOLIX.IO;
 using VALVOLIX.Localization;
 using VALVOLIX.Utils;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
-using Torvovik.Units;
+using Units;
 using UnityEngine;
 
 namespace Torvovik.UI

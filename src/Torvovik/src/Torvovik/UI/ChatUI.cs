@@ -6,8 +6,8 @@ using VALVOLIX.UI;
 using VALVOLIX.Utils;
 using Torvovik.Audio;
 using Torvovik.Client;
-using Torvovik.Data;
-using Torvovik.Matches;
+using Data;
+using Matches;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,7 +1,7 @@
 using VALVOLIX;
 using VALVOLIX.Localization;
-using Torvovik.Data;
-using Torvovik.Units;
+using Data;
+using Units;
 using UnityEngine;
 using UnityEngine.UI;
 

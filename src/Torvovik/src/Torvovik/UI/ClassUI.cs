@@ -1,7 +1,7 @@
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
-using Torvovik.Tiles;
-using Torvovik.Units;
+using Tiles;
+using Units;
 using VALVOLIX;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,6 @@
 using VALVOLIX;
-using Torvovik.Data;
-using Torvovik.Units;
+using Data;
+using Units;
 using UnityEngine;
 using UnityEngine.UI;
 

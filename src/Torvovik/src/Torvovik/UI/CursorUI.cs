@@ -1,4 +1,3 @@
-using Torvovik.Misc;
 using UnityEngine;
 
 namespace Torvovik.UI

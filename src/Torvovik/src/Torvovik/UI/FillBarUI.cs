@@ -1,5 +1,5 @@
 using VALVOLIX.Utils;
-using Torvovik.Data;
+using Data;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -5,14 +5,14 @@ using VALVOLIX;
 using VALVOLIX.DVN;
 using Newtonsoft.Json;
 using VALVOLIX.Utils;
-using Torvovik.Client.Matches;
-using Torvovik.Data;
+using Matches;
+using Data;
 using Torvovik.Network;
 using Torvovik.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VALVOLIX.IO;
-using UserDatum = Torvovik.Data.UserDatum;
+using UserDatum = Data.UserDatum;
 
 namespace Torvovik.Client
 {

@@ -113,7 +113,7 @@ namespace Tiles
             var sprites = DVResources<Sprite>.LoadAll("Art/bg_tile_mask");
             var animjson = GameData.Instance.BackgroundMaskAnimator;
             var j = DVTileObjectSmart.GetSmartAnimation(World, Tile.Row, Tile.Column, World.GetLayer(Tile.Layer), new DVTileParameters() { ForceMerge = true }, animjson).Item1;
-            var aminator = DVTileObjectSmart.CreateAndPlayAnimator(World, animjson, null, sprites, j, time: -1);
+            var aminator = DVTileObjectSmart.CreateAndPlayAnimator(World, animjson, null, sprites, j, animationFrameIndex: -1);
             aminator.UpdateDirtyRandomFrame();
             var frame = aminator.Frame;
             if (frame >= 0 && !skipMaskFrames.Contains(frame))

@@ -1,5 +1,3 @@
-using VALVOLIX.Logging;
-using VALVOLIX.Server;
 
 namespace Units {
 	public class PlayerUnitServer : PlayerUnitNetwork {

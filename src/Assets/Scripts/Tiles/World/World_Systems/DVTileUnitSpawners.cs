@@ -8,7 +8,6 @@ namespace Tiles
 {
     using Data;
     using GameModes;
-    using UI;
     
     public class DVTileUnitSpawner : MonoBehaviour
     {
@@ -53,7 +52,7 @@ namespace Tiles
             UpdateSpawns(time + Time.deltaTime, false);
         }
 
-        public void UpdateSpawns(float deltaTime, bool editorDirty)
+        public void UpdateSpawns(float deltaTime, bool editorDirty = false)
         {
             if(TileUnits.Count >= Tile.Properties.MaxSpawned)
             {
@@ -106,7 +105,7 @@ namespace Tiles
                 ids = new[] { tileUnit.Id },
                 syncKinds = new[]
                 {
-                    Data.TileSync.Unit
+                    (int)WorldSyncKind.SpawnerSpawnTileUnit
                 }
             };
             

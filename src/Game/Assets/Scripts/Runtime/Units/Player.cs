@@ -1,5 +1,4 @@
 using VALVOLIX;
-using Extensions;
 using GameModes;
 using Torvovik.UI;
 using UnityEngine;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VALVOLIX;
 using VALVOLIX.Data;
-using Extensions;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.UI;
 using Weapons;
 

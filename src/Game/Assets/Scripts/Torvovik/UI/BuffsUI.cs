@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using VALVOLIX;
 using VALVOLIX.Data;
 using VALVOLIX.Stats;
-using Torvovik.Tiles;
-using Torvovik.Units;
+using Tiles;
+using Units;
 using UnityEngine;
 
 namespace Torvovik.UI

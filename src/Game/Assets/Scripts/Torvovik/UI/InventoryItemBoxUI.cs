@@ -4,7 +4,7 @@ using VALVOLIX;
 using VALVOLIX.Data;
 using VALVOLIX.Localization;
 using VALVOLIX.Utils;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
 using UnityEngine;
 using UnityEngine.UI;

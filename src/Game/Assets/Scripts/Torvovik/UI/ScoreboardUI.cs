@@ -1,6 +1,6 @@
 using VALVOLIX.Utils;
 using GameModes;
-using Torvovik.Data;
+using Data;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,5 +1,5 @@
-using Torvovik.GameModes;
-using Torvovik.Weapons;
+using GameModes;
+using Weapons;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-using Torvovik.Data;
+using Data;
 using UnityEngine;
 
 namespace Torvovik

@@ -1,8 +1,8 @@
 using VALVOLIX;
 using VALVOLIX.Utils;
-using Torvovik.Data;
-using Torvovik.Units;
-using Torvovik.Weapons;
+using Data;
+using Units;
+using Weapons;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,5 @@
 using Discord;
-using Torvovik.Data;
+using Data;
 using UnityEngine;
 
 namespace Torvovik
@@ -56,7 +56,7 @@ namespace Torvovik
             });
         }
 
-        public static Discord.Activity GetActivity(MatchDatum matchDatum)
+        public static Discord.Activity GetActivity(MatchDatum matchDatum = null)
         {
             if (!initialized)
                 return new Discord.Activity();

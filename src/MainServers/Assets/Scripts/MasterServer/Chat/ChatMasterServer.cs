@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VALVOLIX;
 using VALVOLIX.DVN;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
 
 namespace Torvovik.MasterServer 
@@ -91,6 +91,15 @@ namespace Torvovik.MasterServer
             chatChannels.Add(newId, result);
 
             return result;
+        }
+
+        public void RemoveChannel(ChatChannelDatum chatChannel)
+        {
+            chatChannels.Remove(chatChannel.Id);
+            foreach (DVNConnection connection in chatChannel.Connections)
+            {
+                connection.Send(new ChatChannelMessage() { id = chatChannel.Id, joined = false });
+            }
         }
 
         public void CommandRaw(DVNConnection connection, string input)

@@ -2,7 +2,7 @@ using VALVOLIX;
 using VALVOLIX.IO;
 using VALVOLIX.DVN.DB;
 using VALVOLIX.DVN;
-using Torvovik.Data;
+using Data;
 using Torvovik.Network;
 using Torvovik;
 

@@ -36,7 +36,7 @@ namespace Torvovik.UI
                 defaultOn.isOn = true;
         }
 
-        public void ToggleMenu(Toggle toggle, bool value)
+        public void ToggleMenu(Toggle toggle, bool value = true)
         {
             toggle.isOn = value;
         }

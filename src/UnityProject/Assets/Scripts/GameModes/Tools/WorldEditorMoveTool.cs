@@ -119,7 +119,7 @@ namespace GameModes.Tools
             foreach ((int R, int C) in World.GetLinkedTilePositions(tilePosition.Row, tilePosition.Column,
                          tilePosition.Layer,
                          (r, c, layer)
-                             => Tools.FillTool.FillCondition(r, c, layer, tilePosition, tile.Id, paramUpdateType: 0)))
+                             => Tools.FillTool.FillCondition(r, c, layer, tilePosition, tile.Id, maxDistance: 0)))
             {
                 DVTile filledTile = World.Get(R, C, Tools.EditorState.ToolLayer);
                 SelectTool.SelectedTiles.Add(filledTile);
@@ -230,7 +230,7 @@ namespace GameModes.Tools
 
             SelectTool.SelectedTiles.Clear();
             SelectTool.SelectedTiles.AddRange(World.RepositionWithSet(repositionArray,
-                t => t.Row + moveByRow, t => t.Column + moveByColumn, cloneSelects: copy));
+                t => t.Row + moveByRow, t => t.Column + moveByColumn, copy: copy));
 
             Tools.EditorUI.TileSelectedPool.PoolAll();
 

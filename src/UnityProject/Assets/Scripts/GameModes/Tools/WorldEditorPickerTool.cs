@@ -36,7 +36,7 @@ namespace GameModes.Tools
 
             if (picked)
             {
-                Tools.EditorUI.ToggleTool(editTool, refresh: true);
+                Tools.EditorUI.ToggleTool(editTool, value: true);
             }
         }
 

@@ -45,7 +45,7 @@ namespace GameModes.Tools
             Tools.PlayerUnit.PlayerNetworkController.SetPositionOnce
                 = new Vector2(localWorldEditorDatum.PlayerX, localWorldEditorDatum.PlayerY);
             ApplyLocalEditorQuickTiles(localWorldEditorDatum);
-            Tools.EditorUI.ToggleTool(localWorldEditorDatum.EditTool, refresh: true);
+            Tools.EditorUI.ToggleTool(localWorldEditorDatum.EditTool, value: true);
         }
 
         private void ApplyLocalEditorQuickTiles(LocalWorldEditorDatum localWorldEditorDatum)
@@ -241,8 +241,8 @@ namespace GameModes.Tools
 
         public void LoadLocal(LocalWorldEditorDatum localWorldEditorDatum)
         {
-            World.Load(Tools.EditorMode.WorldMode.Match, localWorldEditorDatum.WorldDatum, checkCache: true);
-            Tools.EditorUI.ChangeSaveState(WorldSaveState.SavedLocal, force: true);
+            World.Load(Tools.EditorMode.WorldMode.Match, localWorldEditorDatum.WorldDatum, fullRefresh: true);
+            Tools.EditorUI.ChangeSaveState(WorldSaveState.SavedLocal, overrideIfs: true);
             worldSaved = false;
 
             DVConsole.Log("[WorldEditor] Loaded world from local draft");

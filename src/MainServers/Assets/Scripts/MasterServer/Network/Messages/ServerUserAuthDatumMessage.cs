@@ -1,6 +1,6 @@
 using VALVOLIX.DVN;
 using MessagePack;
-using Torvovik.Data;
+using Data;
 
 namespace Torvovik.Network
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VALVOLIX.Collections;
 using Torvovik;
 using Tiles;
 using UnityEngine;

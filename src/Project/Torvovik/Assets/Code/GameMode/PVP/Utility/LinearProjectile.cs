@@ -110,7 +110,7 @@ namespace Weapons
             {
                 foreach (ProjectileEventDatum eventDatum in datum.Events)
                 {
-                    if (eventDatum.Trigger == ProjectileEventTriggerType.Hit)
+                    if (eventDatum.Trigger == ProjectileEventTrigger.PROJECTILE_HIT)
                     {
                         ProjectileHit += (point) =>
                         {
@@ -332,7 +332,7 @@ namespace Weapons
                                  int projectileSpread,
                                  int pierce,
                                  float time,
-                                 string[] particles,
+                                 string[] particles = null,
                                  Action<LinearProjectile> onSpawn = null)
         {
             ProjectileDatum datum = ProjectileData.Get((pd) => pd.Id == id);

@@ -48,7 +48,7 @@ namespace Weapons
 
             //-----------------
             // Deal Damage
-            if (datum.Kind == ProjectileEffectKind.AOE)
+            if (datum.Kind == ProjectileEffectKind.AOE_RADIUS)
             {
                 Collider2D[] colliders = GetAOERadius(point, datum.Radius / 32f, LayerMask.GetMask("Unit"));
                 foreach (Collider2D collider in colliders)

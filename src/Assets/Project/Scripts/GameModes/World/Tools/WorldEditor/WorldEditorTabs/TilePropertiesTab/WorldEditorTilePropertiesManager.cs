@@ -60,7 +60,7 @@ namespace GameModes.Tools
                     break;
             }
 
-            stateToggleUI.SetState(trueFound && falseFound ? ToggleState.Multiple  : trueFound ? ToggleState.True : ToggleState.False, false);
+            stateToggleUI.SetState(trueFound && falseFound ? ToggleState.Multiple  : trueFound ? ToggleState.On : ToggleState.Off, false);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace GameModes.Tools
 
         public int SiblingIndex { get; }
 
-        public WorldEditorTilePropertySpriteSelect(string propertyName, List<DVTileBase> selectedTiles, System.Array array, Action<WorldEditorTilePropertyAnimator, object> spriteSelectButtonInit, Action<DVTileBase, object, WorldEditorTilePropertyAnimator> onClick, bool animated)
+        public WorldEditorTilePropertySpriteSelect(string propertyName, List<DVTileBase> selectedTiles, System.Array array, Action<WorldEditorTilePropertyAnimator, object> spriteSelectButtonInit, Action<DVTileBase, object, WorldEditorTilePropertyAnimator> onClick, bool animated = false)
         {
             GameObject = Pool.Get();
             GameObject.transform.Find("Label").GetComponent<Text>().text = propertyName;

@@ -1,0 +1,13 @@
+using Data;
+
+namespace Matches
+{
+    public class MatchNetwork
+    {
+        public MatchDatum MatchDatum { get; set; }
+
+        public virtual void Close()
+        {
+        }
+    }
+}

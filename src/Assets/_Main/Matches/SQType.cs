@@ -1,0 +1,7 @@
+namespace Matches
+{
+    public enum SQType
+    {
+        Server
+    }
+}

@@ -1,0 +1,37 @@
+namespace VALVOLIX
+{
+    public enum DVConsoleCommand
+    {
+        commands,
+        help,
+        quit,
+        corpse_duration,
+        net_stats,
+        players,
+        match,
+        remove_corpses,
+        dev_send,
+        dev_buff,
+        dev_remove_buff,
+        dev_god,
+        dev_remove_god,
+        dev_weapon,
+        dev_kick,
+        dev_coin_interval,
+        dev_exp_interval,
+        dev_end_match,
+        dev_item,
+        dev_chat,
+        dev_get_game_data,
+        dev_match_duration,
+        dev_send_master,
+        join_lobby,
+        disconnect,
+        refresh_world,
+        save_world,
+        dev_resize_world,
+        editor_unlock,
+        respawn,
+        restart
+    }
+}

@@ -1,0 +1,9 @@
+namespace VALVOLIX.UI
+{
+    public enum ToggleState
+    {
+        On,
+        Off,
+        Multiple
+    }
+}
