@@ -21,7 +21,7 @@ namespace Matches
             WorldMode = worldModeNetwork.gameObject.AddComponent<WorldMode>();
             WorldMode.Init(this, worldModeNetwork);
 
-            if (MatchDatum.RequireServer)
+            if (Main.Client != null)
             {
                 Main.Client.ConnectedAuthenticatedMessage += OnConnectedAuthenticatedMessage;
                 owner.Chat.SendCommand(ChatCommandKind.Join, "m");
