@@ -177,6 +177,18 @@ namespace VALVOLIX {
         private static void Log(object message, LogType logType, bool debugLog = true) {
             var messageStr = ObjectToString(message);
 
+            if(debugLog) {
+                IsLogMessageReceivedEventDisabled = true;
+                if(logType == LogType.Error) {
+                    Debug.LogError(messageStr);
+                } else if(logType == LogType.Warning) {
+                    Debug.LogWarning(messageStr);
+                } else {
+                    Debug.Log(messageStr);
+                }
+                IsLogMessageReceivedEventDisabled = false;
+            }
+
             Instance?.OnLog(messageStr, logType);
         }
 

@@ -11,15 +11,6 @@ namespace Torvovik.Tests
 {
     public class DVNTests : EngineTest
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void ServerAndTwoClientsExchangeMessagesAndSeeDisconnects()
         {
@@ -33,7 +24,7 @@ namespace Torvovik.Tests
             server.Connected += c => { Assert.Equal(mainThread, System.Threading.Thread.CurrentThread.ManagedThreadId); serverConnected.Add(c); };
             server.Disconnected += c => serverDisconnected.Add(c);
             server.Message += (c, m) => serverMessages.Add((c, m));
-            int port = FreePort();
+            int port = FreePort.Get();
             server.Init(port);
 
             var clients = new[] { DVNManager.AddClient(), DVNManager.AddClient() };

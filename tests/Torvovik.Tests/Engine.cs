@@ -40,4 +40,16 @@ namespace Torvovik.Tests
             try { Directory.Delete(DataPath, true); } catch (IOException) { }
         }
     }
+
+    public static class FreePort
+    {
+        public static int Get()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
 }

@@ -1,6 +1,7 @@
 // Own code (VALVOLIX framework, missing from the first commit): a failed call of the database web API (no answer, or a status that is not 2xx).
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace VALVOLIX.DVN.DB
@@ -28,7 +29,7 @@ namespace VALVOLIX.DVN.DB
             var errors = new List<string>();
             try
             {
-                JObject answer = JObject.Parse(body);
+                JObject answer = JObject.Parse(body ?? "");
                 JToken token = answer["errors"] ?? answer["error"];
                 if (token is JObject fields)
                 {
@@ -42,7 +43,7 @@ namespace VALVOLIX.DVN.DB
                     errors.AddRange(Values(token));
                 }
             }
-            catch
+            catch (JsonReaderException)
             {
             }
             if (errors.Count == 0)
