@@ -3,17 +3,32 @@ using Torvovik;
 using UnityEngine;
 using VALVOLIX.DVN;
 
-// The product version (Unity's bundle version); the DVDB stand-in's seed gives its startup record the same.
-Application.version = "1.0.0";
+namespace TorvovikPlayer
+{
+    public static class Program
+    {
+        // The product version (Unity's bundle version); the DVDB stand-in's seed gives its startup record the same.
+        public const string Version = "1.0.0";
 
-var main = new GameObject("Main") { IsPrefabAsset = true };
-main.AddComponent<DVNManager>();
-main.AddComponent<Main>();
+        public static void Main()
+        {
+            LoadFirstScene();
+            PlayerLoopStandIn.Run();
+        }
 
-// Scene objects get their serialized fields before Awake.
-var startup = new GameObject("Startup");
-startup.SetActive(false);
-startup.AddComponent<Startup>().main = main;
-startup.SetActive(true);
+        public static void LoadFirstScene()
+        {
+            Application.version = Version;
 
-PlayerLoopStandIn.Run();
+            var main = new GameObject("Main") { IsPrefabAsset = true };
+            main.AddComponent<DVNManager>();
+            main.AddComponent<Main>();
+
+            // Scene objects get their serialized fields before Awake.
+            var startup = new GameObject("Startup");
+            startup.SetActive(false);
+            startup.AddComponent<Startup>().main = main;
+            startup.SetActive(true);
+        }
+    }
+}

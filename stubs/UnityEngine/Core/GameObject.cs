@@ -16,7 +16,7 @@ namespace UnityEngine
 
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
-        private bool m_IsPrefabAsset;
+        internal bool m_IsPrefabAsset;
 
         public GameObject() : this("New Game Object")
         {

@@ -19,7 +19,7 @@ namespace UnityEngine
     public static class Resources
     {
         // Builds the prefab asset (a GameObject marked IsPrefabAsset) of a view path, or null when there is none.
-        internal static Func<string, GameObject> ViewLoader = null;
+        internal static Func<string, GameObject> ViewLoader = Views.Load;
 
         internal static readonly Dictionary<(string, Type), Object> Cache = new Dictionary<(string, Type), Object>();
 
