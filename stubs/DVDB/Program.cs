@@ -348,7 +348,8 @@ namespace DVDB
             return new[] { "Tiles", "Apparel" }.SelectMany(kind => db["data"][kind]["data"].AsArray().Select(i => i.AsObject()));
         }
 
-        // Adds numbers (element-wise for arrays of numbers, recursively for objects) when incrementing; otherwise sets.
+        // Adds numbers (element-wise for arrays of numbers, recursively for objects) when incrementing, but for the lobby_last_* places, which the game
+        // server sends as absolute values; otherwise sets.
         private static JsonObject Merge(JsonObject target, JsonObject fields, bool increment)
         {
             foreach ((string key, JsonNode value) in fields.ToList())
@@ -357,7 +358,7 @@ namespace DVDB
                 {
                     Merge(Child(target, key), inner, true);
                 }
-                else if (increment && value?.GetValueKind() == JsonValueKind.Number)
+                else if (increment && value?.GetValueKind() == JsonValueKind.Number && !key.StartsWith("lobby_last_"))
                 {
                     target[key] = Num(target[key]) + Num(value);
                 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading;
 
 namespace Torvovik.Tests
@@ -9,6 +11,7 @@ namespace Torvovik.Tests
     public static class Dvdb
     {
         private static string address;
+        private static string data;
 
         public static string Address
         {
@@ -17,7 +20,7 @@ namespace Torvovik.Tests
                 if (address == null)
                 {
                     int port = FreePort.Get();
-                    string data = Path.Combine(Path.GetTempPath(), "torvovik-tests", Guid.NewGuid().ToString("N") + ".json");
+                    data = Path.Combine(Path.GetTempPath(), "torvovik-tests", Guid.NewGuid().ToString("N") + ".json");
                     new Thread(() => DVDB.Program.Main(new[] { "--port=" + port, "--data=" + data })) { IsBackground = true }.Start();
                     address = $"http://127.0.0.1:{port}/";
                     using var http = new HttpClient();
@@ -29,6 +32,17 @@ namespace Torvovik.Tests
                 }
                 return address;
             }
+        }
+
+        // The stand-in's whole store, as last saved.
+        public static JsonObject Store => JsonNode.Parse(File.ReadAllText(data)).AsObject();
+
+        // A call of the web API as the game's own code makes it (for what a test sets up or reads back).
+        public static JsonNode Call(HttpMethod method, string route, string json = null)
+        {
+            using var http = new HttpClient();
+            var request = new HttpRequestMessage(method, Address + route) { Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json") };
+            return JsonNode.Parse(http.Send(request).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
         }
     }
 }
