@@ -419,6 +419,21 @@ namespace Torvovik.Tests
         }
 
         [Fact]
+        public void EachMatchHasItsOwnIdAndChatChannel()
+        {
+            var lobbyPlayer = SignedIn();
+            var worldPlayer = SignedIn();
+            worldPlayer.Send(Save(worldPlayer, "", "Other"));
+            string other = worldPlayer.Receive<WorldSavedMessage>().worldId;
+            lobbyPlayer.Send(new JoinLobbyMessage { authToken = lobbyPlayer.Token });
+            worldPlayer.Send(new JoinWorldMessage { authToken = worldPlayer.Token, worldId = other });
+            Assert.NotEqual(Ready(lobbyPlayer).Id, Ready(worldPlayer).Id);
+            Chat(lobbyPlayer, "/join m");
+            Chat(worldPlayer, "/join m");
+            Assert.NotEqual(lobbyPlayer.Receive<ChatChannelMessage>().id, worldPlayer.Receive<ChatChannelMessage>().id);
+        }
+
+        [Fact]
         public void DevCommandsRunForDevelopersOnly()
         {
             var basic = SignedIn();
