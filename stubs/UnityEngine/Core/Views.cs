@@ -13,7 +13,7 @@ namespace UnityEngine
 {
     // An object: {"name", "active"?, "layer"?, "components": {"<type full name>": {"<field or property>": value}}, "children": [objects]}.
     // A value for a GameObject or Component member: a path inside the view ("" is the root, "A/B" a descendant) or {"view": "<Resources path>"};
-    // for another Object type: a Resources path; for a UnityEvent: [{"target": path, "method": "<type full name>.<method>", "argument"?}]; else plain JSON.
+    // for another Object type: a Resources path; for a UnityEvent: persistent calls [{"target": path, "method": "<type full name>.<method>"}]; else plain JSON.
     internal static class Views
     {
         private const BindingFlags Declared = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -109,23 +109,17 @@ namespace UnityEngine
                 MemberInfo member = null;
                 for (var type = component.GetType(); member == null && type != null; type = type.BaseType)
                     member = (MemberInfo)type.GetField(name, Declared) ?? type.GetProperty(name, Declared);
-                switch (member)
-                {
-                    case FieldInfo field when typeof(UnityEventBase).IsAssignableFrom(field.FieldType):
-                        AddCalls((UnityEventBase)field.GetValue(component), value);
-                        break;
-                    case PropertyInfo property when typeof(UnityEventBase).IsAssignableFrom(property.PropertyType):
-                        AddCalls((UnityEventBase)property.GetValue(component), value);
-                        break;
-                    case FieldInfo field:
-                        field.SetValue(component, Convert(value, field.FieldType));
-                        break;
-                    case PropertyInfo property:
-                        property.SetValue(component, Convert(value, property.PropertyType));
-                        break;
-                    default:
-                        throw Error(component.GetType().FullName + " has no member " + name);
-                }
+                if (member == null)
+                    throw Error(component.GetType().FullName + " has no member " + name);
+                var field = member as FieldInfo;
+                var property = member as PropertyInfo;
+                var memberType = field?.FieldType ?? property.PropertyType;
+                if (typeof(UnityEventBase).IsAssignableFrom(memberType))
+                    AddCalls((UnityEventBase)(field?.GetValue(component) ?? property.GetValue(component)), value);
+                else if (field != null)
+                    field.SetValue(component, Convert(value, memberType));
+                else
+                    property.SetValue(component, Convert(value, memberType));
             }
 
             private void AddCalls(UnityEventBase unityEvent, JsonElement calls)
@@ -134,17 +128,7 @@ namespace UnityEngine
                 {
                     string method = call.GetProperty("method").GetString();
                     int dot = method.LastIndexOf('.');
-                    var type = FindType(method.Substring(0, dot));
-                    var target = Reference(call.GetProperty("target"), type);
-                    string name = method.Substring(dot + 1);
-                    if (!call.TryGetProperty("argument", out var argument))
-                    {
-                        unityEvent.AddPersistentListener(target, name);
-                        continue;
-                    }
-                    var parameter = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                        .First(m => m.Name == name && m.GetParameters().Length == 1).GetParameters()[0];
-                    unityEvent.AddPersistentListener(target, name, Convert(argument, parameter.ParameterType));
+                    unityEvent.AddPersistentListener(Reference(call.GetProperty("target"), FindType(method.Substring(0, dot))), method.Substring(dot + 1));
                 }
             }
 
@@ -158,12 +142,15 @@ namespace UnityEngine
                 if (element == null)
                     return value.Deserialize(type, s_Json);
                 var items = value.EnumerateArray().Select(v => Convert(v, element)).ToArray();
-                var list = type.IsArray ? (IList)Array.CreateInstance(element, items.Length) : (IList)Activator.CreateInstance(type);
-                for (int i = 0; i < items.Length; i++)
-                    if (type.IsArray)
-                        list[i] = items[i];
-                    else
-                        list.Add(items[i]);
+                if (type.IsArray)
+                {
+                    var array = Array.CreateInstance(element, items.Length);
+                    Array.Copy(items, array, items.Length);
+                    return array;
+                }
+                var list = (IList)Activator.CreateInstance(type);
+                foreach (var item in items)
+                    list.Add(item);
                 return list;
             }
 

@@ -792,7 +792,7 @@ namespace GameModes
 				{
 					worldSyncHistory.ExpireConditions.Add(() => tile.PropertiesSession.Broken);
 				}
-				tile.ApplyEffect(true, msg.times[i], msg.syncValues[i]);
+				tile.ApplyEffect(true, DVTileWorld.TimeFromMilliseconds(msg.times[i]), msg.syncValues[i]);
 			});
 		}
 
