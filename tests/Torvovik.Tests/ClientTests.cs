@@ -4,19 +4,15 @@ using Xunit;
 
 namespace Torvovik.Tests
 {
-    // The client as Main starts it, against the DVDB stand-in and the master (and its game server) running as their own processes.
-    public class ClientTests : EngineTest
+    public class ClientTests : ClientTest
     {
-        public ClientTests()
-        {
-            Modes.Boot("--master-server-port=" + Servers.MasterPort, "--dvdb-address=" + Dvdb.Address);
-        }
-
         [Fact]
-        public void StartsConnectsAndPassesTheVersionCheck()
+        public void SignsInAndJoinsTheLobbyOnTheGameServer()
         {
-            Pump(() => DVData.Exists("game"), 15000);
-            Assert.True(LoginMenuUI.Instance.signInFormUI.submitButton.interactable);
+            SignIn();
+            var match = WaitForMatch();
+            Assert.Equal("000000000000000000000001", match.MatchDatum.WorldDatum.Id);
+            Assert.False(Login.gameObject.activeSelf);
         }
     }
 }
