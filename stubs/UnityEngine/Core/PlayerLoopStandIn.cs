@@ -108,9 +108,11 @@ namespace UnityEngine
         // Destroys every object and clears the engine's state (objects, loop, Time, quit flag, targetFrameRate, Resources cache); the calling thread becomes the main thread.
         public static void Reset()
         {
-            foreach (var go in Objects.ToArray())
-                if (go.transform.m_Parent is null)
-                    DestroyNow(go);
+            // OnDisable/OnDestroy may create objects (a database call makes the MainThreadManager): those go too.
+            for (int pass = 0; pass < 10 && Objects.Exists(go => !go.m_Destroyed); pass++)
+                foreach (var go in Objects.ToArray())
+                    if (go.transform.m_Parent is null)
+                        DestroyNow(go);
             Objects.Clear();
             Behaviours.Clear();
             Coroutines.Clear();
