@@ -202,8 +202,8 @@ namespace DVDB
             user["apparel"] = new JsonObject();
             user["stats"] = new JsonObject { ["experience"] = 0, ["coins"] = 0, ["items_unseen"] = 0, ["items_in_collection"] = 0, ["public_worlds"] = 0, ["private_worlds"] = 0 };
             user["favorite_tiles"] = new JsonArray();
-            user["palette_items"] = new JsonArray();
-            user["apparel_items"] = new JsonArray();
+            user["palette_items"] = BaseItems("Tiles");
+            user["apparel_items"] = BaseItems("Apparel");
             user["worlds_rated"] = new JsonObject { ["positive"] = new JsonArray(), ["negative"] = new JsonArray() };
             user["password_digest"] = password == null ? null : Digest(password);
             return user;
@@ -346,6 +346,12 @@ namespace DVDB
         private static IEnumerable<JsonObject> Catalog()
         {
             return new[] { "Tiles", "Apparel" }.SelectMany(kind => db["data"][kind]["data"].AsArray().Select(i => i.AsObject()));
+        }
+
+        // Every user owns the base items (the game never drops them).
+        private static JsonArray BaseItems(string kind)
+        {
+            return new JsonArray(db["data"][kind]["data"].AsArray().Where(i => i["base"]?.GetValueKind() == JsonValueKind.True).Select(i => (JsonNode)Str(i["id"])).ToArray());
         }
 
         // Adds numbers (element-wise for arrays of numbers, recursively for objects) when incrementing, but for the lobby_last_* places, which the game

@@ -54,7 +54,7 @@ namespace Torvovik.Tests
             base.Dispose();
         }
 
-        // The seed's lobby, or a copy of it in the database in another mode and with more tiles (row, column, tile id) in its main layer.
+        // The seed's lobby, or a private copy of it in the database in another mode and with more tiles (row, column, tile id) in its main layer.
         private static WorldDatum World(WorldDatumMode mode = WorldDatumMode.Adventure, params (int, int, int)[] tiles)
         {
             var world = Dvdb.Call(HttpMethod.Get, "worlds/" + LobbyId).ToJsonString().FromJson<WorldDatum>();
@@ -67,7 +67,8 @@ namespace Torvovik.Tests
             {
                 cells[(row - 500 + world.Bottom) * (world.Left + world.Right) + column - 500 + world.Left] = tile.ToString();
             }
-            (world.Id, world.Mode, world.Tiles) = (null, mode, DVDataCompressor.Compress(string.Join(",", cells)));
+            (world.Id, world.Name, world.Status, world.Mode) = (null, mode + " test", WorldDatumStatus.Private, mode);
+            world.Tiles = DVDataCompressor.Compress(string.Join(",", cells));
             return Dvdb.Call(HttpMethod.Post, "worlds", DVJson.ToJson(world)).ToJsonString().FromJson<WorldDatum>();
         }
 

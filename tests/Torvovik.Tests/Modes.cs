@@ -15,6 +15,8 @@ namespace Torvovik.Tests
             typeof(DVCL).GetField("dict", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Main.IsMasterServer = Main.IsServer = Main.IsClient = false;
             Main.MasterServerPort = -1;
+            Main.Client = null;
+            typeof(Data.GameData).GetProperty("Instance").SetValue(null, null); // a new process has no game data until it loads or gets it
             TorvovikPlayer.Program.LoadFirstScene();
         }
     }

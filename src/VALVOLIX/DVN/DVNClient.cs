@@ -10,6 +10,7 @@ namespace VALVOLIX.DVN
         private const long PingIntervalMs = 1000;
 
         private readonly Stopwatch pingStopwatch = new Stopwatch();
+        private volatile bool abandoned;
 
         public DVNConnection connection { get; private set; }
         public int Port { get; private set; }
@@ -27,6 +28,11 @@ namespace VALVOLIX.DVN
                 try
                 {
                     task.GetAwaiter().GetResult();
+                    if (abandoned)
+                    {
+                        tcp.Dispose();
+                        return;
+                    }
                     new DVNConnection(tcp, this, new UDPClient());
                 }
                 catch (System.Exception e)
@@ -43,6 +49,11 @@ namespace VALVOLIX.DVN
 
         internal override void OnConnected(DVNConnection connection)
         {
+            if (abandoned)
+            {
+                connection.Close(false, true);
+                return;
+            }
             this.connection = connection;
             pingStopwatch.Restart();
             connection.SendPing();
@@ -65,8 +76,10 @@ namespace VALVOLIX.DVN
             connection?.Close(true, false);
         }
 
+        // Also abandons a connection still being made.
         public void DisconnectWithoutEvents()
         {
+            abandoned = true;
             connection?.Close(false, false);
         }
 
@@ -82,6 +95,7 @@ namespace VALVOLIX.DVN
 
         private void OnDestroy()
         {
+            abandoned = true;
             connection?.Close(false, true);
         }
     }

@@ -8,6 +8,9 @@ namespace UnityEngine
 {
     public static class Physics2D
     {
+        // Every box collider made (the destroyed ones pruned on each query), so that a query does not walk every object of the scene.
+        internal static readonly List<BoxCollider2D> s_Boxes = new List<BoxCollider2D>();
+
         public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance, int layerMask)
         {
             return CastNonAlloc(origin, 0f, direction, results, distance, layerMask);
@@ -84,9 +87,10 @@ namespace UnityEngine
 
         private static IEnumerable<BoxCollider2D> Colliders(int layerMask)
         {
-            foreach (BoxCollider2D collider in Object.FindObjectsOfType<BoxCollider2D>())
+            s_Boxes.RemoveAll(c => c.m_Destroyed);
+            foreach (BoxCollider2D collider in s_Boxes.ToArray())
             {
-                if ((layerMask & (1 << collider.gameObject.layer)) != 0 && collider.enabled)
+                if ((layerMask & (1 << collider.gameObject.layer)) != 0 && collider.enabled && collider.gameObject.activeInHierarchy)
                 {
                     yield return collider;
                 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.UI.Toggle: isOn fires onValueChanged only when the value changes.
+// Stand-in for Unity's UnityEngine.UI.Toggle: isOn fires onValueChanged only when the value changes; turned on, it turns off the other toggles of its group.
 using System;
 using UnityEngine.Events;
 
@@ -13,6 +13,8 @@ namespace UnityEngine.UI
 
         public ToggleEvent onValueChanged = new ToggleEvent();
 
+        public ToggleGroup group;
+
         private bool m_IsOn;
 
         public bool isOn
@@ -23,6 +25,10 @@ namespace UnityEngine.UI
                 if (m_IsOn != value)
                 {
                     m_IsOn = value;
+                    if (value && !(group is null))
+                        foreach (var behaviour in PlayerLoopStandIn.Behaviours.ToArray())
+                            if (behaviour is Toggle other && other != this && other.group == group)
+                                other.isOn = false;
                     onValueChanged.Invoke(value);
                 }
             }

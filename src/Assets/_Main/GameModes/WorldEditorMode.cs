@@ -83,10 +83,10 @@ namespace GameModes
                             int.TryParse(values[2], out var bottom) && 
                             int.TryParse(values[3], out var left))
                         {
-                            var oldTop = world.WorldDatum.Top;
-                            var oldRight = world.WorldDatum.Right;
-                            var oldBottom = world.WorldDatum.Bottom;
-                            var oldLeft = world.WorldDatum.Left;
+                            var oldTop = world.Top - DVTileWorld.HalfRows;
+                            var oldRight = world.Right - DVTileWorld.HalfColumns;
+                            var oldBottom = DVTileWorld.HalfRows - world.Bottom;
+                            var oldLeft = DVTileWorld.HalfColumns - world.Left;
                                 
                             world.WorldDatum.Top = top;
                             world.WorldDatum.Right = right;
@@ -100,7 +100,7 @@ namespace GameModes
                             
                             world.RemoveAllFrom(oldTop, oldRight, oldBottom, oldLeft);
                                 
-                            DVConsole.Command(DVConsoleCommand.refresh_world);
+                            world.LoadCSV(DVDataCompressor.Decompress(world.WorldDatum.Tiles), true);
                         }
                         else
                         {

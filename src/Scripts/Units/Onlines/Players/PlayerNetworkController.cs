@@ -305,7 +305,7 @@ namespace Units {
             } else if(Health <= 0) {
                 PlayerUnitNetwork.Kill();
             } else {
-                if(SetPositionOnce != null) {
+                if(SetPositionOnce != null && !Snapshot.PartialSnapshot) {
                     transform.position = (Vector2)SetPositionOnce;
                     SetPositionOnce = null;
                 }
