@@ -27,16 +27,17 @@ namespace Torvovik.Tests
         {
             masterPort = FreePort.Get();
             string output = AppContext.BaseDirectory;
-            var info = new ProcessStartInfo("dotnet")
+            // A watchdog ends the master when this test process is gone (its game server then quits by itself).
+            string watchdog = $"dotnet \"$@\" & m=$!; while kill -0 {Environment.ProcessId} 2>/dev/null && kill -0 $m 2>/dev/null; do sleep 1; done; kill $m";
+            var info = new ProcessStartInfo("sh")
             {
-                ArgumentList = { Path.Combine(output, "TorvovikPlayer.dll"), "-sqlx-master-server", "--master-server-port=" + masterPort, "--dvdb-address=" + Dvdb.Address, "--sqlx-server-path=" + output, "--dvdb-password=test" },
+                ArgumentList = { "-c", watchdog, "sh", Path.Combine(output, "TorvovikPlayer.dll"), "-sqlx-master-server", "--master-server-port=" + masterPort, "--dvdb-address=" + Dvdb.Address, "--sqlx-server-path=" + output, "--dvdb-password=test" },
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
             // The game server reads the game data the master saves, so both share one home.
             info.Environment["HOME"] = Path.Combine(Path.GetTempPath(), "torvovik-tests", "servers-" + Guid.NewGuid().ToString("N"));
             master = Process.Start(info);
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => master.Kill(true);
             var registered = new ManualResetEventSlim();
             master.OutputDataReceived += (sender, e) =>
             {
