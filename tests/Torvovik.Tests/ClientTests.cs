@@ -211,6 +211,7 @@ namespace Torvovik.Tests
             var player = match.WorldMode.PlayerController;
             var other = new Peer(match.MatchDatum.WorldDatum.Id);
             int id = player.PlayerNetwork.Id;
+            Pump(() => match.WorldMode.Players[id].IsUserDatumLoaded); // its first user data may restore a place of its own
 
             player.SetPositionOnce = new Vector2(494, 497); // the weapon tile
             other.Wait<SyncMovementSnapshotMessage>(m => m.ids.Contains(id) && m.xPositions[Array.IndexOf(m.ids, id)] == 494000);
