@@ -22,9 +22,8 @@ namespace Torvovik.Tests
         // Joins a world as the world list's Join button does; returns the new match once the client plays it.
         private static Match JoinWorld(string worldId)
         {
-            var left = Main.MainClientToMasterServer.Match;
             Main.MainClientToMasterServer.JoinWorld(new JoinWorldMessage { worldId = worldId });
-            Pump(() => Main.MainClientToMasterServer.Match != left);
+            Pump(() => Main.MainClientToMasterServer.Match?.MatchDatum.WorldDatum.Id == worldId);
             return WaitForMatch();
         }
 
@@ -211,7 +210,7 @@ namespace Torvovik.Tests
             var player = match.WorldMode.PlayerController;
             var other = new Peer(match.MatchDatum.WorldDatum.Id);
             int id = player.PlayerNetwork.Id;
-            Pump(() => match.WorldMode.Players[id].IsUserDatumLoaded); // its first user data may restore a place of its own
+            Pump(() => match.WorldMode.Players.TryGetValue(id, out var self) && self.IsUserDatumLoaded); // its first user data may restore a place of its own
 
             player.SetPositionOnce = new Vector2(494, 497); // the weapon tile
             other.Wait<SyncMovementSnapshotMessage>(m => m.ids.Contains(id) && m.xPositions[Array.IndexOf(m.ids, id)] == 494000);
