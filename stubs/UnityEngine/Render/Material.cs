@@ -31,21 +31,6 @@ namespace UnityEngine
         {
             m_Properties[nameID] = value;
         }
-
-        public Color GetColor(int nameID)
-        {
-            return m_Properties.TryGetValue(nameID, out object value) && value is Color color ? color : default;
-        }
-
-        public int GetInt(int nameID)
-        {
-            return m_Properties.TryGetValue(nameID, out object value) && value is int number ? number : 0;
-        }
-
-        public Texture GetTexture(int nameID)
-        {
-            return m_Properties.TryGetValue(nameID, out object value) ? value as Texture : null;
-        }
     }
 
     public sealed class Shader : Object
