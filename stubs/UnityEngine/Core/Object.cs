@@ -17,11 +17,6 @@ namespace UnityEngine
             set { if (this is Component c && !(c.m_GameObject is null)) c.m_GameObject.m_Name = value; else m_Name = value; }
         }
 
-        public int GetInstanceID()
-        {
-            return m_InstanceID;
-        }
-
         public static void Destroy(Object obj)
         {
             Destroy(obj, 0f);

@@ -5,13 +5,11 @@ namespace Discord
 {
     public enum Result
     {
-        Ok = 0,
         NotRunning = 27
     }
 
     public enum CreateFlags
     {
-        Default = 0,
         NoRequireDiscord = 1
     }
 

@@ -7,15 +7,13 @@ namespace UnityEngine
     public enum SpriteDrawMode
     {
         Simple = 0,
-        Sliced = 1,
         Tiled = 2
     }
 
     public enum SpriteMaskInteraction
     {
         None = 0,
-        VisibleInsideMask = 1,
-        VisibleOutsideMask = 2
+        VisibleInsideMask = 1
     }
 
     public class Renderer : Component

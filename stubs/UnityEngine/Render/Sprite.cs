@@ -20,8 +20,6 @@ namespace UnityEngine
 
         public Rect textureRect => m_Rect;
 
-        public float pixelsPerUnit => m_PixelsPerUnit;
-
         public Bounds bounds => new Bounds(new Vector3(0f, 0f, 0f), new Vector3(m_Rect.width / m_PixelsPerUnit, m_Rect.height / m_PixelsPerUnit, 0f));
     }
 }

@@ -28,10 +28,8 @@ namespace UnityEngine.UI
         public enum Mode
         {
             None = 0,
-            Horizontal = 1,
             Vertical = 2,
-            Automatic = 3,
-            Explicit = 4
+            Automatic = 3
         }
 
         public Mode mode { get; set; }
@@ -45,8 +43,7 @@ namespace UnityEngine.UI
         {
             None = 0,
             ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3
+            SpriteSwap = 2
         }
 
         private static readonly List<Selectable> s_Selectables = new List<Selectable>();

@@ -43,11 +43,6 @@ namespace UnityEngine.Events
             m_Calls.Add(call);
         }
 
-        private protected void RemoveCall(Delegate call)
-        {
-            m_Calls.RemoveAll(c => c.Target == call.Target && c.Method == call.Method);
-        }
-
         // A clone's own event: the persistent calls copied with their targets remapped, no runtime listeners (as Instantiate does).
         internal T CloneFor<T>(Func<Object, Object> remap) where T : UnityEventBase, new()
         {
@@ -117,11 +112,6 @@ namespace UnityEngine.Events
             AddCall(call);
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            RemoveCall(call);
-        }
-
         public void Invoke()
         {
             foreach (var call in InvokePersistentAndGetCalls<UnityAction>(Array.Empty<object>()))
@@ -137,11 +127,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call)
         {
             AddCall(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            RemoveCall(call);
         }
 
         public void Invoke(T0 arg0)
