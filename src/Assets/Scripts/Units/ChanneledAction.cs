@@ -8,7 +8,6 @@ namespace Units
     {
         public readonly List<ChannelBreakConditionHandler> ChannelBreakConditions = new List<ChannelBreakConditionHandler>();
         public ChannelCompletedHandler ChannelCompleted { get; set; }
-        public ChannelCanceledHandler ChannelCanceled { get; set; }
 
         public bool Channeling { get; private set; }
         public int EndSyncFrame { get; private set; } = -1;
@@ -56,7 +55,6 @@ namespace Units
 
             Channeling = false;
             EndSyncFrame = -1;
-            ChannelCanceled?.Invoke();
         }
     }
 }

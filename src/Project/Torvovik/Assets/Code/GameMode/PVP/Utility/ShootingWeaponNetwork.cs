@@ -34,7 +34,6 @@ namespace Weapons
         public int ProjectileId => (int)StatObject.Get(WeaponStat.projectile_id);
 
         public event ShootingWeaponAttacked Attacked;
-        public event ShootingWeaponPreUpdateHandler PreUpdate;
         public event ShootingWeaponCurrentProjectilesChanged CurrentProjectilesChanged;
 
         private void Awake()
@@ -77,8 +76,6 @@ namespace Weapons
 
         public virtual void Sync(int syncFrame, bool canHoldWeapon, bool attack, bool reload, int aimAngle)
         {
-            PreUpdate?.Invoke();
-
             if (Reloading && syncFrame - ReloadSyncFrame >= DVTileWorld.TimeToSyncFrame(ReloadSpeed))
             {
                 FinishReload();
