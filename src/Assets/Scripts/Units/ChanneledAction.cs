@@ -8,6 +8,7 @@ namespace Units
     {
         public readonly List<ChannelBreakConditionHandler> ChannelBreakConditions = new List<ChannelBreakConditionHandler>();
         public ChannelCompletedHandler ChannelCompleted { get; set; }
+        public ChannelCanceledHandler ChannelCanceled { get; set; }
 
         public bool Channeling { get; private set; }
         public int EndSyncFrame { get; private set; } = -1;
@@ -55,6 +56,7 @@ namespace Units
 
             Channeling = false;
             EndSyncFrame = -1;
+            ChannelCanceled?.Invoke();
         }
     }
 }

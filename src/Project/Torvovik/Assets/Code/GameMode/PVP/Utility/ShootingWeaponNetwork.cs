@@ -34,6 +34,7 @@ namespace Weapons
         public int ProjectileId => (int)StatObject.Get(WeaponStat.projectile_id);
 
         public event ShootingWeaponAttacked Attacked;
+        public event ShootingWeaponPreUpdateHandler PreUpdate;
         public event ShootingWeaponCurrentProjectilesChanged CurrentProjectilesChanged;
 
         private void Awake()
@@ -76,6 +77,8 @@ namespace Weapons
 
         public virtual void Sync(int syncFrame, bool canHoldWeapon, bool attack, bool reload, int aimAngle)
         {
+            PreUpdate?.Invoke();
+
             if (Reloading && syncFrame - ReloadSyncFrame >= DVTileWorld.TimeToSyncFrame(ReloadSpeed))
             {
                 FinishReload();
