@@ -73,7 +73,6 @@ namespace Torvovik.Tests
             form.submitButton.onClick.Invoke();
         }
 
-        protected const string Lobby = "000000000000000000000001";
 
         // Another player: a DVNClient signed in to the master, then admitted to the game server in that world.
         protected sealed class Peer
@@ -114,7 +113,7 @@ namespace Torvovik.Tests
         // A copy of the seed's lobby in the database, in that mode, by that creator.
         protected static WorldDatum NewWorld(WorldDatumMode mode, string name = "World", UserDatum creator = null)
         {
-            var world = Dvdb.Call(HttpMethod.Get, "worlds/" + Lobby).ToJsonString().FromJson<WorldDatum>();
+            var world = Dvdb.Call(HttpMethod.Get, "worlds/" + Dvdb.Lobby).ToJsonString().FromJson<WorldDatum>();
             (world.Id, world.Mode, world.Name, world.Creator, world.CreatorId) = (null, mode, name, creator?.Username, creator?.Id);
             return Dvdb.Call(HttpMethod.Post, "worlds", DVJson.ToJson(world)).ToJsonString().FromJson<WorldDatum>();
         }

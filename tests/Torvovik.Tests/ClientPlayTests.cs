@@ -155,7 +155,7 @@ namespace Torvovik.Tests
         public void RespawnAndRestartKillThePlayerOnceTheCooldownIsOver()
         {
             var me = SignIn();
-            var world = WaitForMatch(Lobby).WorldMode.World;
+            var world = WaitForMatch(Dvdb.Lobby).WorldMode.World;
 
             Click("Canvas/Sidebars/Buttons/Respawn");
             Assert.Contains("You respawned", Notifications);
@@ -176,7 +176,7 @@ namespace Torvovik.Tests
         public void AMinuteWithoutKeysMakesThePlayerAFKForEveryone()
         {
             SignIn();
-            var worldMode = WaitForMatch(Lobby).WorldMode;
+            var worldMode = WaitForMatch(Dvdb.Lobby).WorldMode;
             var me = worldMode.Players[worldMode.PlayerController.PlayerNetwork.Id];
 
             Frame(61);
@@ -223,7 +223,7 @@ namespace Torvovik.Tests
             owned.Add("apparel_cap");
             Dvdb.Call(HttpMethod.Put, $"users/{user["id"]}", $"{{\"user\":{{\"apparel_items\":{owned.ToJsonString()}}}}}");
             var me = SignIn(user);
-            var worldMode = WaitForMatch(Lobby).WorldMode;
+            var worldMode = WaitForMatch(Dvdb.Lobby).WorldMode;
             Func<ApparelBoxUI[]> boxes = () => ApparelPaginationUI.Instance.apparelBoxes.GetComponentsInChildren<ApparelBoxUI>();
 
             Menu("Apparel");
@@ -259,7 +259,7 @@ namespace Torvovik.Tests
                 Dvdb.Call(HttpMethod.Post, "items", $"{{\"item_id\":\"{item}\",\"user_id\":\"{user["id"]}\",\"source\":\"Test\"}}");
             }
             var me = SignIn(user);
-            WaitForMatch(Lobby);
+            WaitForMatch(Dvdb.Lobby);
             var badge = WorldMenuUI.Instance.inventoryBadgeText;
             Pump(() => badge.text == "2");
             Assert.True(badge.transform.parent.gameObject.activeSelf);
@@ -288,7 +288,7 @@ namespace Torvovik.Tests
             var other = NewUser().ToJsonString().FromJson<UserDatum>();
             var theirs = NewWorld(WorldDatumMode.Adventure, "Theirs" + other.Id, other);
             var mine = NewWorld(WorldDatumMode.Adventure, "Mine" + me.UserDatum.Id, me.UserDatum);
-            WaitForMatch(Lobby);
+            WaitForMatch(Dvdb.Lobby);
             var worlds = View<WorldsPaginationUI>("Canvas/Sidebars/Menus/Worlds");
             Func<WorldBoxUI[]> boxes = () => worlds.worldBoxHolder.GetComponentsInChildren<WorldBoxUI>();
 
@@ -323,7 +323,7 @@ namespace Torvovik.Tests
         {
             var me = SignIn();
             var world = NewWorld(WorldDatumMode.Runner, "Profiled" + me.UserDatum.Id, me.UserDatum);
-            WaitForMatch(Lobby);
+            WaitForMatch(Dvdb.Lobby);
             var profile = WorldMenuUI.Instance.profileUI;
 
             Escape();
@@ -340,7 +340,7 @@ namespace Torvovik.Tests
             var me = SignIn();
             var runner = NewWorld(WorldDatumMode.Runner);
             Dvdb.Call(HttpMethod.Post, "scores", $"{{\"score\":{{\"user_id\":\"{me.UserDatum.Id}\",\"world_id\":\"{runner.Id}\",\"world_mode\":1,\"value\":600}}}}");
-            WaitForMatch(Lobby);
+            WaitForMatch(Dvdb.Lobby);
             var leaderboards = View<LeaderboardsUI>("Canvas/Sidebars/Menus/Leaderboards");
             Func<LeaderboardLineUI[]> lines = () => leaderboards.leaderboardLineHolder.GetComponentsInChildren<LeaderboardLineUI>();
 
@@ -362,7 +362,7 @@ namespace Torvovik.Tests
         {
             var me = SignIn();
             var world = NewWorld(WorldDatumMode.Adventure);
-            WaitForMatch(Lobby);
+            WaitForMatch(Dvdb.Lobby);
             Main.MainClientToMasterServer.JoinWorld(new JoinWorldMessage { worldId = world.Id });
             WaitForMatch(world.Id);
             Func<string, bool> rated = list => Dvdb.Call(HttpMethod.Get, "users/" + me.UserDatum.Id)["worlds_rated"][list].AsArray().Any(id => (string)id == world.Id);
@@ -384,7 +384,7 @@ namespace Torvovik.Tests
         public void SettingsMenuIsSavedToSettingsVozWhenClosed()
         {
             SignIn();
-            WaitForMatch(Lobby);
+            WaitForMatch(Dvdb.Lobby);
 
             Menu("Settings");
             var settings = View<SettingsUI>("Canvas/Sidebars/Menus/Settings");
@@ -403,7 +403,7 @@ namespace Torvovik.Tests
         public void DevConsoleRunsTheClientCommands()
         {
             var me = SignIn(UserRole.Developer);
-            var worldMode = WaitForMatch(Lobby).WorldMode;
+            var worldMode = WaitForMatch(Dvdb.Lobby).WorldMode;
             var player = worldMode.PlayerController;
             string Run(string command)
             {
@@ -447,7 +447,7 @@ namespace Torvovik.Tests
         public void GuiTogglerNetStatsLinkAndQuitButtons()
         {
             var me = SignIn();
-            WaitForMatch(Lobby);
+            WaitForMatch(Dvdb.Lobby);
 
             var toggler = UnityEngine.Object.FindObjectOfType<GUIToggler>();
             toggler.gameObject.SendMessage("ToggleGUI", false); // Cmd+Alt+G

@@ -98,7 +98,7 @@ namespace Torvovik.Tests
 
             var auth = SignIn();
             Assert.Equal(auth.UserDatum.Username, UnityEngine.Object.FindObjectOfType<SentrySdk>().UserUsername);
-            Assert.Equal(Lobby, WaitForMatch().MatchDatum.WorldDatum.Id);
+            Assert.Equal(Dvdb.Lobby, WaitForMatch().MatchDatum.WorldDatum.Id);
             Assert.False(Login.gameObject.activeSelf);
         }
 
@@ -126,7 +126,7 @@ namespace Torvovik.Tests
 
             Restart();
             Pump(() => UserAuthDatumHolder.UserAuthDatum?.UserDatum?.Id == auth.UserDatum.Id, 15000);
-            Assert.Equal(Lobby, WaitForMatch().MatchDatum.WorldDatum.Id);
+            Assert.Equal(Dvdb.Lobby, WaitForMatch().MatchDatum.WorldDatum.Id);
         }
 
         [Fact]
@@ -178,7 +178,7 @@ namespace Torvovik.Tests
             Click("JoinLobby");
             Pump(() => Main.MainClientToMasterServer.Match != match);
             Assert.True(match.IsClosed && match.WorldMode == null);
-            Assert.Equal(Lobby, WaitForMatch().MatchDatum.WorldDatum.Id);
+            Assert.Equal(Dvdb.Lobby, WaitForMatch().MatchDatum.WorldDatum.Id);
             Pump(() => WorldMenuUI.Instance.playersOnlineText.text.StartsWith("Playing: "));
         }
 

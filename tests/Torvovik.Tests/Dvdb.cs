@@ -10,6 +10,9 @@ namespace Torvovik.Tests
     // One DVDB stand-in per test run, in this process, on a free port with a fresh store.
     public static class Dvdb
     {
+        // The lobby world of the stand-in's seed.
+        public const string Lobby = "000000000000000000000001";
+
         private static string address;
         private static string data;
 

@@ -25,7 +25,6 @@ namespace Torvovik.Tests
     // what the keys and the mouse call: the tools' methods with a tile position (the pointer rests at the screen's corner), the UI's widgets.
     public class EditorTests : ClientTest
     {
-        private const string LobbyId = "000000000000000000000001";
         private const uint Red = 4278190335, Blue = 65535;
 
         public EditorTests()
@@ -128,11 +127,11 @@ namespace Torvovik.Tests
         [Fact]
         public void OpensAWorldFromTheCommandLine()
         {
-            Restart("-sqlx-match-editor", "--sqlx-match-world=" + LobbyId);
+            Restart("-sqlx-match-editor", "--sqlx-match-world=" + Dvdb.Lobby);
             SignIn();
             WaitForEditor();
 
-            Assert.Equal(LobbyId, World.WorldDatum.Id);
+            Assert.Equal(Dvdb.Lobby, World.WorldDatum.Id);
             Assert.Single(World.Cache.GetOrCreate(DVTileCacheId.Finish));
         }
 
@@ -411,7 +410,7 @@ namespace Torvovik.Tests
         public void EditsItsOwnWorldFromTheWorldBrowserAndSavesItWithSaveWorld()
         {
             var user = NewUser();
-            var world = Dvdb.Call(HttpMethod.Get, "worlds/" + LobbyId).AsObject();
+            var world = Dvdb.Call(HttpMethod.Get, "worlds/" + Dvdb.Lobby).AsObject();
             world.Remove("id");
             (world["name"], world["creator"], world["creator_id"], world["status"]) = ("Mine", (string)user["username"], (string)user["id"], 0);
             string id = (string)Dvdb.Call(HttpMethod.Post, "worlds", world.ToJsonString())["id"];

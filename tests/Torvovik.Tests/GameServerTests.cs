@@ -19,7 +19,6 @@ namespace Torvovik.Tests
     // The game server as Main starts it, against the DVDB stand-in; the test plays the master (a DVNServer on the master port) and the players (DVNClients).
     public class GameServerTests : EngineTest
     {
-        private const string LobbyId = "000000000000000000000001";
         private readonly int port = FreePort.Get();
         private readonly List<DVNMessage> toMaster = new List<DVNMessage>();
         private readonly DVNServer master;
@@ -57,7 +56,7 @@ namespace Torvovik.Tests
         // The seed's lobby, or a private copy of it in the database in another mode and with more tiles (row, column, tile id) in its main layer.
         private static WorldDatum World(WorldDatumMode mode = WorldDatumMode.Adventure, params (int, int, int)[] tiles)
         {
-            var world = Dvdb.Call(HttpMethod.Get, "worlds/" + LobbyId).ToJsonString().FromJson<WorldDatum>();
+            var world = Dvdb.Call(HttpMethod.Get, "worlds/" + Dvdb.Lobby).ToJsonString().FromJson<WorldDatum>();
             if (mode == WorldDatumMode.Adventure && tiles.Length == 0)
             {
                 return world;
@@ -386,7 +385,7 @@ namespace Torvovik.Tests
             var match = Host(World());
             var leaver = Join(match);
             var stayer = Join(match);
-            Func<string, double> worldStat = key => (double?)Dvdb.Call(HttpMethod.Get, "worlds/" + LobbyId)["stats"]?[key] ?? 0;
+            Func<string, double> worldStat = key => (double?)Dvdb.Call(HttpMethod.Get, "worlds/" + Dvdb.Lobby)["stats"]?[key] ?? 0;
             double joined = worldStat("matches_joined"), active = worldStat("time_active");
 
             Move(leaver, 497, 490);

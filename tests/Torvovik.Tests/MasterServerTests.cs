@@ -18,7 +18,6 @@ namespace Torvovik.Tests
     // The master server as Main starts it, against the DVDB stand-in, with DVNClients as its peers (players, or one posing as the game server).
     public class MasterServerTests : EngineTest
     {
-        private const string Lobby = "000000000000000000000001";
         private readonly int port = FreePort.Get();
         private readonly List<string> logs = new List<string>();
 
@@ -132,7 +131,7 @@ namespace Torvovik.Tests
             peer.Send(new VersionMessage { version = Application.version, playerVersion = -1 });
             var stale = peer.Receive<VersionResponseMessage>();
             Assert.False(stale.isOutOfDate);
-            Assert.Equal(Lobby, Read<GameData>(stale.gameDataJson).StartupDatum.LobbyWorldId);
+            Assert.Equal(Dvdb.Lobby, Read<GameData>(stale.gameDataJson).StartupDatum.LobbyWorldId);
             peer.Send(new VersionMessage { version = Application.version, playerVersion = 1, projectilesVersion = 1, statEffectsVersion = 1, weaponsVersion = 1, tilesVersion = 1, apparelVersion = 1, abilitiesVersion = 1, patronsVersion = 1, spawnersVersion = 1 });
             var current = peer.Receive<VersionResponseMessage>();
             Assert.False(current.isOutOfDate || current.isOutOfDateGameData);
@@ -205,7 +204,7 @@ namespace Torvovik.Tests
             player.Send(new JoinLobbyMessage { authToken = player.Token });
             stranger.Send(new JoinLobbyMessage { authToken = "unknown" });
             var match = Ready(player);
-            Assert.Equal((Lobby, "Lobby", false, port + 1), (match.WorldDatum.Id, match.WorldDatum.Name, match.Editor, match.Port));
+            Assert.Equal((Dvdb.Lobby, "Lobby", false, port + 1), (match.WorldDatum.Id, match.WorldDatum.Name, match.Editor, match.Port));
             Pump(() => !stranger.Client.IsConnected);
         }
 
@@ -213,14 +212,14 @@ namespace Torvovik.Tests
         public void JoinWorldGivesAWorldMatchOrAnEditorForANewOrAnExistingWorld()
         {
             var player = SignedIn();
-            player.Send(new JoinWorldMessage { authToken = player.Token, worldId = Lobby });
+            player.Send(new JoinWorldMessage { authToken = player.Token, worldId = Dvdb.Lobby });
             var world = Ready(player);
-            Assert.Equal((Lobby, false), (world.WorldDatum.Id, world.Editor));
+            Assert.Equal((Dvdb.Lobby, false), (world.WorldDatum.Id, world.Editor));
             player.Send(new JoinWorldMessage { authToken = player.Token, worldId = "", editor = true });
             var newWorld = Ready(player);
             Assert.Equal((true, null), (newWorld.Editor, newWorld.WorldDatum.Id));
             Assert.Equal(1, player.Receive<PlayersOnlineMessage>().playersEditingCount);
-            player.Send(new JoinWorldMessage { authToken = player.Token, worldId = Lobby, editor = true });
+            player.Send(new JoinWorldMessage { authToken = player.Token, worldId = Dvdb.Lobby, editor = true });
             var existing = Ready(player);
             Assert.Equal((true, "Lobby"), (existing.Editor, existing.WorldDatum.Name));
             Assert.NotEqual(newWorld.Id, existing.Id);
@@ -276,12 +275,12 @@ namespace Torvovik.Tests
         public void LeavingTheEditorSavesEditorStats()
         {
             var player = SignedIn();
-            player.Send(new JoinWorldMessage { authToken = player.Token, worldId = Lobby, editor = true });
+            player.Send(new JoinWorldMessage { authToken = player.Token, worldId = Dvdb.Lobby, editor = true });
             Ready(player);
             player.Send(new JoinLobbyMessage { authToken = player.Token });
             Ready(player);
             Pump(() => User(player)["stats"]["editor"]?["matches_joined"]?.GetValue<int>() == 1);
-            Assert.Equal(Lobby, User(player)["stats"]["editor"]["last_played_world_id"].ToString());
+            Assert.Equal(Dvdb.Lobby, User(player)["stats"]["editor"]["last_played_world_id"].ToString());
         }
 
         [Fact]
@@ -334,9 +333,9 @@ namespace Torvovik.Tests
         {
             var player = SignedIn();
             var server = GameServer(player);
-            player.Send(new RateWorldMessage { worldId = Lobby, value = -5 });
-            Assert.Equal(new[] { Lobby }, Pushed(server).UserDatum.WorldsRated.Negative);
-            player.Send(new RateWorldMessage { worldId = Lobby, value = 0 });
+            player.Send(new RateWorldMessage { worldId = Dvdb.Lobby, value = -5 });
+            Assert.Equal(new[] { Dvdb.Lobby }, Pushed(server).UserDatum.WorldsRated.Negative);
+            player.Send(new RateWorldMessage { worldId = Dvdb.Lobby, value = 0 });
             Assert.Empty(Pushed(server).UserDatum.WorldsRated.Negative);
         }
 
@@ -375,11 +374,11 @@ namespace Torvovik.Tests
         {
             var player = SignedIn();
             Dvdb.Call(HttpMethod.Post, "items", $"{{\"item_id\":\"tile_2\",\"user_id\":\"{player.UserId}\"}}");
-            Dvdb.Call(HttpMethod.Post, "scores", $"{{\"score\":{{\"user_id\":\"{player.UserId}\",\"world_id\":\"{Lobby}\",\"world_mode\":1,\"value\":321}}}}");
-            player.Send(new DBLoadWorldMessage { worldId = Lobby });
+            Dvdb.Call(HttpMethod.Post, "scores", $"{{\"score\":{{\"user_id\":\"{player.UserId}\",\"world_id\":\"{Dvdb.Lobby}\",\"world_mode\":1,\"value\":321}}}}");
+            player.Send(new DBLoadWorldMessage { worldId = Dvdb.Lobby });
             Assert.Equal("Lobby", Json(player.Receive<DBLoadedWorldMessage>().loadedWorldJson)["name"].ToString());
             player.Send(new DBLoadWorldsMessage { url = "worlds?status=1&query=Lobby&per_page=5&page=1" });
-            Assert.Equal(Lobby, Json(player.Receive<DBLoadedWorldsMessage>().loadedWorldsJson)["worlds"][0]["id"].ToString());
+            Assert.Equal(Dvdb.Lobby, Json(player.Receive<DBLoadedWorldsMessage>().loadedWorldsJson)["worlds"][0]["id"].ToString());
             player.Send(new DBLoadProfileMessage { id = player.UserId });
             Assert.Equal(player.Username, Json(player.Receive<DBLoadedProfileMessage>().profileDataJson)["username"].ToString());
             player.Send(new DBLoadInventoryMessage { url = $"users/{player.UserId}/inventory?per_page=5&page=1", userId = player.UserId });
@@ -388,7 +387,7 @@ namespace Torvovik.Tests
             Pump(() => User(player)["stats"]["items_unseen"].GetValue<int>() == 0);
             for (int board = 0; board < 3; board++)
             {
-                player.Send(new DBLoadLeaderboardsMessage { id = board, worldId = Lobby, userId = player.UserId });
+                player.Send(new DBLoadLeaderboardsMessage { id = board, worldId = Dvdb.Lobby, userId = player.UserId });
                 var leaderboard = player.Receive<DBLoadedLeaderboardsMessage>();
                 Assert.Equal(board, leaderboard.id);
                 Assert.Contains(Json(leaderboard.leaderboardDataJson).AsArray(), row => board == 0 ? row["experience"] != null : row["username"].ToString() == player.Username && (int)row["score"] == 321);
