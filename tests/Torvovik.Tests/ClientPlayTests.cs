@@ -375,9 +375,14 @@ namespace Torvovik.Tests
             Pump(() => rated("positive"));
 
             Escape();
-            View<Toggle>("Canvas/Sidebars/Rate/Like").isOn = false;
+            View<Toggle>("Canvas/Sidebars/Rate/Dislike").isOn = true;
             Escape();
-            Pump(() => !rated("positive"));
+            Pump(() => rated("negative") && !rated("positive"));
+
+            Escape();
+            View<Toggle>("Canvas/Sidebars/Rate/Dislike").isOn = false;
+            Escape();
+            Pump(() => !rated("negative"));
         }
 
         [Fact]

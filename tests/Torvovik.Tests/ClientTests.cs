@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using Data;
 using Matches;
 using Torvovik.Network;
@@ -43,6 +44,17 @@ namespace Torvovik.Tests
             Assert.True(Login.gameObject.activeInHierarchy && !WorldMenuUI.Instance.enabled);
             Assert.False(UnityEngine.Object.FindObjectOfType<TorvovikDiscord>().enabled); // no Discord client runs: the game goes on without it
             Assert.Equal("YOUR_SENTRY_DSN", UnityEngine.Object.FindObjectOfType<SentrySdk>().Dsn);
+
+            // Every view holds the widgets its scripts bind, as Unity leaves an unassigned field null: only fields that no code reads stay so.
+            var unassigned = new List<string>();
+            foreach (var view in Resources.LoadAll<GameObject>("Prefabs"))
+                foreach (var script in view.GetComponentsInChildren<MonoBehaviour>(true).Where(s => s.GetType().Assembly == typeof(Main).Assembly))
+                    foreach (var field in script.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                        if ((field.IsPublic || field.IsDefined(typeof(SerializeField))) && !field.IsNotSerialized && !field.IsDefined(typeof(HideInInspector))
+                            && (field.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(field.FieldType))
+                            && field.GetValue(script) as UnityEngine.Object == null)
+                            unassigned.Add(view.name + "/" + script.name + "." + field.Name);
+            Assert.Equal(new[] { "QuickTile/QuickTile.selected", "WorldMenu/Tile.button", "WorldMenu/Tile.selected" }, unassigned);
         }
 
         [Fact]

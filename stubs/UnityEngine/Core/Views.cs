@@ -40,26 +40,17 @@ namespace UnityEngine
                 m_Path = path;
             }
 
-            // As the editor does: components added (Reset called), the view's values set, then every other inspector field given a blank placeholder.
+            // As the editor does: components added (Reset called), the view's values set; a field the view does not give stays as Unity leaves it.
             internal GameObject Build(JsonElement json)
             {
                 m_Root = new GameObject(json.GetProperty("name").GetString()) { IsPrefabAsset = true };
                 Create(json, m_Root);
                 CallReset(m_Components.Select(c => c.Item1));
-                var work = new Queue<(Component, HashSet<string>)>();
                 foreach (var (component, values) in m_Components)
                 {
                     foreach (var member in values.EnumerateObject())
                         Set(component, member.Name, member.Value);
-                    work.Enqueue((component, new HashSet<string>(values.EnumerateObject().Select(m => m.Name))));
-                }
-                while (work.Count > 0)
-                {
-                    var (component, given) = work.Dequeue();
-                    var added = FillPlaceholders(component, given);
-                    CallReset(added);
-                    foreach (var placeholder in added)
-                        work.Enqueue((placeholder, new HashSet<string>()));
+                    FillPlaceholders(component, new HashSet<string>(values.EnumerateObject().Select(m => m.Name)));
                 }
                 return m_Root;
             }
@@ -172,10 +163,10 @@ namespace UnityEngine
                 return type == typeof(GameObject) ? go : go.GetComponent(type) ?? throw Error("no " + type.Name + " on " + go.name);
             }
 
-            // Inspector fields (public or [SerializeField], serialized, of an Object type or an array/List of one) still null and not given by the view.
-            private List<Component> FillPlaceholders(Component component, HashSet<string> given)
+            // Inspector fields (public or [SerializeField], serialized, not given by the view) still null: an array or List of an Object type
+            // is left empty, an art field gets the blank placeholder of Resources; a GameObject or Component field stays null, as in Unity.
+            private static void FillPlaceholders(Component component, HashSet<string> given)
             {
-                var added = new List<Component>();
                 for (var type = component.GetType(); type.Assembly != typeof(Object).Assembly; type = type.BaseType)
                     foreach (var field in type.GetFields(Declared))
                     {
@@ -184,23 +175,13 @@ namespace UnityEngine
                             continue;
                         var fieldType = field.FieldType;
                         var element = ElementType(fieldType);
-                        if (!typeof(Object).IsAssignableFrom(element ?? fieldType))
+                        if (!typeof(Object).IsAssignableFrom(element ?? fieldType) || element == null && (fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType)))
                             continue;
-                        object value;
                         if (element != null)
-                            value = fieldType.IsArray ? Array.CreateInstance(element, 0) : Activator.CreateInstance(fieldType);
-                        else if (fieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(fieldType))
-                        {
-                            var child = new GameObject(field.Name);
-                            child.transform.SetParent(component.transform, false);
-                            value = fieldType == typeof(GameObject) ? child : child.AddComponent(fieldType);
-                            added.AddRange(child.m_Components.Where(c => !(c is Transform)));
-                        }
+                            field.SetValue(component, fieldType.IsArray ? Array.CreateInstance(element, 0) : Activator.CreateInstance(fieldType));
                         else
-                            value = Resources.Load(field.Name, fieldType);
-                        field.SetValue(component, value);
+                            field.SetValue(component, Resources.Load(field.Name, fieldType));
                     }
-                return added;
             }
 
             private static Type ElementType(Type type)
