@@ -127,6 +127,7 @@ namespace Torvovik.Tests
             }, 30000);
             Assert.Equal(peer.Id, death.damagedBy);
             Assert.Contains(peer.Auth.UserDatum.Username + " killed you", Notifications);
+            Assert.DoesNotContain(logs, l => l.Contains("Exception")); // the rockets' explosions played
 
             peer.Server.Send(new PlayerDamagedMessage { damagedBy = myId, currentHealth = 0 });
             Pump(() => Notifications.Contains($"{me.UserDatum.Username} killed {peer.Auth.UserDatum.Username}"));
@@ -303,6 +304,7 @@ namespace Torvovik.Tests
             var profile = WorldMenuUI.Instance.profileUI;
             Pump(() => profile.usernameText.text == other.Username);
             Pump(() => profile.worldsPaginationUI.worldBoxHolder.GetComponentsInChildren<WorldBoxUI>().Any(b => b.name.text == theirs.Name));
+            Assert.Single(worlds.worldBoxHolder.GetComponentsInChildren<WorldBoxUI>(true)); // the profile's worlds stay out of the browser
 
             View<Toggle>("Canvas/Sidebars/Menus/Worlds/MyWorlds").isOn = true;
             Pump(() => boxes().Length == 1 && boxes()[0].name.text == mine.Name);
@@ -437,6 +439,10 @@ namespace Torvovik.Tests
             Run("dev_remove_buff 1");
             Pump(() => speed.Current == normal);
             Assert.Contains($"dev_send: dev_god, 322, {player.PlayerNetwork.Id}", Run("dev_god"));
+            var god = player.PlayerUnit.Get(UnitStat.god);
+            Pump(() => god.CurrentBool);
+            Run("dev_god");
+            Pump(() => !god.CurrentBool);
 
             Assert.DoesNotContain("Join Lobby", Run("join_lobby")); // the lobby join is still the last one
             Run("disconnect");

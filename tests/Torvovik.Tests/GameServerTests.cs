@@ -283,6 +283,8 @@ namespace Torvovik.Tests
             Sync(player, WorldSyncKind.PickupCheckpoint, 497, 500, 1);
             Assert.Equal(player.Id, Synced(other, WorldSyncKind.PickupCheckpoint).ids[0]);
             Assert.Equal(Tiles.DVTileWorld.ToIndex(497, 500), Controller(match, player).Checkpoint);
+            var late = Connect(match.MatchDatum.Id, Guest()); // the weapon tile never respawns: it stays picked for late joiners
+            Wait<WorldSyncMessage>(late, DVNMessageKind.WorldSyncMessage, m => m.syncKinds.Contains((int)WorldSyncKind.PickupWeapon));
         }
 
         [Fact]
@@ -359,6 +361,7 @@ namespace Torvovik.Tests
             var match = Host(World(WorldDatumMode.Deathmatch), duration: 2);
             var player = Join(match);
 
+            Assert.Equal(25, Session(player, s => s.Coins == 5).Experience); // live, before the match closes
             var close = Wait<ServerMatchCloseMessage>(toMaster, DVNMessageKind.ServerMatchCloseMessage);
             Assert.Equal((port, match.MatchDatum.Id), (close.port, close.matchId));
             var saved = Wait<ServerSaveUserStatsSessionMessage>(toMaster, DVNMessageKind.ServerSaveUserStatsSessionMessage);

@@ -31,6 +31,11 @@ namespace Torvovik.UI
 
         private void OnDBLoadedWorldsMessage(DVNConnection connection, DVNMessage message)
         {
+            if (!Loading)
+            {
+                return;
+            }
+
             List<WorldDatum> worlds = DVJson.FromJson<WorldData>(DVDataCompressor.Decompress(message.ReadMessage<DBLoadedWorldsMessage>().loadedWorldsJson)).Worlds;
 
             if (worlds.Count == 0)

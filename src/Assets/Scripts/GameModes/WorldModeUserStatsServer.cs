@@ -80,6 +80,7 @@ namespace GameModes
             playerServerController.UserStatsSession.Coins += coinsGained;
             GetUserStatsGameModeSession(playerServerController).ExperienceGainedFinished += experienceGained;
             playerServerController.UserStatsSession.Experience += experienceGained;
+            playerServerController.UserStatsSessionDirty = true;
         }
 
         private void OnUserStatEventMatchLeft(Units.PlayerServerController playerServerController)

@@ -114,6 +114,7 @@ namespace Torvovik.Server
                     DVConsole.Log($"[DVConsole] {DVConsoleCommand.dev_buff} [BUFF_ID] [CONNECTION_ID]");
                 }
             }, DVConsoleCommand.dev_buff);
+            DVConsole.AddCommand((string id, string[] values) => DVConsole.Command(DVConsoleCommand.dev_buff.ToString(), values), DVConsoleCommand.dev_god);
         }
 
         private static void DevRemoveBuffCommand()
@@ -174,6 +175,7 @@ namespace Torvovik.Server
                     DVConsole.Log($"[DVConsole] {DVConsoleCommand.dev_remove_buff} [BUFF_ID] [CONNECTION_ID]");
                 }
             }, DVConsoleCommand.dev_remove_buff);
+            DVConsole.AddCommand((string id, string[] values) => DVConsole.Command(DVConsoleCommand.dev_remove_buff.ToString(), values), DVConsoleCommand.dev_remove_god);
         }
 
         private static void DevWeaponCommand()

@@ -822,6 +822,7 @@ namespace GameModes
 			{
 				if (tile.Parameters.Effect == tileEffect)
 				{
+					worldSyncHistory.ExpireConditions.Add(() => tile.Properties.GetRespawnTime > 0);
 					worldSyncHistory.ExpireConditions.Add(() => World.Time > worldSyncHistory.InitTime + tile.Properties.GetRespawnTime);
 					forEachAction?.Invoke(tile);
 				}
