@@ -10,11 +10,9 @@ namespace Matches
         public static int GetId => ++lastId;
 
         public ChatChannelDatum ChatChannel { get; private set; }
-        private MainMasterServer masterServer;
 
         public void Init(MainMasterServer masterServer, MatchDatum matchDatum, Matchmaker matchmaker)
         {
-            this.masterServer = masterServer;
             MatchDatum = matchDatum;
             ChatChannel = masterServer.ChatMasterServer.AddChannel(chatChannel =>
             {
@@ -24,17 +22,6 @@ namespace Matches
             });
 
             DVConsole.Log($"[{nameof(MatchMasterServer)}] Match:{MatchDatum.Id} world:{MatchDatum.WorldDatum.Id}, chat channel:{ChatChannel.Id}");
-        }
-
-        public override void Close()
-        {
-            if (ChatChannel == null)
-            {
-                return;
-            }
-            masterServer.ChatMasterServer.RemoveChannel(ChatChannel);
-            ChatChannel = null;
-            DVConsole.Log($"[{nameof(MatchMasterServer)}] Closing match:{MatchDatum.Id}");
         }
     }
 }

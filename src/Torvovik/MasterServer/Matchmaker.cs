@@ -139,7 +139,6 @@ namespace Torvovik.MasterServer
 
         public void ArchiveMatchDB()
         {
-            Match?.Close();
             if (MatchDBDatum != null)
             {
                 MatchDBDatum.Archived = true;

@@ -93,15 +93,6 @@ namespace Torvovik.MasterServer
             return result;
         }
 
-        public void RemoveChannel(ChatChannelDatum chatChannel)
-        {
-            chatChannels.Remove(chatChannel.Id);
-            foreach (DVNConnection connection in chatChannel.Connections)
-            {
-                connection.Send(new ChatChannelMessage() { id = chatChannel.Id, joined = false });
-            }
-        }
-
         public void CommandRaw(DVNConnection connection, string input)
         {
             if (input.Contains(" "))
