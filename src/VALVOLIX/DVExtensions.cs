@@ -1,4 +1,3 @@
-// Own code (VALVOLIX framework, missing from the first commit): the extension methods the game calls, handing on to DVDataCompressor and DVJson.
 using VALVOLIX.IO;
 
 namespace VALVOLIX

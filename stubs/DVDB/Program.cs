@@ -164,10 +164,6 @@ namespace DVDB
             {
                 Refuse("password", "is too short (minimum is 6 characters)");
             }
-            if (Str(fields["password_confirmation"]) != password)
-            {
-                Refuse("password_confirmation", "doesn't match password");
-            }
             if (errors.Count > 0)
             {
                 return (422, new JsonObject { ["errors"] = errors });
@@ -188,7 +184,6 @@ namespace DVDB
         private static (int, JsonNode) Authenticated(JsonObject user)
         {
             string token = Guid.NewGuid().ToString("N");
-            Child(db, "tokens")[token] = Str(user["id"]);
             return Ok(new JsonObject { ["auth_token"] = token, ["user"] = Public(user) });
         }
 

@@ -48,7 +48,6 @@ namespace DVDB
                 ["data"] = data,
                 ["worlds"] = new JsonArray(lobby),
                 ["users"] = new JsonArray(),
-                ["tokens"] = new JsonObject(),
                 ["matches"] = new JsonArray(),
                 ["scores"] = new JsonArray(),
                 ["items"] = new JsonArray()

@@ -14,7 +14,6 @@ namespace VALVOLIX.DVN
     {
         private const int PingKind = -1;
         private const int PongKind = -2;
-        private const int MaxFrameLength = 64 * 1024 * 1024;
 
         private static int lastId;
 
@@ -128,12 +127,6 @@ namespace VALVOLIX.DVN
                     stream.ReadExactly(header, 0, 8);
                     int length = BinaryPrimitives.ReadInt32LittleEndian(header);
                     int kind = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4));
-                    if (length < 0 || length > MaxFrameLength)
-                    {
-                        node.Post(() => DVConsole.LogWarning($"[DVNConnection] {this} sent a frame of {length} bytes, closing"));
-                        break;
-                    }
-
                     byte[] payload = new byte[length];
                     stream.ReadExactly(payload, 0, length);
                     if (kind == PingKind)

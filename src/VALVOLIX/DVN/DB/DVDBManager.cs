@@ -1,9 +1,7 @@
-// Own code (VALVOLIX framework, missing from the first commit): the client of the game's database web API; callbacks run on the main thread.
 using System;
 using System.Net.Http;
 using System.Text;
 using BeardedManStudios.Forge.Networking.Unity;
-using VALVOLIX.Utils;
 
 namespace VALVOLIX.DVN.DB
 {
@@ -48,10 +46,6 @@ namespace VALVOLIX.DVN.DB
                         request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                     }
                     request.Headers.Accept.ParseAdd("application/json");
-                    if (DVCL.AsDictionary.TryGetValue(DVCLArg.DVDB_PASSWORD, out string password))
-                    {
-                        request.Headers.Add("X-DVDB-Password", password);
-                    }
                     using (HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false))
                     {
                         status = (int)response.StatusCode;

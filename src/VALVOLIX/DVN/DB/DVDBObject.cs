@@ -1,4 +1,3 @@
-// Own code (VALVOLIX framework, missing from the first commit): the base of the database web API's records.
 using System;
 using Newtonsoft.Json;
 

@@ -1,4 +1,3 @@
-// Own code (VALVOLIX framework, missing from the first commit): a failed call of the database web API (no answer, or a status that is not 2xx).
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -23,14 +22,14 @@ namespace VALVOLIX.DVN.DB
             this.failure = failure;
         }
 
-        // {"errors":["msg"]}, {"errors":{"field":["msg"]}} (read as "field msg") or {"error":"msg"}; otherwise the failure itself.
+        // {"errors":["msg"]}, {"errors":{"field":["msg"]}} (read as "field msg"); otherwise the failure itself.
         public string[] GetErrors()
         {
             var errors = new List<string>();
             try
             {
                 JObject answer = JObject.Parse(body ?? "");
-                JToken token = answer["errors"] ?? answer["error"];
+                JToken token = answer["errors"];
                 if (token is JObject fields)
                 {
                     foreach (JProperty field in fields.Properties())
