@@ -18,9 +18,6 @@ namespace UnityEngine
 
     public static class Resources
     {
-        // Builds the prefab asset (a GameObject marked IsPrefabAsset) of a view path, or null when there is none.
-        internal static Func<string, GameObject> ViewLoader = Views.Load;
-
         internal static readonly Dictionary<(string, Type), Object> Cache = new Dictionary<(string, Type), Object>();
 
         private static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
@@ -38,7 +35,7 @@ namespace UnityEngine
             if (systemTypeInstance == typeof(TextAsset))
                 loaded = LoadText(Path.Combine(Root, path));
             else if (systemTypeInstance == typeof(GameObject))
-                loaded = ViewLoader?.Invoke(path);
+                loaded = Views.Load(path);
             else
             {
                 loaded = (Object)Activator.CreateInstance(systemTypeInstance, true);
