@@ -316,6 +316,13 @@ namespace Torvovik.Tests
             Assert.Equal("property cannot be multi-edited", Property("Color").transform.Find("Label2").GetComponent<Text>().text);
             Property("Invisible").GetComponent<Toggle>().isOn = true;
             Assert.True(At(row, column).Properties.Invisible && At(row + 1, column).Properties.Invisible);
+
+            Tools.SelectTool.ResetSelect();
+            Paint(61, (row, column), (row, column + 1));
+            Frames(2);
+            SelectTo(row, column + 1);
+            Property("Tooltip").transform.Find("InputField").GetComponent<InputField>().onEndEdit.Invoke("Hello");
+            Assert.Equal(new[] { "Hello", "Hello" }, new[] { At(row, column), At(row, column + 1) }.Select(t => t.Properties.Tooltip));
         }
 
         [Fact]

@@ -513,9 +513,10 @@ namespace GameModes.Tools {
 
 		private IWorldEditorTileProperty TooltipProperty(out string tooltipText) {
 			var property = new WorldEditorTilePropertyInputArea("Tooltip", selectedTileBases, tiles => tiles[0].Properties.Tooltip ?? "", s => {
-				var tile = selectedTileBases[0];
-				tile.Properties.Tooltip = s;
-				SetDirtyTile(tile);
+				foreach(var tile in selectedTileBases) {
+					tile.Properties.Tooltip = s;
+					SetDirtyTile(tile);
+				}
 			});
 			tooltipText = "Text to be displayed when near tile";
 			return property;
