@@ -31,7 +31,7 @@ namespace VALVOLIX {
             return go;
         }
 
-        public void Pool(GameObject go) {
+        public virtual void Pool(GameObject go) {
             Deactivate(go);
             SetAvailable(go);
         }
@@ -53,13 +53,20 @@ namespace VALVOLIX {
 
         public override GameObject Get() {
             var go = base.Get();
-            spawned.Add(go);
+            if(!spawned.Contains(go)) {
+                spawned.Add(go);
+            }
             return go;
+        }
+
+        public override void Pool(GameObject go) {
+            spawned.Remove(go);
+            base.Pool(go);
         }
 
         public void PoolAll() {
             foreach(var go in spawned) {
-                Pool(go);
+                base.Pool(go);
             }
             Clear();
         }

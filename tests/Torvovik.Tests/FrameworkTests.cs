@@ -61,5 +61,22 @@ namespace Torvovik.Tests
             Assert.Equal(new[] { 8f, 8f, 8f, 5f, 5f, 5f }, values);
             Assert.True(Assert.Single(effects).IsEnded);
         }
+
+        [Fact]
+        public void PurgeablePoolHandsEachObjectToOneUser()
+        {
+            var pool = new DVPurgeableGameObjectPool();
+            pool.Pool(pool.Get()); // pooled on its own, then with all the others
+            pool.PoolAll();
+            var (first, second) = (pool.Get(), pool.Get());
+            Assert.NotSame(first, second);
+
+            pool.PoolAll();
+            UnityEngine.Object.Destroy(second); // a pooled object gone with its parent
+            PlayerLoopStandIn.RunFrame();
+            pool.Get();
+            pool.PoolAll();
+            Assert.NotSame(pool.Get(), pool.Get());
+        }
     }
 }
