@@ -37,7 +37,11 @@ namespace GameModes.Tools
 			if (TorvovikInput.Shift && TorvovikInput.Alt)
 			{
 				if (TorvovikInput.MouseDown)
+				{
+					lastLineStartRow = LastSetRow;
+					lastLineStartColumn = LastSetColumn;
 					OnLineFill(row, column, LastSetRow, LastSetColumn, action);
+				}
 			}
 
 			if (!TorvovikInput.Alt)
