@@ -16,7 +16,7 @@ namespace VALVOLIX {
         public static bool HasUI { get; set; }
 
         private static readonly Dictionary<string, DVConsoleCommandFullHandler> Commands = new Dictionary<string, DVConsoleCommandFullHandler>();
-        private readonly Stack<(string message, LogType type)> logsToFile = new Stack<(string message, LogType type)>();
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(string message, LogType type)> logsToFile = new System.Collections.Concurrent.ConcurrentQueue<(string message, LogType type)>();
 
         public void Init() {
             Instance = this;
@@ -30,19 +30,17 @@ namespace VALVOLIX {
         }
 
         public void Update() {
-            if(logsToFile.Count == 0) {
-                return;
-            }
-
-            var (message, type) = logsToFile.Pop();
-            try {
-                if(type == LogType.Error || type == LogType.Exception) {
-                    DVData.AppendAllText(errorLogFilePath, GetTimestamp() + "\n" + message + "\n");
-                } else if(type == LogType.Warning) {
-                    DVData.AppendAllText(warningLogFilePath, GetTimestamp() + message + "\n");
+            for(int count = logsToFile.Count; count > 0 && logsToFile.TryDequeue(out var log); count--) {
+                var (message, type) = log;
+                try {
+                    if(type == LogType.Error || type == LogType.Exception) {
+                        DVData.AppendAllText(errorLogFilePath, GetTimestamp() + "\n" + message + "\n");
+                    } else if(type == LogType.Warning) {
+                        DVData.AppendAllText(warningLogFilePath, GetTimestamp() + message + "\n");
+                    }
+                } catch(System.IO.IOException ex) {
+                    LogError(ex);
                 }
-            } catch(System.IO.IOException ex) {
-                LogError(ex);
             }
         }
 
@@ -94,7 +92,7 @@ namespace VALVOLIX {
                 Torvovik.DVConsoleUI.Instance.OnLog(message, type);
             }
 
-            logsToFile.Push((message, type));
+            logsToFile.Enqueue((message, type));
         }
 
         public static void CommandRaw(string input) {
@@ -139,8 +137,8 @@ namespace VALVOLIX {
                 var value = currentValue();
                 if(cmdValues.Length == 1) {
                     var rawValue = cmdValues[0];
-                    if(bool.TryParse(rawValue, out value)) {
-                        command(cmdId, value);
+                    if(bool.TryParse(rawValue, out var parsed)) {
+                        command(cmdId, parsed);
                         value = currentValue();
                     } else {
                         Log("[DVConsole] Expected Boolean value, got: " + rawValue);

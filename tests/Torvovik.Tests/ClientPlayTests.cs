@@ -420,6 +420,10 @@ namespace Torvovik.Tests
             }
 
             Assert.Contains("refresh_world", Run("help"));
+            DVConsole.LogWarning("[Test] first");
+            DVConsole.LogWarning("[Test] second");
+            PlayerLoopStandIn.RunFrame();
+            Assert.Matches(@"\[Test\] first[\s\S]*\[Test\] second", System.IO.File.ReadAllText(DVData.PersistentDataPath + "/logs/warning" + DVConsole.Instance.FileNameAffix + ".log"));
             DVConsoleUI.Instance.Active = true;
             Run("clear");
             Assert.Equal("", DVConsoleUI.Instance.transform.Find("Panel/Text").GetComponent<Text>().text);
