@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using BeardedManStudios.Forge.Networking.Unity;
 using BeardedManStudios.Threading;
 using Data;
 using VALVOLIX;
@@ -165,7 +166,7 @@ namespace GameModes.Tools
             else
             {
                 DVConsole.LogWarning("[WorldEditorTools] Could not send save request to Master Server");
-                AutoSave();
+                MainThreadManager.Run(AutoSave);
             }
         }
 
@@ -205,9 +206,12 @@ namespace GameModes.Tools
 
             if (saved)
             {
-                worldSavedLocally = true;
                 autoSaveTimer = 0f;
                 worldSavedLocallyAsync = true;
+            }
+            else
+            {
+                worldSavedLocally = false;
             }
 
             autoSaving = false;
@@ -232,6 +236,7 @@ namespace GameModes.Tools
             }
 
             autoSaving = true;
+            worldSavedLocally = true;
             DVConsole.Log("[WorldEditorSaver] Saving world locally");
             Tools.EditorUI.ChangeSaveState(WorldSaveState.SavingLocal);
 
