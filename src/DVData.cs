@@ -76,6 +76,7 @@ namespace VALVOLIX.IO {
                 }
                 else {
                     DVConsole.Log("[DVData] Failed to Save (Directory is null): " + path);
+                    return false;
                 }
             }
             catch (IOException e) {

@@ -82,12 +82,12 @@ namespace VALVOLIX {
         }
 
         private bool GetFlipTransform(Transform transform) {
-            return transform.localScale.x == -1f;
+            return transform.localScale.x < 0f;
         }
 
         private static void FlipTransform(Transform transform, bool value) {
             Vector3 scale = transform.localScale;
-            scale = new Vector3(value ? -1 : 1, scale.y, scale.z);
+            scale = new Vector3((value ? -1 : 1) * Mathf.Abs(scale.x), scale.y, scale.z);
             transform.localScale = scale;
         }
     }

@@ -20,7 +20,7 @@ namespace VALVOLIX.Utils {
                     var arg = CommandLineArgs[i];
 
                     if(arg.Contains('=')) {
-                        var argkv = arg.Split('=');
+                        var argkv = arg.Split('=', 2);
                         dict[argkv[0]] = argkv[1];
                     } else {
                         dict[arg] = true.ToString();

@@ -137,6 +137,7 @@ namespace GameModes
                 client.WorldSavedMessage -= OnWorldSavedMessage;
             }
             DVConsole.RemoveCommand(DVConsoleCommand.save_world);
+            DVConsole.RemoveCommand(DVConsoleCommand.dev_resize_world);
             editorUI.gameObject.SetActive(false);
             CursorUI.Instance.enabled = true;
         }
