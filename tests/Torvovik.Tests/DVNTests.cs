@@ -66,6 +66,14 @@ namespace Torvovik.Tests
             var tcp = (TcpClient)typeof(DVNConnection).GetField("tcp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(clients[1].connection);
             tcp.Client.Close(0);
             Pump(() => serverDisconnected.Count == 2 && clientDisconnects[1] == 1);
+
+            clients[0].DisconnectWithoutEvents();
+            clients[0].Connect(port);
+            Pump(() => clients[0].IsConnected && serverConnected.Count == 3);
+            // A frame that declares a very large payload closes the connection.
+            using var raw = new TcpClient("127.0.0.1", port);
+            raw.GetStream().Write(new byte[] { 0, 0, 0, 0x10, 0, 0, 0, 0 });
+            Pump(() => serverDisconnected.Count == 3);
         }
     }
 }

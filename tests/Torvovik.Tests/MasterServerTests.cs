@@ -223,6 +223,11 @@ namespace Torvovik.Tests
             var existing = Ready(player);
             Assert.Equal((true, "Lobby"), (existing.Editor, existing.WorldDatum.Name));
             Assert.NotEqual(newWorld.Id, existing.Id);
+            var missing = new JoinWorldMessage { authToken = player.Token, worldId = "000000000000000000000999" };
+            player.Send(missing);
+            Pump(() => logs.Exists(l => l.Contains("GET worlds/000000000000000000000999 failed")));
+            player.Send(missing);
+            Pump(() => logs.Count(l => l.Contains("GET worlds/000000000000000000000999 failed")) == 2);
         }
 
         [Fact]
@@ -234,6 +239,8 @@ namespace Torvovik.Tests
             var server = Connect();
             ServerConnectionsInfoMessage Info(int time, int count) => new ServerConnectionsInfoMessage { time = time, port = port + 1, matchId = match.Id, connectionsCount = count, userIds = new[] { player.UserId } };
             Func<bool> recorded = () => Dvdb.Store["matches"].AsArray().Any(m => m["user_ids"]?[0]?.ToString() == player.UserId);
+            player.Send(Info(9000, 7));
+            player.Send(new ServerMatchCloseMessage { port = port + 1, matchId = match.Id });
             server.Send(new ServerInitMessage { port = port + 1 });
             Assert.Equal(match.Id, Read<MatchDatum>(server.Receive<ServerMatchMessage>().matchDatumJson).Id);
             server.Send(Info(1000, 1));
@@ -262,6 +269,7 @@ namespace Torvovik.Tests
         {
             var player = SignedIn();
             var server = GameServer(player);
+            player.Send(new ServerSaveUserStatsSessionMessage { authToken = player.Token, userId = player.UserId, userStatsJson = DVJson.ToJson(new UserStats { Experience = 1000 }).Compress() });
             var session = new ServerSaveUserStatsSessionMessage { authToken = player.Token, userId = player.UserId, userStatsJson = DVJson.ToJson(new UserStats { Experience = 10, LobbyLastPositionX = 5 }).Compress() };
             server.Send(session);
             Pushed(server);
@@ -281,6 +289,17 @@ namespace Torvovik.Tests
             Ready(player);
             Pump(() => User(player)["stats"]["editor"]?["matches_joined"]?.GetValue<int>() == 1);
             Assert.Equal(Dvdb.Lobby, User(player)["stats"]["editor"]["last_played_world_id"].ToString());
+        }
+
+        [Fact]
+        public void LeavingAnEditorBeforeItsMatchIsRecordedRemovesTheRecord()
+        {
+            var player = SignedIn();
+            var editor = new JoinWorldMessage { authToken = player.Token, worldId = "", editor = true };
+            player.Send(editor);
+            player.Send(editor);
+            Pump(() => logs.Count(l => l.Contains("Successfully added the match to DB")) == 2);
+            Pump(() => Dvdb.Store["matches"].AsArray().Count(m => m["user_ids"]?[0]?.ToString() == player.UserId) == 1);
         }
 
         [Fact]
@@ -326,6 +345,11 @@ namespace Torvovik.Tests
             Assert.Equal(id, player.Receive<InventoryItemUsedMessage>().id);
             Assert.Contains("tile_2", Pushed(server).UserDatum.PaletteItems);
             Assert.Contains("tile_2", User(player)["palette_items"].AsArray().Select(n => n.ToString()));
+            string other = Dvdb.Call(HttpMethod.Post, "items", $"{{\"item_id\":\"tile_21\",\"user_id\":\"{player.UserId}\"}}")["id"].ToString();
+            player.Send(new UseInventoryItemMessage { authToken = player.Token, id = other, itemId = "tile_20" });
+            var palette = Pushed(server).UserDatum.PaletteItems;
+            Assert.Contains("tile_21", palette);
+            Assert.DoesNotContain("tile_20", palette);
         }
 
         [Fact]
@@ -379,12 +403,16 @@ namespace Torvovik.Tests
             Assert.Equal("Lobby", Json(player.Receive<DBLoadedWorldMessage>().loadedWorldJson)["name"].ToString());
             player.Send(new DBLoadWorldsMessage { url = "worlds?status=1&query=Lobby&per_page=5&page=1" });
             Assert.Equal(Dvdb.Lobby, Json(player.Receive<DBLoadedWorldsMessage>().loadedWorldsJson)["worlds"][0]["id"].ToString());
+            player.Send(new DBLoadWorldsMessage { url = $"users/{player.UserId}/inventory?per_page=5&page=1" });
+            Pump(() => logs.Exists(l => l.Contains("is not a worlds route")));
             player.Send(new DBLoadProfileMessage { id = player.UserId });
             Assert.Equal(player.Username, Json(player.Receive<DBLoadedProfileMessage>().profileDataJson)["username"].ToString());
             player.Send(new DBLoadInventoryMessage { url = $"users/{player.UserId}/inventory?per_page=5&page=1", userId = player.UserId });
             var inventory = player.Receive<DBLoadedInventoryMessage>();
             Assert.Equal((player.UserId, "tile_2"), (inventory.userId, Json(inventory.inventoryDataJson)["inventory"][0]["item_id"].ToString()));
             Pump(() => User(player)["stats"]["items_unseen"].GetValue<int>() == 0);
+            player.Send(new DBLoadInventoryMessage { url = "users/000000000000000000000009/inventory?per_page=5&page=1", userId = "000000000000000000000009" });
+            Pump(() => logs.Exists(l => l.Contains("is not the inventory of this connection's user")));
             for (int board = 0; board < 3; board++)
             {
                 player.Send(new DBLoadLeaderboardsMessage { id = board, worldId = Dvdb.Lobby, userId = player.UserId });
@@ -410,6 +438,12 @@ namespace Torvovik.Tests
             Chat(listener, "/leave g");
             var left = listener.Receive<ChatChannelMessage>();
             Assert.Equal((global.id, false), (left.id, left.joined));
+            Chat(listener, "not a member", global.id);
+            Chat(listener, "/join g");
+            listener.Receive<ChatChannelMessage>();
+            Chat(speaker, "still there", global.id);
+            Assert.Equal("hello there", speaker.Receive<ChatMessage>().message);
+            Assert.Equal("still there", speaker.Receive<ChatMessage>().message);
             speaker.Send(new JoinLobbyMessage { authToken = speaker.Token });
             Ready(speaker);
             Chat(speaker, "/join m");

@@ -114,7 +114,9 @@ namespace Torvovik.MasterServer
                 updatingMatchDB = true;
                 DVDBManager.POSTJson("matches", DVJson.ToJson(MatchDBDatum), s =>
                     {
+                        var archived = MatchDBDatum.Archived;
                         MatchDBDatum = DVJson.FromJson<MatchDBDatum>(s);
+                        MatchDBDatum.Archived |= archived;
                         DVConsole.Log($"[{nameof(MatchManager)}] Successfully added the match to DB as {MatchDBDatum.Id}");
                         if (MatchDBDatum.Archived)
                         {

@@ -21,6 +21,7 @@ namespace VALVOLIX.DVN
         public void Connect(int port, string address = null)
         {
             Port = port;
+            abandoned = false;
             address = address ?? DVNManager.Instance.Address;
             TcpClient tcp = new TcpClient();
             tcp.ConnectAsync(address, port).ContinueWith(task =>

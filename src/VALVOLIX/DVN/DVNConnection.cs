@@ -14,6 +14,7 @@ namespace VALVOLIX.DVN
     {
         private const int PingKind = -1;
         private const int PongKind = -2;
+        private const int MaxFrameLength = 16 * 1024 * 1024;
 
         private static int lastId;
 
@@ -127,6 +128,10 @@ namespace VALVOLIX.DVN
                     stream.ReadExactly(header, 0, 8);
                     int length = BinaryPrimitives.ReadInt32LittleEndian(header);
                     int kind = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4));
+                    if (length > MaxFrameLength)
+                    {
+                        break;
+                    }
                     byte[] payload = new byte[length];
                     stream.ReadExactly(payload, 0, length);
                     if (kind == PingKind)

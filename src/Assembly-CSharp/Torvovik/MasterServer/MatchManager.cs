@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using VALVOLIX;
 using VALVOLIX.DVN;
 using VALVOLIX.DVN.DB;
@@ -171,6 +172,11 @@ namespace Torvovik.MasterServer
         void OnDBLoadWorldsMessage(DVNConnection connection, DVNMessage message)
         {
             var msg = message.ReadMessage<DBLoadWorldsMessage>();
+            if (msg.url?.Split('?')[0] != "worlds")
+            {
+                DVConsole.Log($"[{nameof(MatchManager)}] Worlds cannot be loaded by {nameof(DBLoadWorldsMessage)}, reason: {msg.url} is not a worlds route");
+                return;
+            }
             DVDBManager.GETJson(msg.url,
                 json =>
                 {
@@ -246,6 +252,11 @@ namespace Torvovik.MasterServer
         void OnServerInitMessage(DVNConnection connection, DVNMessage message)
         {
             var msg = message.ReadMessage<ServerInitMessage>();
+            if (!IPAddress.IsLoopback(IPAddress.Parse(connection.NetworkingPlayer.Ip)))
+            {
+                DVConsole.LogWarning($"[{nameof(MatchManager)}] {nameof(SQType.Server)}: {msg.port} cannot be initialized by {connection}, reason: not a local connection");
+                return;
+            }
             ServerConnections[connection] = msg.port;
             DVConsole.Log($"[{nameof(MatchManager)}] {nameof(SQType.Server)}: {msg.port} initialized");
             if (Matchmakers.TryGetValue(msg.port, out var portMatchmakers))
@@ -261,6 +272,11 @@ namespace Torvovik.MasterServer
         void OnServerMatchCloseMessage(DVNConnection connection, DVNMessage message)
         {
             var msg = message.ReadMessage<ServerMatchCloseMessage>();
+            if (!ServerConnections.ContainsKey(connection))
+            {
+                DVConsole.LogWarning($"[{nameof(MatchManager)}] {nameof(ServerMatchCloseMessage)} refused from {connection}, reason: not a registered {nameof(SQType.Server)}");
+                return;
+            }
 
             if (Matchmakers.TryGetValue(msg.port, out var portMatchmakers))
             {
@@ -306,11 +322,16 @@ namespace Torvovik.MasterServer
             }
         }
 
-        ServerConnectionsInfoMessage lastServerConnectionsInfoMessage;
+        readonly Dictionary<int, ServerConnectionsInfoMessage> lastServerConnectionsInfoMessages = new Dictionary<int, ServerConnectionsInfoMessage>();
         void OnServerConnectionsInfoMessage(DVNConnection connection, DVNMessage message)
         {
             var msg = message.ReadMessage<ServerConnectionsInfoMessage>();
-            if (lastServerConnectionsInfoMessage != null && lastServerConnectionsInfoMessage.time > msg.time)
+            if (!ServerConnections.ContainsKey(connection))
+            {
+                DVConsole.LogWarning($"[{nameof(MatchManager)}] {nameof(ServerConnectionsInfoMessage)} refused from {connection}, reason: not a registered {nameof(SQType.Server)}");
+                return;
+            }
+            if (lastServerConnectionsInfoMessages.TryGetValue(msg.matchId, out var lastServerConnectionsInfoMessage) && lastServerConnectionsInfoMessage.time > msg.time)
             {
                 DVConsole.LogWarning($"[{nameof(MatchManager)}] Received older {nameof(ServerConnectionsInfoMessage)} ({lastServerConnectionsInfoMessage.time} > {msg.time})");
 
@@ -323,7 +344,7 @@ namespace Torvovik.MasterServer
                     return;
                 }
             }
-            lastServerConnectionsInfoMessage = msg;
+            lastServerConnectionsInfoMessages[msg.matchId] = msg;
 
             if (Matchmakers.TryGetValue(msg.port, out var portMatchmakers))
             {
@@ -576,7 +597,11 @@ namespace Torvovik.MasterServer
         {
             var matchmaker = NewMatchmaker(worldId, editor);
             matchmaker.Created += onCreated;
-            DVDBManager.GETJson($"worlds/{worldId}", json => CreateMatchmaker(matchmaker, DVJson.FromJson<WorldDatum>(json), editor), DVConsole.LogError);
+            DVDBManager.GETJson($"worlds/{worldId}", json => CreateMatchmaker(matchmaker, DVJson.FromJson<WorldDatum>(json), editor), e =>
+            {
+                DVConsole.LogError(e);
+                RemoveFromMatchmakers(matchmaker);
+            });
         }
         
         Matchmaker NewMatchmaker(string worldId, bool editor)

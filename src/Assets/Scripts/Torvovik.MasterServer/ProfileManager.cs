@@ -121,7 +121,7 @@ namespace Torvovik.MasterServer
 					DVDBManager.PUTJson(route, json,
 						(j) =>
 						{
-							OnInventoryItemUsed(connection, authDatum, msg.id, msg.itemId);
+							OnInventoryItemUsed(connection, authDatum, msg.id, DVJson.FromJson<InventoryItem>(j).ItemId);
 						},
 						(e) =>
 						{
@@ -281,6 +281,11 @@ namespace Torvovik.MasterServer
 		private void OnServerSaveUserStatsSessionMessage(DVNConnection connection, DVNMessage message)
 		{
 			ServerSaveUserStatsSessionMessage msg = message.ReadMessage<ServerSaveUserStatsSessionMessage>();
+			if (!MasterServer.MatchManager.ServerConnections.ContainsKey(connection))
+			{
+				DVConsole.LogWarning("[ProfileManager] ServerSaveUserStatsSessionMessage refused, reason: not from a registered Server");
+				return;
+			}
 
 			SaveUserStats(msg.userId, DVDataCompressor.Decompress(msg.userStatsJson),
 				(response) =>

@@ -104,6 +104,7 @@ namespace Torvovik.MasterServer
                 {
                     if (OnGameDataJson(json))
                     {
+                        gameDataRetries = 0;
                         gameData.StartupDatum = startupDatum;
                         gameData.SaveToFile();
 
@@ -138,12 +139,13 @@ namespace Torvovik.MasterServer
 
         bool OnGameDataJson(string json)
         {
-            gameData = Data.GameData.FromJson(json, true);
+            var parsedGameData = Data.GameData.FromJson(json, true);
 
-            if(gameData == null)
+            if(parsedGameData == null)
             {
                 return false;
             }
+            gameData = parsedGameData;
             
             if (running == false)
             {
@@ -409,6 +411,13 @@ namespace Torvovik.MasterServer
         void OnDBLoadInventoryMessage(DVNConnection connection, DVNMessage message)
         {
             var msg = message.ReadMessage<DBLoadInventoryMessage>();
+
+            var path = msg.url?.Split('?')[0];
+            if ((path != $"users/{msg.userId}/inventory" && path != $"users/{msg.userId}/collection") || !AuthManager.Instance.UserAuthDatumHolder.Auths.Values.Any(authDatum => authDatum.Connection == connection && authDatum.UserDatum.Id == msg.userId))
+            {
+                DVConsole.Log($"[{nameof(MainMasterServer)}] {nameof(DBLoadInventoryMessage)} failed, reason: {msg.url} is not the inventory of this connection's user");
+                return;
+            }
 
             DVDBManager.GETJson(msg.url, response =>
             {

@@ -68,7 +68,7 @@ namespace Torvovik.MasterServer
                 return;
             }
 
-            if (chatChannels.TryGetValue(chatMessage.channel, out ChatChannelDatum channelDatum))
+            if (chatChannels.TryGetValue(chatMessage.channel, out ChatChannelDatum channelDatum) && channelDatum.Connections.Contains(connection))
             {
                 MainMasterServer.Network.SendToAll(new ChatMessage
                 {
