@@ -139,7 +139,7 @@ namespace VALVOLIX.Stats
 
             list.Add(statEffect);
 
-            return statEffect.Datum.Stacks > list.Count;
+            return statEffect.Datum.Stacks >= list.Count;
         }
 
         private void UpdateRemoveStatEffects()

@@ -230,6 +230,11 @@ namespace Torvovik.Tests
 
             player.SetPositionOnce = new Vector2(500, 497); // the checkpoint
             other.Wait<WorldSyncMessage>(m => m.syncKinds[0] == (int)WorldSyncKind.PickupCheckpoint && m.ids[0] == id);
+            var world = match.WorldMode.World;
+            player.OnEffectCheckpoint(world.Set(497, 505, world.MainLayer, 36)); // a second checkpoint, touched for a single move
+            DVConsole.CommandRaw("respawn");
+            Pump(() => !match.WorldMode.PlayerUnit.IsKilled);
+            Assert.Equal(new Vector3(505, 497), player.transform.position);
             player.SetPositionOnce = new Vector2(512, 497); // the finish
             other.Wait<WorldSyncMessage>(m => m.syncKinds[0] == (int)WorldSyncKind.PickupFinish && m.ids[0] == id);
         }

@@ -44,7 +44,7 @@ namespace Torvovik.Tests
         [Fact]
         public void StatEffectChangesAStatForItsDuration()
         {
-            DVJson.FromJson<DVStatEffectData>("{\"StatEffects\":[{\"id\":7,\"kind\":\"powerup\",\"modifiers\":[{\"stats\":[\"speed\"],\"kind\":\"add\",\"value\":3,\"duration\":2}]}]}");
+            DVJson.FromJson<DVStatEffectData>("{\"StatEffects\":[{\"id\":7,\"kind\":\"powerup\",\"modifiers\":[{\"stats\":[\"speed\"],\"kind\":\"add\",\"value\":3,\"duration\":2}]},{\"id\":8,\"kind\":\"powerup\",\"stacks\":1,\"modifiers\":[{\"stats\":[\"speed\"],\"kind\":\"add\",\"value\":3,\"duration\":2}]}]}");
             var unit = new GameObject("unit").AddComponent<DVStatObject>();
             var speed = new DVStat { Id = "speed", BaseValue = 5 };
             unit.StatHolder.Add(speed);
@@ -60,6 +60,12 @@ namespace Torvovik.Tests
 
             Assert.Equal(new[] { 8f, 8f, 8f, 5f, 5f, 5f }, values);
             Assert.True(Assert.Single(effects).IsEnded);
+
+            // An effect of one stack applies once, however often it is added
+            unit.AddStatEffect(DVStatEffectData.Get(e => e.Id == 8), 1);
+            unit.AddStatEffect(DVStatEffectData.Get(e => e.Id == 8), 1);
+            PlayerLoopStandIn.RunFrame();
+            Assert.Equal(8f, speed.Current);
         }
     }
 }

@@ -257,6 +257,13 @@ namespace Torvovik.Tests
             int index = Array.IndexOf(snapshot.ids, mover.Id);
             Assert.Equal((490000, 497000, true, syncFrame), (snapshot.xPositions[index], snapshot.yPositions[index], snapshot.flipXs[index], snapshot.syncFrames[index]));
             Assert.Equal(1, Wait<PlayerAbilityMessage>(watcher, DVNMessageKind.PlayerAbilityMessage, m => m.id == mover.Id).abilityId);
+
+            // Another class ends the passive ability of the one before (the runner's toughness)
+            var unit = Controller(match, mover).PlayerUnitServer;
+            Assert.Equal(0.1f, unit.Get(Units.UnitStat.damage_resist).Current, 3);
+            unit.SetClass(PlayerDatum.GetClass(c => c.Id == 0), match.MatchDatum.WorldDatum);
+            Frames(0.1f);
+            Assert.Equal(0f, unit.Get(Units.UnitStat.damage_resist).Current);
         }
 
         [Fact]

@@ -1,10 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Text.Json.Nodes;
 using Data;
 using GameModes;
 using Tiles;
 using Units;
 using UnityEngine;
+using VALVOLIX;
 using VALVOLIX.Data;
 using Weapons;
 using Xunit;
@@ -138,6 +141,22 @@ namespace Torvovik.Tests
             int flying = UnityEngine.Object.FindObjectsOfType<LinearProjectile>().Count(p => p.gameObject.activeSelf);
             Assert.True(shots > 4, $"{shots} shots");
             Assert.Equal((20f - (shots - flying), 20f, 10f), (inLine.Health.Current, behind.Health.Current, unit.Health.Current));
+        }
+
+        [Fact]
+        public void HeadAccessoryMasksAHeadWhoseItemHasNoParameters()
+        {
+            var data = Dvdb.Call(HttpMethod.Get, "data");
+            var apparel = data["Apparel"]["data"].AsArray();
+            apparel.Add(JsonNode.Parse("{\"id\":\"hair\",\"kind\":\"apparel\",\"category\":\"head\",\"art\":\"hair\",\"parameters\":\"\"}"));
+            apparel.Add(JsonNode.Parse("{\"id\":\"helmet\",\"kind\":\"apparel\",\"category\":\"head_accessory\",\"art\":\"helmet\",\"parameters\":\"{\\\"head_mask\\\":\\\"helmet\\\"}\"}"));
+            GameData.FromJson(data.ToJsonString());
+            var animator = new GameObject("PlayerAnimator").AddComponent<PlayerAnimator>();
+            animator.GetDVRenderer = (partIndex, part, slot, itemDatum) => new DVRenderer(part.AddComponent<SpriteRenderer>());
+
+            animator.Init(new UserApparelDatum { Head = "hair", HeadAccessory = "helmet" });
+
+            Assert.NotNull(animator.GetComponentInChildren<PlayerAnimatorMask>());
         }
     }
 }

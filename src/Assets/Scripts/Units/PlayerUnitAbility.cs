@@ -43,10 +43,10 @@ namespace Units
 
         public void Activate()
         {
+            if (!PlayerUnitNetwork.PlayerNetworkController.ConsumeStamina(AbilityDatum.StaminaCost)) return;
+
             foreach (var unitTriggerDatum in AbilityDatum.Triggers)
             {
-                if (!PlayerUnitNetwork.PlayerNetworkController.ConsumeStamina(AbilityDatum.StaminaCost)) continue;
-
                 switch (unitTriggerDatum.Kind)
                 {
                     case UnitTriggerKind.add_effect:

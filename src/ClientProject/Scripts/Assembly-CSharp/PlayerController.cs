@@ -768,12 +768,12 @@ namespace Units
         
         public void OnEffectCheckpoint(DVTile tile, bool send = true)
 		{
-            PlayerUnit.SpawnPosition = tile;
-
             if (checkpointTile != null && checkpointTile.Triggered && checkpointTile != tile)
             {
                 RemoveCheckpoint();
 			}
+
+            PlayerUnit.SpawnPosition = tile;
             
             if (!tile.Triggered)
             {

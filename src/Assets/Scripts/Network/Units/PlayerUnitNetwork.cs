@@ -132,6 +132,7 @@ namespace Units {
 				return false;
 			}
 
+			RemoveClassAbilities();
 			ClassDatum = playerClassDatum;
 			
 			//Setup Class stats

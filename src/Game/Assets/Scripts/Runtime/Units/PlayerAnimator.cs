@@ -186,7 +186,7 @@ public class PlayerAnimator : MonoBehaviour
                     var headApparelDatumDatabaseDatum = Data.ApparelItemDatum.GetOrDefault(Data.ApparelSlot.head, apparelDatum.Head, null);
                     if (apparelDatumDatabaseParameters is not null)
                         if (!string.IsNullOrEmpty(apparelDatumDatabaseParameters.HeadMask))
-                            if (headApparelDatumDatabaseDatum is null ||
+                            if (headApparelDatumDatabaseDatum is null || string.IsNullOrEmpty(headApparelDatumDatabaseDatum.Parameters) ||
                                 !DVJson.FromJson<Data.ApparelItemDatumParameters>(headApparelDatumDatabaseDatum.Parameters).IgnoreMask) 
                                 CreateMask(HeadAnimator,
                                     DVResources<Sprite>.LoadAll(ART_PATH + "Masks/" +
