@@ -669,8 +669,8 @@ namespace Units {
                 if(Row != tile.Row || Column != tile.Column) {
                     if(tile.Parameters.Effect != TileEffect.NONE) {
                         OnEffectEnd(tile, newTile);
-                        activeTileEffects.Remove(tile);
                     }
+                    activeTileEffects.Remove(tile);
                 }
             }
         }

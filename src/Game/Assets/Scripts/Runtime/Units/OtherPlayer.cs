@@ -53,7 +53,7 @@ namespace Units
 
             var from = snapshots[0];
             var to = snapshots.Count > 1 ? snapshots[1] : from;
-            var t = to.SyncFrame > from.SyncFrame ? (syncFrame - from.SyncFrame) / (to.SyncFrame - from.SyncFrame) : 1f;
+            var t = to.SyncFrame > from.SyncFrame ? Mathf.Clamp01((syncFrame - from.SyncFrame) / (to.SyncFrame - from.SyncFrame)) : 1f;
             transform.position = from.Position + (to.Position - from.Position) * t;
 
             Apply(from);

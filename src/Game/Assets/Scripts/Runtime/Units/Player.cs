@@ -56,6 +56,9 @@ public class Player : MonoBehaviour
 
         if (PlayerUsernameUI != null)
             Destroy(PlayerUsernameUI.gameObject);
+
+        if (PlayerUsernameHolder != null)
+            Destroy(PlayerUsernameHolder);
     }
 
     private void OnViewUpdated()

@@ -353,7 +353,7 @@ namespace Weapons
                 gameObject.transform.position = position;
 
                 LinearProjectile lp = gameObject.GetComponent<LinearProjectile>();
-                lp.Init(datum, world, pool, LayerMask.GetMask("Unit") | LayerMask.GetMask("Tile"), ownerId, teamId, gameObject.transform.position, speed, angle + ((i - projectiles / 2) * projectileSpread), damage, damageMultiplier, pierce, time, hitStatEffectIds, particles);
+                lp.Init(datum, world, pool, LayerMask.GetMask("Unit") | LayerMask.GetMask("Tile"), ownerId, teamId, gameObject.transform.position, speed, angle + ((2 * i - (projectiles - 1)) * projectileSpread / 2), damage, damageMultiplier, pierce, time, hitStatEffectIds, particles);
                 onSpawn?.Invoke(lp);
             }
         }
