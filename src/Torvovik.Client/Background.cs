@@ -99,7 +99,7 @@ namespace Torvovik.Client
 
 		private float GetPercentageVerticalParallax()
 		{
-			transform.localScale = new Vector3(1, Screen.height / 32f > SpriteRenderer.size.y ? 2 : 1, 1);
+			transform.localScale = new Vector3(transform.localScale.x, Screen.height / 32f > SpriteRenderer.size.y ? 2 : 1, 1);
 			Vector2 camPosition = cam.transform.position;
 			float camAy = (camPosition.y - cam.WorldBounds.y) / (cam.WorldBounds.height - cam.WorldBounds.y);
 			float heightOffset = cam.GetOrtographicSize(Screen.height) - cam.cam.orthographicSize;

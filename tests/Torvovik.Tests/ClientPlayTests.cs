@@ -149,6 +149,24 @@ namespace Torvovik.Tests
             Assert.Equal(world.Id, Match.MatchDatum.WorldDatum.Id);
         }
 
+        [Fact]
+        public void TheScoreboardCountsDownTheLastMinuteOfAMatch()
+        {
+            SignIn(UserRole.Developer);
+            WaitForMatch(Dvdb.Lobby);
+            var world = NewWorld(WorldDatumMode.Deathmatch);
+            DVConsole.CommandRaw("dev_send_master dev_match_duration 62");
+            Main.MainClientToMasterServer.JoinWorld(new JoinWorldMessage { worldId = world.Id });
+            WaitForMatch(world.Id);
+            DVConsole.CommandRaw("dev_send_master dev_match_duration 600");
+
+            WorldMenuUI.Instance.scoreboardUI.Visible = true; // Tab
+            Func<string> endsIn = () => Notifications.FirstOrDefault(n => n.StartsWith("Match ends in: "));
+            Pump(() => endsIn() != null, 10000);
+            string first = endsIn();
+            Pump(() => endsIn() != first); // counts down
+        }
+
         private static IEnumerable<ScoreboardLineUI> ScoreboardLines(UserAuthDatum user) =>
             WorldMenuUI.Instance.scoreboardUI.linesHolder.GetComponentsInChildren<ScoreboardLineUI>(true).Where(l => l.usernameText.text.StartsWith(user.UserDatum.Username));
 
@@ -279,6 +297,7 @@ namespace Torvovik.Tests
             boxes().Single().apparelBox.button.onClick.Invoke();
             PopupYes();
             Pump(() => boxes().Length == 0);
+            Assert.Contains("apparel_cap", me.UserDatum.ApparelItems); // the client's own list, at once
             Pump(() => me.UserDatum.ApparelItems.Contains("apparel_cap")); // as the game server passes on the master's change
         }
 
@@ -357,6 +376,12 @@ namespace Torvovik.Tests
             Pump(() => lines().FirstOrDefault()?.score.text == "Time" && lines().Any(l => l.username.text == me.UserDatum.Username));
             leaderboards.worldMyScoresToggle.isOn = true;
             Pump(() => lines().Length == 2 && lines()[1].username.text == me.UserDatum.Username);
+
+            var second = NewWorld(WorldDatumMode.Runner, "Second");
+            Main.MainClientToMasterServer.JoinWorld(new JoinWorldMessage { worldId = second.Id });
+            WaitForMatch(second.Id);
+            Menu("Leaderboards");
+            Pump(() => leaderboards.infoText.text.StartsWith("Second") && lines().Length == 1); // its own best scores: none yet
         }
 
         [Fact]
@@ -399,6 +424,8 @@ namespace Torvovik.Tests
             Type(settings.maxFPSSlider.inputField, "30");
             settings.netStatsToggle.isOn = true;
             Assert.Equal((30, true), (Application.targetFrameRate, NetStats.Active));
+            Torvovik.Audio.AudioManager.Instance.SFX.audioMixer.GetFloat("volume", out float sfx);
+            Assert.Equal(-7.96, sfx, 2); // 40 percent: 20 log10(0.4) dB
             PlayerLoopStandIn.RunFrame();
             Menu("Worlds");
 

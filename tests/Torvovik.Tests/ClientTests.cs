@@ -173,6 +173,14 @@ namespace Torvovik.Tests
             match = Main.MainClientToMasterServer.Match;
             Assert.Equal((world, port, 0), (match.MatchDatum.WorldDatum.Id, match.MatchDatum.Port, match.MatchDatum.Id));
             Assert.Null(Main.MainClientToMasterServer.MatchJoinMessage);
+
+            int closed = 0;
+            Application.LogCallback log = (text, stackTrace, type) => closed += text.StartsWith("[Match] Closing") ? 1 : 0;
+            Application.logMessageReceived += log;
+            SignIn(); // signed in again: the world is loaded and played once more, not once for each sign-in
+            Pump(() => Main.MainClientToMasterServer.Match != match && Main.MainClientToMasterServer.Match.IsClosed && Login.gameObject.activeSelf);
+            Application.logMessageReceived -= log;
+            Assert.Equal(1, closed);
         }
 
         [Fact]

@@ -23,6 +23,13 @@ namespace Torvovik.UI {
 			Main.MainClientToMasterServer.MainClient.InventoryItemUsedMessage += OnInventoryItemUsedMessage;
 		}
 
+		protected override void OnDestroy() {
+			base.OnDestroy();
+
+			Main.MainClientToMasterServer.MainClient.DBLoadedInventoryMessage -= OnDBLoadedInventoryMessage;
+			Main.MainClientToMasterServer.MainClient.InventoryItemUsedMessage -= OnInventoryItemUsedMessage;
+		}
+
 		protected override void LoadURL(string url) {
 			base.LoadURL(url);
 
@@ -105,6 +112,9 @@ namespace Torvovik.UI {
 
 					itemId = inventoryItemBoxUI.InventoryItem.ItemId;
 
+					if (Data.InventoryItem.AsTile(inventoryItemBoxUI.InventoryItem) != null) Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.PaletteItems.Add(itemId);
+					else if (Data.InventoryItem.AsApparel(inventoryItemBoxUI.InventoryItem) != null) Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.ApparelItems.Add(itemId);
+
 					break;
 				}
 			}
@@ -121,16 +131,12 @@ namespace Torvovik.UI {
 					Data.ItemDatum itemDatum;
 
 					if ((itemDatum = Data.InventoryItem.AsTile(inventoryItemBoxUI.InventoryItem)) != null) {
-						if (inventoryItemBoxUI.InventoryItem.Id == usedMessage.id) Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.PaletteItems.Add(itemId);
-
 						inventoryItemBoxUI.tileBox.tooltip.SetText(InventoryItemBoxUI.GetTooltipText(inventoryItemBoxUI.InventoryItem, itemDatum));
 					}
 					else {
 						Data.ApparelItemDatum apparelItemDatum;
 
 						if ((apparelItemDatum = Data.InventoryItem.AsApparel(inventoryItemBoxUI.InventoryItem)) != null) {
-							if (inventoryItemBoxUI.InventoryItem.Id == usedMessage.id) Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.ApparelItems.Add(itemId);
-
 							inventoryItemBoxUI.apparelBox.tooltip.SetText(InventoryItemBoxUI.GetTooltipText(inventoryItemBoxUI.InventoryItem, apparelItemDatum));
 						}
 					}

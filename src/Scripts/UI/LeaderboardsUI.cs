@@ -47,6 +47,13 @@ namespace Torvovik.UI {
 		void OnDisable() {
 			worldBestLeaderboardData = null;
 			worldMyScoresLeaderboardData = null;
+
+			worldBestScoresToggle.SetIsOnWithoutNotify(false);
+			worldMyScoresToggle.SetIsOnWithoutNotify(false);
+		}
+
+		void OnDestroy() {
+			Main.ClientToMasterServer.DBLoadedLeaderboardsMessage -= OnDBLoadedLeaderboardsMessage;
 		}
 
 		void OnDBLoadedLeaderboardsMessage(DVNConnection connection, DVNMessage message) {
@@ -55,13 +62,15 @@ namespace Torvovik.UI {
 
 			if (loadedLeaderboardsMessage.id == 0) {
 				usersLeaderboardData = leaderboardData;
-				DisplayUsers(leaderboardData);
+				if (usersLevelsToggle.isOn) DisplayUsers(leaderboardData);
 			}
 			else if (loadedLeaderboardsMessage.id == 1) {
+				if (!worldBestScoresToggle.isOn) return;
 				worldBestLeaderboardData = leaderboardData;
 				DisplayRunnerWorld(leaderboardData);
 			}
 			else if (loadedLeaderboardsMessage.id == 2) {
+				if (!worldMyScoresToggle.isOn) return;
 				worldMyScoresLeaderboardData = leaderboardData;
 				DisplayRunnerWorld(leaderboardData);
 			}

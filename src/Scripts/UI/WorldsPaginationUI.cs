@@ -19,6 +19,12 @@ namespace Torvovik.UI
             Main.ClientToMasterServer.DBLoadedWorldsMessage += OnDBLoadedWorldsMessage;
             Main.ClientToMasterServer.WorldDeletedMessage += OnWorldDeletedMessage;
         }
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            Main.ClientToMasterServer.DBLoadedWorldsMessage -= OnDBLoadedWorldsMessage;
+            Main.ClientToMasterServer.WorldDeletedMessage -= OnWorldDeletedMessage;
+        }
         protected override void LoadURL(string url)
         {
             base.LoadURL(url);

@@ -16,6 +16,11 @@ namespace UnityEngine.Audio
             m_Parameters[name] = value;
             return true;
         }
+
+        public bool GetFloat(string name, out float value)
+        {
+            return m_Parameters.TryGetValue(name, out value);
+        }
     }
 
     public class AudioMixerGroup : Object

@@ -15,6 +15,8 @@ namespace UnityEngine
         Delete = 127,
         RightShift = 303,
         LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
         RightAlt = 307,
         LeftAlt = 308,
         RightCommand = 309,

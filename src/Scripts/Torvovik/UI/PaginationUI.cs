@@ -44,6 +44,12 @@ namespace Torvovik.UI
             }
         }
 
+        protected virtual void OnDestroy()
+        {
+            Main.ClientToMasterServer.Connected -= OnConnected;
+            Main.ClientToMasterServer.Disconnected -= OnDisconnected;
+        }
+
         public void LoadNext(string url, bool newLoad = true)
         {
             if (Loading)
@@ -109,9 +115,10 @@ namespace Torvovik.UI
 
         private void OnSearchEndEdit(string text)
         {
-            if (searchArguments != text)
+            string lastSearchArguments = searchArguments;
+            UpdateSearchArguments();
+            if (searchArguments != lastSearchArguments)
             {
-                UpdateSearchArguments();
                 LoadNext(URL);
             }
         }

@@ -16,7 +16,7 @@ namespace Torvovik.UI
         
         private void Awake()
         {
-            OnUIScaleChanged();
+            canvas.scaleFactor = (useWorldScale ? Settings.SavedSettingsData?.WorldScale : Settings.SavedSettingsData?.UIScale) ?? 1;
             
             if (useWorldScale)
             {

@@ -283,8 +283,10 @@ namespace Torvovik.Client
                 if (DVCL.TryGetValueAndIntParse("--sqlx-server-port", out int port))
                 {
                     MainClient.Network.Send(new DBLoadWorldMessage() {worldId = worldId}, true);
-                    MainClient.DBLoadedWorldMessage += (connection, message) =>
+                    SQMessageHandler onDBLoadedWorldMessage = null;
+                    onDBLoadedWorldMessage = (connection, message) =>
                     {
+                        MainClient.DBLoadedWorldMessage -= onDBLoadedWorldMessage;
                         DBLoadedWorldMessage dbLoadedWorldMessage = message.ReadMessage<DBLoadedWorldMessage>();
                         
                         MainClient.Network.StartCoroutine(IENewMatch(new MatchDatum()
@@ -294,6 +296,7 @@ namespace Torvovik.Client
                             Editor = DVCL.AsDictionary.ContainsKey("-sqlx-match-editor")
                         }));
                     };
+                    MainClient.DBLoadedWorldMessage += onDBLoadedWorldMessage;
                 }
                 else
                 {

@@ -52,6 +52,9 @@ namespace Torvovik.Client
         {
             time += Time.deltaTime;
 
+            screenLeft = cam.cam.ViewportToWorldPoint(new Vector3(0f, 0f, cam.cam.nearClipPlane)).x;
+            screenRight = cam.cam.ViewportToWorldPoint(new Vector3(1f, 0f, cam.cam.nearClipPlane)).x;
+
             if (time >= spawnInterval)
             {
                 time -= spawnInterval;
@@ -62,9 +65,6 @@ namespace Torvovik.Client
                 RandomizeSpawnInterval();
             }
 
-            screenLeft = cam.cam.ViewportToWorldPoint(new Vector3(0f, 0f, cam.cam.nearClipPlane)).x;
-            screenRight = cam.cam.ViewportToWorldPoint(new Vector3(1f, 0f, cam.cam.nearClipPlane)).x;
-            
             for (int i = backgroundObjects.Count - 1; i >= 0; i--)
             {
                 BackgroundObject backgroundObject = backgroundObjects[i];

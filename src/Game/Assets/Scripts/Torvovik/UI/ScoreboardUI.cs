@@ -69,7 +69,7 @@ namespace Torvovik.UI
                     if (matchLeftSeconds < 60)
                     {
                         newMatchEndNotified = true;
-                        worldMode.NotificationsUI.Add((currentText) => $"Match ends in: {matchLeftSeconds}", matchLeftSeconds);
+                        worldMode.NotificationsUI.Add((currentText) => $"Match ends in: {Mathf.RoundToInt(worldMode.MatchDatum.Duration - worldMode.World.Time)}", matchLeftSeconds);
                     }
                 }
 

@@ -21,6 +21,14 @@ namespace Torvovik.UI
             textLayoutElement = tileTooltipText.GetComponent<LayoutElement>();
         }
 
+        void OnDisable()
+        {
+            if (resizing)
+            {
+                tileTooltipText.text = "";
+            }
+        }
+
         public void SetTextAndActive(string text, Vector2 worldPosition)
         {
             gameObject.SetActive(true);

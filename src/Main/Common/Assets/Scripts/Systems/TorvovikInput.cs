@@ -55,7 +55,7 @@ namespace Torvovik
         public static bool ToggleGUI => CommandOrControl && Alt && Input.GetKeyDown(KeyCode.G);
         public static bool ToggleGUIOn => Escape;
 
-        public static bool CommandOrControl => Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand);
+        public static bool CommandOrControl => Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand) || Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
 
         const float ScrollCooldown = .1f;
         float lastScrollTime = 0;

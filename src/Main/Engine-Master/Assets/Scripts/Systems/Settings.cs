@@ -103,7 +103,7 @@ namespace Torvovik
         // https://answers.unity.com/questions/1092502/audio-mixer-volume-slider-how-to-turn-it-into-a-lo.html
         public static void SetVolume(AudioMixer audioMixer, int volumePercentage)
         {
-            audioMixer.SetFloat("volume", GetClampedVolume(UnityEngine.Mathf.Log(GetVolumeFromPercentage(volumePercentage)) * 20));
+            audioMixer.SetFloat("volume", GetClampedVolume(UnityEngine.Mathf.Log10(GetVolumeFromPercentage(volumePercentage)) * 20));
         }
 
         public static int CombineSliderVolumes(int volumePercentage, int volumePercentage2)
