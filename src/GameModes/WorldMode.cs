@@ -416,7 +416,7 @@ namespace GameModes
             World.GetAllIn(msg.rows[i], msg.columns[i], World.MainLayer, World.InsertableLayer).ForEach(tile =>
             {
                 var tileUnit = msg.ids is not null && msg.ids[i] != 0
-                    ? tile.TileUnitSpawner.Get(msg.ids[i])
+                    ? tile.TileUnitSpawner?.Get(msg.ids[i])
                     : tile.TileUnit;
                 if (tileUnit != null)
                 {

@@ -49,6 +49,55 @@ namespace Torvovik.Tests
             return world;
         }
 
+        // A view over the world's centre, as a player is on the server: the chunks around it give the tiles their tile objects.
+        private static void AddView(DVTileWorld world)
+        {
+            var view = new GameObject("View").transform;
+            view.position = new Vector3(500, 500);
+            world.Chunks.Views.Add(view);
+            Frames(1);
+        }
+
+        [Fact]
+        public void TilesReplacedInOneFrameAreRefreshedOnce()
+        {
+            var world = CreateWorld(new DVTileUnitDatum());
+            AddView(world);
+
+            var replaced = world.Set(500, 500, world.MainLayer, 1);
+            var tile = world.Set(500, 500, world.MainLayer, 1);
+            var next = world.Set(500, 501, world.MainLayer, 1);
+            Frames(1);
+            Assert.True(tile.TileObjectExists && next.TileObjectExists);
+            Frames(2);
+            Assert.False(replaced.TileObjectExists);
+        }
+
+        [Fact]
+        public void WiredPowerStaysWhenTheTilesItReachesDecay()
+        {
+            // Levers S0, S1, S2 (S2 on) and a relay R that S2 powers; R powers X and the door E, S1 powers E and F; E and F decay
+            var world = CreateWorld(new DVTileUnitDatum());
+            TileData.DataParameters[4] = new DVTileParameters { TileId = 4, Collidable = false, Wirable = true };
+            TileData.DataParameters[5] = new DVTileParameters { TileId = 5, Collidable = false, Wirable = true, Decaying = true };
+            DVTileProperties Wired(params int[] columns) => new DVTileProperties { RequiredWirePower = 1, WireOnPower = 1, Wires = columns.Select(c => new DVTilePosition(500, c)).ToList() };
+            world.Set(500, 496, world.MainLayer, 5, new DVTileProperties { RequiredWirePower = 1, Decay = true }); // F
+            var door = world.Set(500, 497, world.MainLayer, 5, new DVTileProperties { RequiredWirePower = 1, Decay = true }); // E
+            world.Set(500, 498, world.MainLayer, 4, new DVTileProperties { RequiredWirePower = 1 }); // X
+            world.Set(500, 499, world.MainLayer, 4, Wired(498)); // S0
+            var on = Wired(500);
+            on.Triggered = true;
+            world.Set(500, 501, world.MainLayer, 4, on); // S2
+            world.Set(500, 502, world.MainLayer, 4, Wired(497, 496)); // S1
+            world.Set(500, 500, world.MainLayer, 4, Wired(497, 498)); // R
+            AddView(world);
+            Frames(2);
+            Assert.True(door.PropertiesSession.HasPower);
+
+            Frames(20); // E and F decay in the same frames
+            Assert.True(door.PropertiesSession.HasPower);
+        }
+
         [Fact]
         public void HealthTickIsMitigatedAndRegeneratesInThenOutOfCombat()
         {

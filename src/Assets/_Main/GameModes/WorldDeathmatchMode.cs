@@ -30,7 +30,7 @@ namespace GameModes
         
         private void Update()
         {
-            if (worldMode.World.Time > matchDuration)
+            if (matchDuration != 0 && worldMode.World.Time > matchDuration)
             {
                 EndMatch();
             }

@@ -70,7 +70,7 @@ namespace Tiles
                 DVTile tile = setTiles[i];
                 if (tile.LastRefreshDirtySyncFrame == syncFrame)
                 {
-                    return;
+                    continue;
                 }
 
                 tile.LastRefreshDirtySyncFrame = syncFrame;

@@ -535,7 +535,8 @@ namespace GameModes
 		)
 		{
 			WorldSyncMessage msg = message.ReadMessage<WorldSyncMessage>();
-			msg.ids = new int[] { connection.Id };
+			var ids = msg.ids;
+			msg.ids = msg.syncKinds.Select((kind, i) => kind != 7 && kind != 8 ? connection.Id : i < ids?.Length ? ids[i] : 0).ToArray();
 			PlayerServerControllers.TryGetValue(connection, out PlayerServerController playerServerController);
 			if (playerServerController != null)
 			{
@@ -637,7 +638,7 @@ namespace GameModes
 			int i
 			)
 		{
-			if (MatchServer.MatchDatum.WorldDatum.Mode == WorldDatumMode.Runner)
+			if (MatchServer.MatchDatum.WorldDatum.Mode == WorldDatumMode.Runner && playerServerController.UserAuthDatum != null)
 			{
 				int syncValue = msg.syncValues[i];
 				// Set World Leaderboards score
@@ -690,9 +691,13 @@ namespace GameModes
 			var tiles = World.GetAllIn(msg.rows[i], msg.columns[i], new[] { World.MainLayer, World.InsertableLayer });
 			tiles.ForEach(tile =>
 			{
-				DVTileUnit tileUnit = msg.ids != null
-					? tile.TileUnitSpawner.Get(msg.ids[i])
+				DVTileUnit tileUnit = msg.ids != null && msg.ids[i] != 0
+					? tile.TileUnitSpawner?.Get(msg.ids[i])
 					: tile.TileUnit;
+				if (tileUnit == null)
+				{
+					return;
+				}
 				if (msg.syncValues[i] != 0)
 				{
 					tileUnit.Revive();

@@ -522,46 +522,54 @@ namespace Tiles
 
         private void GetLinkedImpl(int row, int column, int layer, Func<int, int, int, bool> condition, List<(int, int)> linkedPositions, bool[] linkedArray, int direction)
         {
-            // reached end of bounds
-            if (row < 0 || row >= MaxRows || column < 0 || column >= MaxColumns)
+            var stack = new Stack<(int, int, int)>();
+            stack.Push((row, column, direction));
+
+            while (stack.Count > 0)
             {
-                return;
-            }
+                (row, column, direction) = stack.Pop();
 
-            int index = ToIndex(row, column);
+                // reached end of bounds
+                if (row < 0 || row >= MaxRows || column < 0 || column >= MaxColumns)
+                {
+                    continue;
+                }
 
-            // not linked or already went
-            if (linkedArray[index] || !condition(row, column, layer))
-            {
-                return;
-            }
+                int index = ToIndex(row, column);
 
-            // mark as linked
-            linkedPositions.Add((row, column));
-            linkedArray[index] = true;
+                // not linked or already went
+                if (linkedArray[index] || !condition(row, column, layer))
+                {
+                    continue;
+                }
 
-            // top
-            if (direction != 1)
-            {
-                GetLinkedImpl(row - 1, column, layer, condition, linkedPositions, linkedArray, 0);
-            }
+                // mark as linked
+                linkedPositions.Add((row, column));
+                linkedArray[index] = true;
 
-            // bottom
-            if (direction != 0)
-            {
-                GetLinkedImpl(row + 1, column, layer, condition, linkedPositions, linkedArray, 1);
-            }
+                // top
+                if (direction != 1)
+                {
+                    stack.Push((row - 1, column, 0));
+                }
 
-            // left
-            if (direction != 3)
-            {
-                GetLinkedImpl(row, column - 1, layer, condition, linkedPositions, linkedArray, 2);
-            }
+                // bottom
+                if (direction != 0)
+                {
+                    stack.Push((row + 1, column, 1));
+                }
 
-            // right
-            if (direction != 2)
-            {
-                GetLinkedImpl(row, column + 1, layer, condition, linkedPositions, linkedArray, 3);
+                // left
+                if (direction != 3)
+                {
+                    stack.Push((row, column - 1, 2));
+                }
+
+                // right
+                if (direction != 2)
+                {
+                    stack.Push((row, column + 1, 3));
+                }
             }
         }
         #endregion Management

@@ -14,6 +14,8 @@ namespace Tiles
         public const string ArtPath = "Art/Tiles/";
         
         private Sprite[] previousSprites;
+        private Material ownMaterial;
+        private Texture2D maskTexture;
 
         private bool useShader;
         private bool firstUpdate;
@@ -69,6 +71,7 @@ namespace Tiles
         private void RemoveAnimator()
         {
             Animator = null;
+            previousSprites = null;
             TileObject.enabled = false;
             ResetAnimators();
         }
@@ -126,7 +129,7 @@ namespace Tiles
                 var texture2D = texture;
                 texture2D.SetPixels(sprite.texture.GetPixels((int) sprite.textureRect.x, (int) sprite.textureRect.y, 32, 32));
                 texture2D.Apply(false, true);
-                SpriteRenderer.material.SetTexture(shaderMaskTexture, texture2D);
+                (ownMaterial = SpriteRenderer.material).SetTexture(shaderMaskTexture, maskTexture = texture2D);
             }
         }
 
@@ -137,7 +140,7 @@ namespace Tiles
 
         private Sprite[] LoadSprites()
         {
-            if (PreviousTileId != Tile.Id)
+            if (previousSprites == null || PreviousTileId != Tile.Id)
             {
                 previousSprites = LoadSprites(TileParameters.GetFullArtPath(ItemDatum.Art));
             }
@@ -207,6 +210,8 @@ namespace Tiles
                 SpriteRenderer.enabled = false;
                 SpriteRenderer.maskInteraction = SpriteMaskInteraction.None;
                 SpriteRenderer.color = Color.white;
+                Object.Destroy(ownMaterial);
+                Object.Destroy(maskTexture);
                 SpriteRenderer.sharedMaterial = GetMaterial(Tile.Id);
             }
             
@@ -322,7 +327,7 @@ namespace Tiles
         {
             if (useShader)
             {
-                SpriteRenderer.sharedMaterial.SetColor(shaderColor, GetColorSpriteRenderer(alpha));
+                (ownMaterial = SpriteRenderer.material).SetColor(shaderColor, GetColorSpriteRenderer(alpha));
             }
             else
             {
@@ -531,7 +536,7 @@ namespace Tiles
 
             if (animationDatum == null)
             {
-                animationIndex = (int) (rand * animations.Length);
+                animationIndex = (int) (rand * animations.Length) % animations.Length;
                 animationDatum = animations[animationIndex];
             }
 
@@ -570,6 +575,7 @@ namespace Tiles
 
         private void RefreshAnimatorEvents()
         {
+            Animator.AnimationChanged -= AnimatorOnAnimationChanged;
             if (Animator.HasFallbackAnimations)
             {
                 Animator.AnimationChanged += AnimatorOnAnimationChanged;

@@ -145,7 +145,7 @@ namespace Tiles
                 var wiredByTilepropertiesSession = wiredByTile.PropertiesSession;
                 if (wiredByTilepropertiesSession.LastCalculatedCircuitSyncFrame == syncFrame)
                 {
-                    return;
+                    continue;
                 }
 
                 wiredByTilepropertiesSession.LastCalculatedCircuitSyncFrame = syncFrame;
