@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using Data;
+using Tiles;
 using Torvovik.Network;
 using Torvovik.UI;
 using Units;
@@ -149,6 +150,27 @@ namespace Torvovik.Tests
             Assert.Equal(world.Id, Match.MatchDatum.WorldDatum.Id);
         }
 
+        [Fact]
+        public void DeathmatchWithoutADurationDoesNotEnd()
+        {
+            SignIn(UserRole.Developer);
+            WaitForMatch(Dvdb.Lobby);
+            DVConsole.CommandRaw("dev_send_master dev_match_duration 0");
+            try
+            {
+                var world = NewWorld(WorldDatumMode.Deathmatch);
+                Main.MainClientToMasterServer.JoinWorld(new JoinWorldMessage { worldId = world.Id });
+                Assert.Equal(0, WaitForMatch(world.Id).MatchDatum.Duration);
+                Frame(1);
+                PlayerLoopStandIn.RunFrame();
+                Assert.DoesNotContain("Match ended", Notifications);
+            }
+            finally
+            {
+                DVConsole.CommandRaw("dev_send_master dev_match_duration 600");
+            }
+        }
+
         private static IEnumerable<ScoreboardLineUI> ScoreboardLines(UserAuthDatum user) =>
             WorldMenuUI.Instance.scoreboardUI.linesHolder.GetComponentsInChildren<ScoreboardLineUI>(true).Where(l => l.usernameText.text.StartsWith(user.UserDatum.Username));
 
@@ -171,6 +193,34 @@ namespace Torvovik.Tests
             DVConsole.CommandRaw("restart");
             Assert.Contains("You restarted", Notifications);
             Pump(() => ScoreboardLines(me).Any(l => l.deathsText.text == "2"));
+        }
+
+        [Fact]
+        public void TilesOfTheWorldAreShownAndSynced()
+        {
+            SignIn();
+            var worldMode = WaitForMatch(Dvdb.Lobby).WorldMode;
+            var world = worldMode.World;
+
+            // A hidden tile, then a shown one of the same id in its place: the tile object comes back from the pool with its animator
+            var hidden = world.Set(501, 490, world.MainLayer, 3, new DVTileProperties { Invisible = true });
+            PlayerLoopStandIn.RunFrame();
+            var tileObject = hidden.TileObject;
+            var shown = world.Set(501, 490, world.MainLayer, 3);
+            PlayerLoopStandIn.RunFrame();
+            Assert.Same(tileObject, shown.TileObject);
+            Assert.NotNull(tileObject.TileObjectAnimator.SpriteRenderer.sprite);
+
+            // A slime nest with a tile inserted in its cell: the server's sync kills the spawned slime
+            var nest = world.Set(501, 492, world.MainLayer, 51);
+            world.Set(501, 492, world.InsertableLayer, 5);
+            PlayerLoopStandIn.RunFrame();
+            WorldSyncMessage Sync(WorldSyncKind kind) => new WorldSyncMessage { times = new[] { 0 }, rows = new[] { 501 }, columns = new[] { 492 }, ids = new[] { 1 }, syncKinds = new[] { (int)kind }, syncValues = new[] { 0 } };
+            worldMode.OnWorldSyncMessage(Sync(WorldSyncKind.SpawnerSpawnTileUnit));
+            var slime = nest.TileUnitSpawner.Get(1);
+            worldMode.OnWorldSyncMessage(Sync(WorldSyncKind.TileUnitAlive));
+            Assert.True(slime.IsKilled);
+            Assert.DoesNotContain(logs, l => l.Contains("Exception"));
         }
 
         [Fact]

@@ -283,6 +283,8 @@ namespace Torvovik.Tests
             Sync(player, WorldSyncKind.PickupCheckpoint, 497, 500, 1);
             Assert.Equal(player.Id, Synced(other, WorldSyncKind.PickupCheckpoint).ids[0]);
             Assert.Equal(Tiles.DVTileWorld.ToIndex(497, 500), Controller(match, player).Checkpoint);
+            player.Client.Send(new WorldSyncMessage { times = new[] { 0, 0 }, rows = new[] { 497, 497 }, columns = new[] { 503, 500 }, syncKinds = new[] { (int)WorldSyncKind.Interact, (int)WorldSyncKind.PickupCheckpoint }, syncValues = new[] { 1, 1 } }); // two entries in one message
+            Assert.Equal(new[] { player.Id, player.Id }, Wait<WorldSyncMessage>(other, DVNMessageKind.WorldSyncMessage, m => m.syncKinds.Length == 2).ids);
             var late = Connect(match.MatchDatum.Id, Guest()); // the weapon tile never respawns: it stays picked for late joiners
             Wait<WorldSyncMessage>(late, DVNMessageKind.WorldSyncMessage, m => m.syncKinds.Contains((int)WorldSyncKind.PickupWeapon));
         }
