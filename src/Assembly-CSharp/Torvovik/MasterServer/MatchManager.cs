@@ -277,6 +277,7 @@ namespace Torvovik.MasterServer
                 DVConsole.LogWarning($"[{nameof(MatchManager)}] {nameof(ServerMatchCloseMessage)} refused from {connection}, reason: not a registered {nameof(SQType.Server)}");
                 return;
             }
+            lastServerConnectionsInfoMessages.Remove(msg.matchId);
 
             if (Matchmakers.TryGetValue(msg.port, out var portMatchmakers))
             {
