@@ -623,13 +623,13 @@ namespace Torvovik.MasterServer
 
         static void CreateServer(int port)
         {
-            if (!DVCL.AsDictionary.TryGetValue("--sqlx-server-path", out var path))
+            if (!DVCL.AsDictionary.TryGetValue(DVCLArg.SERVER_PATH, out var path))
             {
                 DVConsole.LogWarning($"[{nameof(MatchManager)}] Cannot {nameof(CreateServer)} without DVCLArg:--sqlx-server-path");
                 return;
             }
             
-            if (!DVCL.AsDictionary.TryGetValue("--dvdb-password", out var dvdbPassword))
+            if (!DVCL.AsDictionary.TryGetValue(DVCLArg.DVDB_PASSWORD, out var dvdbPassword))
             {
                 DVConsole.LogError($"[{nameof(MatchManager)}] Cannot {nameof(CreateServer)} without DVCLArg:--dvdb-password");
                 return;
