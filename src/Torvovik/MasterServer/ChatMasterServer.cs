@@ -53,11 +53,11 @@ namespace Torvovik.MasterServer
             ChatMessage chatMessage = message.ReadMessage<ChatMessage>();
             string messageBy = $"Player-{connection.Id}";
 
-            foreach (UserAuthDatum value in AuthManager.Instance.UserAuthDatumHolder.Auths.Values)
+            foreach (UserAuthDatum userAuthDatum in AuthManager.Instance.UserAuthDatumHolder.Auths.Values)
             {
-                if (value.Connection == connection)
+                if (userAuthDatum.Connection == connection)
                 {
-                    messageBy = value.UserDatum.Username;
+                    messageBy = userAuthDatum.UserDatum.Username;
                     break;
                 }
             }

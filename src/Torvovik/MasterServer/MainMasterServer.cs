@@ -21,7 +21,7 @@ namespace Torvovik.MasterServer
 
         private bool running;
 
-        int INIT_GAME_DATE_RETRIES_THRESHOLD = 3;
+        int INIT_GAME_DATA_RETRIES_THRESHOLD = 3;
         int gameDataRetries = 0; 
         
         public event DVNConnectedHandler Connected;
@@ -125,7 +125,7 @@ namespace Torvovik.MasterServer
 
         void RetryInitGameData()
         {
-            if (gameDataRetries < INIT_GAME_DATE_RETRIES_THRESHOLD)
+            if (gameDataRetries < INIT_GAME_DATA_RETRIES_THRESHOLD)
             {               
                 InitGameData();                
             }

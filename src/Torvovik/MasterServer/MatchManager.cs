@@ -144,13 +144,13 @@ namespace Torvovik.MasterServer
 
         void RemoveFromMatchmakers(Matchmaker matchmaker)
         {
-            foreach (var values in Matchmakers.Values)
+            foreach (var portMatchmakers in Matchmakers.Values)
             {
-                foreach (var portMatchmaker in values)
+                foreach (var portMatchmaker in portMatchmakers)
                 {
                     if (matchmaker == portMatchmaker)
                     {
-                        values.Remove(portMatchmaker);
+                        portMatchmakers.Remove(portMatchmaker);
                         return;
                     }
                 }
@@ -472,9 +472,9 @@ namespace Torvovik.MasterServer
         {
             int playersPlayingCount = 0;
             int playersEditingCount = 0;
-            foreach (var match in Matchmakers.Values)
+            foreach (var portMatchmakers in Matchmakers.Values)
             {
-                foreach (var matchMaker in match)
+                foreach (var matchMaker in portMatchmakers)
                 {
                     if (matchMaker.IsCreated)
                     {
@@ -508,9 +508,9 @@ namespace Torvovik.MasterServer
         
         void GetOrCreateMatchmaker(MatchmakerCreatedHandler onGetOrCreated, string worldId)
         {
-            foreach (var match in Matchmakers.Values)
+            foreach (var portMatchmakers in Matchmakers.Values)
             {
-                foreach (var matchMaker in match)
+                foreach (var matchMaker in portMatchmakers)
                 {
                     if (matchMaker.WorldId == worldId && matchMaker.AcceptsConnection && !matchMaker.Editor)
                     {

@@ -84,8 +84,8 @@ namespace Torvovik.Server
 
         private void OnServerMatchMessage(DVNConnection connection, DVNMessage message)
         {
-            ServerMatchMessage serverMatchMesssage = message.ReadMessage<ServerMatchMessage>();
-            HostMatch(DVJson.FromJson<MatchDatum>(DVDataCompressor.Decompress(serverMatchMesssage.matchDatumJson)));
+            ServerMatchMessage serverMatchMessage = message.ReadMessage<ServerMatchMessage>();
+            HostMatch(DVJson.FromJson<MatchDatum>(DVDataCompressor.Decompress(serverMatchMessage.matchDatumJson)));
         }
 
         private void OnServerUserAuthDatumMessage(DVNConnection connection, DVNMessage message)
