@@ -22,7 +22,7 @@ namespace Matches
         public WorldModeServer WorldModeServer { get; private set; }
 
         public event MatchConnectedAuthHandler ConnectedAuth;
-        public event DVNConnectedHandler Disconnected;
+        public event DVNDisconnectedHandler Disconnected;
 
         public event SQMessageHandler JoinLobbyMessage;
         public event SQMessageHandler JoinWorldMessage;
@@ -177,7 +177,7 @@ namespace Matches
             }
         }
 
-        public new void SendToAll<T>(T message, bool reliable = false, System.Func<DVNConnection, bool> condition = null) where T : DVNMessageBase
+        public void SendToAll<T>(T message, bool reliable = false, System.Func<DVNConnection, bool> condition = null) where T : DVNMessageBase
         {
             server.Network.SendToAll(message, reliable, c => AuthenticatedConnections.ContainsKey(c) && (condition is null || condition.Invoke(c)));
         }
