@@ -61,10 +61,10 @@ namespace Torvovik.MasterServer
 
 		private void OnChangeFavoriteTilesMessage(DVNConnection connection, DVNMessage message)
 		{
-			ChangeFavoriteTilesMessage differenceMessage = message.ReadMessage<ChangeFavoriteTilesMessage>();
+			ChangeFavoriteTilesMessage changeFavoriteTilesMessage = message.ReadMessage<ChangeFavoriteTilesMessage>();
 
 			List<FavoriteItem> favoriteTiles = DVJson.FromJson<List<FavoriteItem>>(
-				DVDataCompressor.Decompress(differenceMessage.favoriteTiles));
+				DVDataCompressor.Decompress(changeFavoriteTilesMessage.favoriteTiles));
 
 			foreach (UserAuthDatum authDatum in AuthManager.Instance.UserAuthDatumHolder.Auths.Values)
 			{
@@ -89,10 +89,10 @@ namespace Torvovik.MasterServer
 
 		private void OnChangeApparelMessage(DVNConnection connection, DVNMessage message)
 		{
-			ChangeApparelMessage differenceMessage = message.ReadMessage<ChangeApparelMessage>();
+			ChangeApparelMessage changeApparelMessage = message.ReadMessage<ChangeApparelMessage>();
 
-			UserApparelDatum difference = DVJson.FromJson<UserApparelDatum>(
-				DVDataCompressor.Decompress(differenceMessage.apparelDatumJson));
+			UserApparelDatum apparel = DVJson.FromJson<UserApparelDatum>(
+				DVDataCompressor.Decompress(changeApparelMessage.apparelDatumJson));
 
 			foreach (UserAuthDatum authDatum in AuthManager.Instance.UserAuthDatumHolder.Auths.Values)
 			{
@@ -101,7 +101,7 @@ namespace Torvovik.MasterServer
 					continue;
 				}
 
-				authDatum.UserDatum.Apparel = difference;
+				authDatum.UserDatum.Apparel = apparel;
 				OnUserAuthDatumChanged(authDatum);
 				break;
 			}
@@ -169,7 +169,7 @@ namespace Torvovik.MasterServer
 
 		private void OnSetClassMessage(DVNConnection connection, DVNMessage message)
 		{
-			SetClassMessage differenceMessage = message.ReadMessage<SetClassMessage>();
+			SetClassMessage setClassMessage = message.ReadMessage<SetClassMessage>();
 
 			foreach (UserAuthDatum authDatum in AuthManager.Instance.UserAuthDatumHolder.Auths.Values)
 			{
@@ -178,7 +178,7 @@ namespace Torvovik.MasterServer
 					continue;
 				}
 
-				authDatum.UserDatum.ClassId = differenceMessage.classId;
+				authDatum.UserDatum.ClassId = setClassMessage.classId;
 				OnUserAuthDatumChanged(authDatum);
 				break;
 			}
