@@ -157,10 +157,10 @@ namespace GameModes
         
         private bool WorldEditorTileConditions(Data.DVTileParameters tileParameters)
         {
-            if (tileParameters.TileId == 42) return false;
-            if (tileParameters.TileId == 43) return false;
-            if (tileParameters.TileId == 999999999) return false;
-            if (tileParameters.TileId == 35) return false;
+            if (tileParameters.TileId == (int)TileId.Experience) return false;
+            if (tileParameters.TileId == (int)TileId.Coin) return false;
+            if (tileParameters.TileId == (int)TileId.TestTile) return false;
+            if (tileParameters.TileId == (int)TileId.Flag) return false;
             return true;
         }
 

@@ -536,7 +536,7 @@ namespace GameModes
 		{
 			WorldSyncMessage msg = message.ReadMessage<WorldSyncMessage>();
 			var ids = msg.ids;
-			msg.ids = msg.syncKinds.Select((kind, i) => kind != 7 && kind != 8 ? connection.Id : i < ids?.Length ? ids[i] : 0).ToArray();
+			msg.ids = msg.syncKinds.Select((kind, i) => kind != (int)WorldSyncKind.TileUnitAlive && kind != (int)WorldSyncKind.SpawnerSpawnTileUnit ? connection.Id : i < ids?.Length ? ids[i] : 0).ToArray();
 			PlayerServerControllers.TryGetValue(connection, out PlayerServerController playerServerController);
 			if (playerServerController != null)
 			{
@@ -565,57 +565,57 @@ namespace GameModes
 				worldSyncHistories.Add(worldSyncHistory);
 				switch (msg.syncKinds[i])
 				{ //Type
-					case 0:
+					case (int)WorldSyncKind.Interact:
 						{ //Interact
 							WorldSyncInteract(msg, i, worldSyncHistory);
 							break;
 						}
-					case 1:
+					case (int)WorldSyncKind.PickupPowerup:
 						{ //Pickup Powerup
 							WorldSyncPickupPowerup(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 2:
+					case (int)WorldSyncKind.PickupWeapon:
 						{ //Pickup Weapon
 							WorldSyncPickupWeapon(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 3:
+					case (int)WorldSyncKind.PickupCoin:
 						{ //Pickup Coin
 							WorldSyncPickupCoin(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 4:
+					case (int)WorldSyncKind.PickupExperience:
 						{ //Pickup Experience
 							WorldSyncPickupExperience(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 5:
+					case (int)WorldSyncKind.SpawnTile:
 						{ //Spawn Tile
 							WorldSyncSpawnTile(msg, i, worldSyncHistory);
 							break;
 						}
-					case 6:
+					case (int)WorldSyncKind.PickupCheckpoint:
 						{ //Pickup Checkpoint
 							WorldSyncPickupCheckpoint(msg, playerServerController, i);
 							break;
 						}
-					case 7:
+					case (int)WorldSyncKind.TileUnitAlive:
 						{ // TileUnitAlive
 							WorldSyncTileUnitAlive(msg, i, worldSyncHistory);
 							break;
 						}
-					case 8:
+					case (int)WorldSyncKind.SpawnerSpawnTileUnit:
 						{ // SpawnerSpawnTileUnit
 							WorldSyncSpawnerSpawnTileUnit(msg, i, worldSyncHistory);
 							break;
 						}
-					case 9:
+					case (int)WorldSyncKind.RemoveBuff:
 						{ // RemoveBuff
 							WorldSyncRemoveBuff(msg, playerServerController, i);
 							break;
 						}
-					case 10:
+					case (int)WorldSyncKind.PickupFinish:
 						{ // Pickup Finish
 							WorldSyncPickupFinish(msg, playerServerController, i);
 							break;

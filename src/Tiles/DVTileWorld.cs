@@ -146,7 +146,7 @@ namespace Tiles
         public bool IsValidPosition(int row, int column) => row >= Bottom && column >= Left && row < Top && column < Right;
         public bool IsValidPosition(DVTilePosition position) => IsValidPosition(position.Row, position.Column);
 
-        public static int ToIndex(int row, int column) => row * 1000 + column;
+        public static int ToIndex(int row, int column) => row * MaxColumns + column;
 
         private DVTile Get(int index, DVTileWorldLayer layer) => layer.Get(index);
 

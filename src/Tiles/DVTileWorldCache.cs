@@ -65,7 +65,7 @@ namespace Tiles
             {
                 cachedTileIds.Add(DVTileCacheId.Weapon);
             }
-            else if (tile.Id == 33)
+            else if (tile.Id == (int)Data.TileId.Door)
             {
                 cachedTileIds.Add(DVTileCacheId.Door33);
             }
