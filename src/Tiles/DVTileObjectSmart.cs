@@ -45,62 +45,62 @@ namespace Tiles
         }
         private static string GetSmartAnimation(bool T, bool R, bool B, bool L, bool BL, bool RB, bool TR, bool TL)
         {
-            if (T && R && B && L) return "S"; // TRBL +
-            if (T && R && B) return "TRB";
-            if (T && B && L) return "TBL";
-            if (T && R && L) return "TRL";
-            if (R && B && L) return "RBL";
-            if (T && B) return "TB";
-            if (R && L) return "RL";
+            if (T && R && B && L) return SmartAnimation.S; // TRBL +
+            if (T && R && B) return SmartAnimation.TRB;
+            if (T && B && L) return SmartAnimation.TBL;
+            if (T && R && L) return SmartAnimation.TRL;
+            if (R && B && L) return SmartAnimation.RBL;
+            if (T && B) return SmartAnimation.TB;
+            if (R && L) return SmartAnimation.RL;
             // Ex corners ------------------
-            if (T && R) return BL ? "CTR" : "TR";
-            if (T && L) return RB ? "CTL" : "TL";
-            if (B && L) return TR ? "CBL" : "BL";
-            if (R && B) return TL ? "CRB" : "RB";
+            if (T && R) return BL ? SmartAnimation.CTR : SmartAnimation.TR;
+            if (T && L) return RB ? SmartAnimation.CTL : SmartAnimation.TL;
+            if (B && L) return TR ? SmartAnimation.CBL : SmartAnimation.BL;
+            if (R && B) return TL ? SmartAnimation.CRB : SmartAnimation.RB;
             // 1️⃣D ---------------------
             if (T)
             {
-                if (BL && RB) return "T_T"; // BLRB
-                if (TR && RB) return "ATRH"; // RBTR
-                if (TL && BL) return "ATLH"; // BLTL
-                return "T";
+                if (BL && RB) return SmartAnimation.T_T; // BLRB
+                if (TR && RB) return SmartAnimation.ATRH; // RBTR
+                if (TL && BL) return SmartAnimation.ATLH; // BLTL
+                return SmartAnimation.T;
             }
             if (R)
             {
-                if (TL && BL) return "T_R"; // BLTL
-                if (TL && TR) return "ATR"; // TLTR
-                if (BL && RB) return "ARB"; // RBBL
-                return "R";
+                if (TL && BL) return SmartAnimation.T_R; // BLTL
+                if (TL && TR) return SmartAnimation.ATR; // TLTR
+                if (BL && RB) return SmartAnimation.ARB; // RBBL
+                return SmartAnimation.R;
             }
             if (B)
             {
-                if (TL && TR) return "T_B"; // TRTL
-                if (TR && BL) return "ARBH"; // BLTR
-                if (TL && RB) return "ABLH"; // RBTL
-                return "B";
+                if (TL && TR) return SmartAnimation.T_B; // TRTL
+                if (TR && BL) return SmartAnimation.ARBH; // BLTR
+                if (TL && RB) return SmartAnimation.ABLH; // RBTL
+                return SmartAnimation.B;
             }
             if (L)
             {
-                if (TR && RB) return "T_L";
-                if (TL && TR) return "ATL"; // TLTR
-                if (BL && RB) return "ABL"; // RBBL
-                return "L";
+                if (TR && RB) return SmartAnimation.T_L;
+                if (TL && TR) return SmartAnimation.ATL; // TLTR
+                if (BL && RB) return SmartAnimation.ABL; // RBBL
+                return SmartAnimation.L;
             }
             // O D ---------------------
-            if (TR && RB && BL && TL) return "P"; // Plane TRBL strict
-            if (TR && TL && BL) return "FTL";
-            if (TR && TL && RB) return "FTR";
-            if (TL && RB && BL) return "FBL";
-            if (TR && RB && BL) return "FRB";
-            if (TL && TR) return "BET"; //  ||  _
-            if (BL && RB) return "BEB"; //  -_
-            if (TR && RB) return "BER"; // <|
-            if (TL && BL) return "BEL"; // |>
-            if (TL) return "BETL"; // <
-            if (TR) return "BETR"; // _>
-            if (RB) return "BERB"; // ^
-            if (BL) return "BEBL"; // v
-            return "C";
+            if (TR && RB && BL && TL) return SmartAnimation.P; // Plane TRBL strict
+            if (TR && TL && BL) return SmartAnimation.FTL;
+            if (TR && TL && RB) return SmartAnimation.FTR;
+            if (TL && RB && BL) return SmartAnimation.FBL;
+            if (TR && RB && BL) return SmartAnimation.FRB;
+            if (TL && TR) return SmartAnimation.BET; //  ||  _
+            if (BL && RB) return SmartAnimation.BEB; //  -_
+            if (TR && RB) return SmartAnimation.BER; // <|
+            if (TL && BL) return SmartAnimation.BEL; // |>
+            if (TL) return SmartAnimation.BETL; // <
+            if (TR) return SmartAnimation.BETR; // _>
+            if (RB) return SmartAnimation.BERB; // ^
+            if (BL) return SmartAnimation.BEBL; // v
+            return SmartAnimation.C;
         }
         private static bool HasSmartAnimation(DVAnimatorDatum animatorDatum, string smartAnimation)
         {
@@ -142,10 +142,10 @@ namespace Tiles
         {
             var positions = world.GetRectAsPositionsFromLayer(row - 1, column - 1, row + 1, column + 1, layer, 
                 pos => pos.Row != row || pos.Column != column);
-            var tAnim = HasSmartAnimation(animatorDatum, "T");
-            var rAnim = HasSmartAnimation(animatorDatum, "R");
-            var bAnim = HasSmartAnimation(animatorDatum, "B");
-            var lAnim = HasSmartAnimation(animatorDatum, "L");
+            var tAnim = HasSmartAnimation(animatorDatum, SmartAnimation.T);
+            var rAnim = HasSmartAnimation(animatorDatum, SmartAnimation.R);
+            var bAnim = HasSmartAnimation(animatorDatum, SmartAnimation.B);
+            var lAnim = HasSmartAnimation(animatorDatum, SmartAnimation.L);
             foreach (var pos in positions)
             {
                 var tile = world.Get(pos);
@@ -195,40 +195,40 @@ namespace Tiles
         {
             if (smartAnimationsInitialized) return;
             smartAnimationsInitialized = true;
-            SmartAnimations["T_T"] = new List<string> {"T"};
-            SmartAnimations["T_B"] = new List<string> {"B"};
-            SmartAnimations["T_R"] = new List<string> {"R"};
-            SmartAnimations["T_L"] = new List<string> {"L"};
-            SmartAnimations["BET"] = new List<string> {"C"};
-            SmartAnimations["BEB"] = new List<string> {"C"};
-            SmartAnimations["BER"] = new List<string> {"C"};
-            SmartAnimations["BEL"] = new List<string> {"C"};
-            SmartAnimations["P"] = new List<string> {"C"};
-            SmartAnimations["BETR"] = new List<string> {"C"};
-            SmartAnimations["BETL"] = new List<string> {"C"};
-            SmartAnimations["BEBL"] = new List<string> {"C"};
-            SmartAnimations["BERB"] = new List<string> {"C"};
-            SmartAnimations["CTR"] = new List<string> {"TR"};
-            SmartAnimations["CTL"] = new List<string> {"TL"};
-            SmartAnimations["CRB"] = new List<string> {"RB"};
-            SmartAnimations["CBL"] = new List<string> {"BL"};
-            SmartAnimations["ATR"] = new List<string> {"R"};
-            SmartAnimations["ATL"] = new List<string> {"L"};
-            SmartAnimations["ARB"] = new List<string> {"R"};
-            SmartAnimations["ABL"] = new List<string> {"L"};
-            SmartAnimations["RL"] = new List<string> {"S"};
-            SmartAnimations["TB"] = new List<string> {"S", "T"};
-            SmartAnimations["C"] = new List<string> {"B"};
-            SmartAnimations["S"] = new List<string> {"T"};
-            SmartAnimations["ATLH"] = new List<string> {"T"};
-            SmartAnimations["ATRH"] = new List<string> {"T"};
-            SmartAnimations["ARBH"] = new List<string> {"B"};
-            SmartAnimations["ABLH"] = new List<string> {"B"};
+            SmartAnimations[SmartAnimation.T_T] = new List<string> {SmartAnimation.T};
+            SmartAnimations[SmartAnimation.T_B] = new List<string> {SmartAnimation.B};
+            SmartAnimations[SmartAnimation.T_R] = new List<string> {SmartAnimation.R};
+            SmartAnimations[SmartAnimation.T_L] = new List<string> {SmartAnimation.L};
+            SmartAnimations[SmartAnimation.BET] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.BEB] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.BER] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.BEL] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.P] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.BETR] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.BETL] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.BEBL] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.BERB] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.CTR] = new List<string> {SmartAnimation.TR};
+            SmartAnimations[SmartAnimation.CTL] = new List<string> {SmartAnimation.TL};
+            SmartAnimations[SmartAnimation.CRB] = new List<string> {SmartAnimation.RB};
+            SmartAnimations[SmartAnimation.CBL] = new List<string> {SmartAnimation.BL};
+            SmartAnimations[SmartAnimation.ATR] = new List<string> {SmartAnimation.R};
+            SmartAnimations[SmartAnimation.ATL] = new List<string> {SmartAnimation.L};
+            SmartAnimations[SmartAnimation.ARB] = new List<string> {SmartAnimation.R};
+            SmartAnimations[SmartAnimation.ABL] = new List<string> {SmartAnimation.L};
+            SmartAnimations[SmartAnimation.RL] = new List<string> {SmartAnimation.S};
+            SmartAnimations[SmartAnimation.TB] = new List<string> {SmartAnimation.S, SmartAnimation.T};
+            SmartAnimations[SmartAnimation.C] = new List<string> {SmartAnimation.B};
+            SmartAnimations[SmartAnimation.S] = new List<string> {SmartAnimation.T};
+            SmartAnimations[SmartAnimation.ATLH] = new List<string> {SmartAnimation.T};
+            SmartAnimations[SmartAnimation.ATRH] = new List<string> {SmartAnimation.T};
+            SmartAnimations[SmartAnimation.ARBH] = new List<string> {SmartAnimation.B};
+            SmartAnimations[SmartAnimation.ABLH] = new List<string> {SmartAnimation.B};
             // Fake animations ---------
-            SmartAnimations["FTL"] = new List<string> {"C"};
-            SmartAnimations["FTR"] = new List<string> {"C"};
-            SmartAnimations["FRB"] = new List<string> {"C"};
-            SmartAnimations["FBL"] = new List<string> {"C"};
+            SmartAnimations[SmartAnimation.FTL] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.FTR] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.FRB] = new List<string> {SmartAnimation.C};
+            SmartAnimations[SmartAnimation.FBL] = new List<string> {SmartAnimation.C};
         }
         private static (DVAnimationDatum, int) TryGetSmartAnimation(DVAnimatorDatum animatorDatum, 
             string initialSmartAnimation, string smartAnimation)
@@ -238,7 +238,7 @@ namespace Tiles
                 var ret = DVTileObjectAnimator.GetByAnimationId(animatorDatum.Animations, smartAnimation);
                 if (ret.Item1 != null)
                     return ret;
-                if (smartAnimation == "NULL")
+                if (smartAnimation == SmartAnimation.NULL)
                     return (null, 0);
                 smartAnimation = GetSmartFallback(initialSmartAnimation);
             }
@@ -248,9 +248,9 @@ namespace Tiles
             if (!SmartAnimations.TryGetValue(initialSmartAnimation, out var fallbackList))
             {
                 DVConsole.LogWarning($"[DVTileObject] SmartAnimation:{initialSmartAnimation} doesn't exist in fallbacks");
-                return "NULL";
+                return SmartAnimation.NULL;
             }
-            var result = smartFallbackIndex < fallbackList.Count ? fallbackList[smartFallbackIndex] : "NULL";
+            var result = smartFallbackIndex < fallbackList.Count ? fallbackList[smartFallbackIndex] : SmartAnimation.NULL;
             smartFallbackIndex++;
             return result;
         }
