@@ -114,11 +114,11 @@ namespace Tiles
         private void AddSpriteMask()
         {
             var sprites = DVResources<Sprite>.LoadAll("Art/bg_tile_mask");
-            var animjson = GameData.Instance.BackgroundMaskAnimator;
-            var j = DVTileObjectSmart.GetSmartAnimation(World, Tile.Row, Tile.Column, World.GetLayer(Tile.Layer), new DVTileParameters() { ForceMerge = true }, animjson).Item1;
-            var aminator = DVTileObjectSmart.CreateAndPlayAnimator(World, animjson, null, sprites, j, animationFrameIndex: -1);
-            aminator.UpdateDirtyRandomFrame();
-            var frame = aminator.Frame;
+            var maskAnimatorDatum = GameData.Instance.BackgroundMaskAnimator;
+            var animationDatum = DVTileObjectSmart.GetSmartAnimation(World, Tile.Row, Tile.Column, World.GetLayer(Tile.Layer), new DVTileParameters() { ForceMerge = true }, maskAnimatorDatum).Item1;
+            var animator = DVTileObjectSmart.CreateAndPlayAnimator(World, maskAnimatorDatum, null, sprites, animationDatum, animationFrameIndex: -1);
+            animator.UpdateDirtyRandomFrame();
+            var frame = animator.Frame;
             if (frame >= 0 && !skipMaskFrames.Contains(frame))
             {
                 var sprite = sprites[frame];

@@ -106,9 +106,9 @@ namespace Tiles
         {
             if (animatorDatum.SmartAnimations == null)
             {
-                var d = animatorDatum.SmartAnimations = new Dictionary<string, DVAnimationDatum>();
+                var smartAnimations = animatorDatum.SmartAnimations = new Dictionary<string, DVAnimationDatum>();
                 foreach (var datum in animatorDatum.Animations)
-                    d.Add(datum.Id, datum);
+                    smartAnimations.Add(datum.Id, datum);
             }
             return animatorDatum.SmartAnimations.ContainsKey(smartAnimation);
         }
@@ -132,9 +132,9 @@ namespace Tiles
         public static DVAnimator InitSpriteSmart(DVTileWorld world, DVTile tile, DVRenderer dvRenderer, Sprite[] sprites,
             DVAnimatorDatum animatorDatum)
         {
-            var (animationDatum, animationFrameIndex) = GetSmartAnimation(world, tile.Row, tile.Column, world.GetLayer(tile.Layer),
+            var (animationDatum, animationIndex) = GetSmartAnimation(world, tile.Row, tile.Column, world.GetLayer(tile.Layer),
                 tile.Parameters, animatorDatum);
-            return AddSmartAnimator(world, tile, animatorDatum, dvRenderer, sprites, animationDatum, animationFrameIndex);
+            return AddSmartAnimator(world, tile, animatorDatum, dvRenderer, sprites, animationDatum, animationIndex);
         }
         private static void CalculateTRBL(DVTileWorld world, int row, int column, DVTileWorldLayer layer,
             DVTileParameters parameters, DVAnimatorDatum animatorDatum,
@@ -235,9 +235,9 @@ namespace Tiles
         {
             while (true)
             {
-                var ret = DVTileObjectAnimator.GetByAnimationId(animatorDatum.Animations, smartAnimation);
-                if (ret.Item1 != null)
-                    return ret;
+                var animation = DVTileObjectAnimator.GetByAnimationId(animatorDatum.Animations, smartAnimation);
+                if (animation.Item1 != null)
+                    return animation;
                 if (smartAnimation == SmartAnimation.NULL)
                     return (null, 0);
                 smartAnimation = GetSmartFallback(initialSmartAnimation);

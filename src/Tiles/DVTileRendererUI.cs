@@ -69,8 +69,8 @@ namespace Tiles
             var maskRectTransform = tilePart.AddComponent<RectTransform>();
             maskRectTransform.SetParent(transform, false);
 
-            var maskImage = tilePart.AddComponent<Mask>();
-            maskImage.showMaskGraphic = false;
+            var mask = tilePart.AddComponent<Mask>();
+            mask.showMaskGraphic = false;
 
             var colorImg = tilePart.AddComponent<Image>();
             colorImg.sprite = DVResources<Sprite>.LoadAll("Art/bg_tile_mask")[0];

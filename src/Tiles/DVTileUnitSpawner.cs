@@ -52,7 +52,7 @@ namespace Tiles
             UpdateSpawns(time + Time.deltaTime, false);
         }
 
-        public void UpdateSpawns(float deltaTime, bool editorDirty = false)
+        public void UpdateSpawns(float elapsedTime, bool editorDirty = false)
         {
             if(TileUnits.Count >= Tile.Properties.MaxSpawned)
             {
@@ -60,7 +60,7 @@ namespace Tiles
                 return;
             }
 
-            time = deltaTime;
+            time = elapsedTime;
             while (TileUnits.Count < Tile.Properties.MaxSpawned && time >= RequiredSpawnTime)
             {
                 time -= RequiredSpawnTime;

@@ -702,10 +702,10 @@ namespace Tiles
 
         private static Data.WorldTilePropertiesDatum AddTileProperties(DVTileProperties tileProperties, Data.WorldTilePropertiesData worldTilePropertiesData, int index)
         {
-            string prespectiveJSON = DVJson.ToJson(tileProperties);
+            string propertiesJson = DVJson.ToJson(tileProperties);
             Data.WorldTilePropertiesDatum result = null;
 
-            if (prespectiveJSON != "{}")
+            if (propertiesJson != "{}")
             {
                 result = new Data.WorldTilePropertiesDatum
                 {
@@ -751,9 +751,9 @@ namespace Tiles
 
             int index = 0;
 
-            for (int w = 0, width = layerStrings.Length; w < width; w++)
+            for (int layer = 0, layerCount = layerStrings.Length; layer < layerCount; layer++)
             {
-                string[] rowStrings = layerStrings[w].Split(',');
+                string[] tileIdStrings = layerStrings[layer].Split(',');
 
                 int j = 0;
 
@@ -764,7 +764,7 @@ namespace Tiles
                         int tileRow = HalfRows + row;
                         int tileColumn = HalfColumns + column;
 
-                        if (j >= rowStrings.Length)
+                        if (j >= tileIdStrings.Length)
                         {
                             DVConsole.LogError($"[{nameof(DVTileWorld)}] Failed to load World, CSV is invalid");
                             RemoveAll();
@@ -772,15 +772,15 @@ namespace Tiles
                             return;
                         }
 
-                        string tileIdString = rowStrings[j];
+                        string tileIdString = tileIdStrings[j];
 
                         if (!string.IsNullOrEmpty(tileIdString))
                         {
                             if (int.TryParse(tileIdString, out int tileId) && tileId > 0)
                             {
-                                PoolTileObject(tileRow, tileColumn, GetLayer(w));
+                                PoolTileObject(tileRow, tileColumn, GetLayer(layer));
 
-                                LoadCSVSetImpl(worldTilePropertiesData, index, tileRow, tileColumn, w, tileId);
+                                LoadCSVSetImpl(worldTilePropertiesData, index, tileRow, tileColumn, layer, tileId);
                             }
                             else
                             {
@@ -789,7 +789,7 @@ namespace Tiles
                         }
                         else if (fullRefresh)
                         {
-                            var worldLayer = GetLayer(w);
+                            var worldLayer = GetLayer(layer);
 
                             PoolTileObject(tileRow, tileColumn, worldLayer);
                             RemoveImpl(tileRow, tileColumn, worldLayer);

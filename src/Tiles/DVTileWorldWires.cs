@@ -142,13 +142,13 @@ namespace Tiles
                     continue;
                 }
 
-                var wiredByTilepropertiesSession = wiredByTile.PropertiesSession;
-                if (wiredByTilepropertiesSession.LastCalculatedCircuitSyncFrame == syncFrame)
+                var wiredByTilePropertiesSession = wiredByTile.PropertiesSession;
+                if (wiredByTilePropertiesSession.LastCalculatedCircuitSyncFrame == syncFrame)
                 {
                     continue;
                 }
 
-                wiredByTilepropertiesSession.LastCalculatedCircuitSyncFrame = syncFrame;
+                wiredByTilePropertiesSession.LastCalculatedCircuitSyncFrame = syncFrame;
                 CalculateDirtyCircuits(wiredByTile, syncFrame);
             }
         }
