@@ -90,9 +90,9 @@ namespace GameModes
 
         private static void OnDestroyRemovePlayerCorpses()
         {
-            foreach (PlayerCorpse player in PlayerCorpse.Corpses)
+            foreach (PlayerCorpse corpse in PlayerCorpse.Corpses)
             {
-                Destroy(player.gameObject);
+                Destroy(corpse.gameObject);
             }
         }
 
@@ -296,12 +296,12 @@ namespace GameModes
         {
             var worldTimeMessage = message.ReadMessage<WorldTimeMessage>();
 
-            var maxWorldTime = World.Time;
+            var worldTime = World.Time;
             var adjustedWorldTime = DVTileWorld.TimeFromMilliseconds(worldTimeMessage.time + ((int)client.Network.UDPClient.Time.Timestep - worldTimeMessage.netTime));
-            if (Mathf.Abs(adjustedWorldTime - maxWorldTime) > TimeThreshold)
+            if (Mathf.Abs(adjustedWorldTime - worldTime) > TimeThreshold)
             {
                 World.Time = adjustedWorldTime;
-                DVConsole.Log($"[{nameof(WorldMode)}] Time: {maxWorldTime:F1} -> {adjustedWorldTime:F1} ({adjustedWorldTime - maxWorldTime:F1})");
+                DVConsole.Log($"[{nameof(WorldMode)}] Time: {worldTime:F1} -> {adjustedWorldTime:F1} ({adjustedWorldTime - worldTime:F1})");
             }
 
             worldSyncWaitForWorldTime = false;
@@ -876,13 +876,13 @@ namespace GameModes
 
         public void OnLinearProjectileMessage(LinearProjectileMessage msg)
         {
-            var velocity = new Vector2(msg.x / 1000.0f, msg.y / 1000.0f);
+            var position = new Vector2(msg.x / 1000.0f, msg.y / 1000.0f);
             LinearProjectile.Spawn(World, WorldModeNetwork.LinearProjectilePool,
                 msg.id, msg.statEffectIds, msg.ownerId, msg.teamId,
-                velocity.x, velocity.y, msg.speed, msg.angle,
+                position.x, position.y, msg.speed, msg.angle,
                 msg.damage, msg.damageMultiplier, msg.projectiles, msg.projectilesPerAttackSpread,
                 msg.pierce, DVTileWorld.TimeFromMilliseconds(msg.time));
-            AudioManager.AddSFX("Weapons/" + (msg.id == 3 ? WeaponData.Get(4).Art : WeaponData.Get(msg.weaponId).Art) + "/Attack/").transform.position = velocity;
+            AudioManager.AddSFX("Weapons/" + (msg.id == 3 ? WeaponData.Get(4).Art : WeaponData.Get(msg.weaponId).Art) + "/Attack/").transform.position = position;
         }
 
         // Handles PlayerAbilityMessage

@@ -264,12 +264,12 @@ namespace GameModes
 			var ids = connections.Select(c => c.Id).ToList();
 			List<bool> areAFK = new List<bool>();
 
-			foreach (DVNConnection connection2 in connections)
+			foreach (DVNConnection otherConnection in connections)
 			{
 				bool isAFK = false;
-				if (PlayerServerControllers.TryGetValue(connection2, out var playerServerController2))
+				if (PlayerServerControllers.TryGetValue(otherConnection, out var otherPlayerServerController))
 				{
-					isAFK = playerServerController2.IsAFK;
+					isAFK = otherPlayerServerController.IsAFK;
 				}
 				else
 				{
@@ -327,15 +327,15 @@ namespace GameModes
 			PlayerUnitServer playerUnitServer
 			)
 		{
-			var o = new GameObject("Weapon");
-			var weapon = o.AddComponent<ShootingWeaponServer>();
+			var weaponObject = new GameObject("Weapon");
+			var weapon = weaponObject.AddComponent<ShootingWeaponServer>();
 			weapon.Init(MatchServer, World, controller);
 			weapon.Init(playerUnitServer, WorldModeNetwork);
 			if (MatchServer.MatchDatum.WorldDatum.IsShooter)
 			{
 				weapon.Init(WeaponData.Get(0), 0);
 			}
-			o.transform.SetParent(controller.PlayerNetwork.transform, false);
+			weaponObject.transform.SetParent(controller.PlayerNetwork.transform, false);
 			weapon.Attacked += () =>
 			{
 				UserStatEvents.Invoke(UserStatEvents.ProjectileShot, controller);

@@ -146,12 +146,12 @@ namespace GameModes.UI
         {
             var gridSize = grid.sizeDelta;
 
-            var dh = (int) (gridSize.x / 2 / 32);
-            var dv = (int) (gridSize.y / 2 / 32);
+            var halfColumns = (int) (gridSize.x / 2 / 32);
+            var halfRows = (int) (gridSize.y / 2 / 32);
 
-            var t = cam.transform.position;
+            var cameraPosition = cam.transform.position;
 
-            grid.transform.position = new Vector2(t.x - .5f - dh + t.x * -32 % size / 32, t.y - .5f - dv + t.y * -32 % size / 32);
+            grid.transform.position = new Vector2(cameraPosition.x - .5f - halfColumns + cameraPosition.x * -32 % size / 32, cameraPosition.y - .5f - halfRows + cameraPosition.y * -32 % size / 32);
         }
 
         public void UpdateTool(int row, int column)
@@ -259,10 +259,10 @@ namespace GameModes.UI
             var diff = new Vector2(Mathf.Abs(mousePosition.x - selectDown.x), Mathf.Abs(mousePosition.y - selectDown.y));
             var dir = new Vector2(selectDown.x < mousePosition.x ? 1 : -1, selectDown.y < mousePosition.y ? 1 : -1);
 
-            var p0 = cam.ScreenToWorldPoint(new Vector2(selectDown.x + diff.x / 2 * dir.x, selectDown.y + diff.y / 2 * dir.y));
+            var center = cam.ScreenToWorldPoint(new Vector2(selectDown.x + diff.x / 2 * dir.x, selectDown.y + diff.y / 2 * dir.y));
 
             TileSelector.sizeDelta = diff / (float) DVCamera2D.Instance.Scale;
-            TileSelector.transform.position = new Vector2(p0.x, p0.y);
+            TileSelector.transform.position = new Vector2(center.x, center.y);
         }
 
         public void ToggleTool(EditTool editTool, bool value = true)
@@ -341,22 +341,22 @@ namespace GameModes.UI
         {
             var size = 6;
             QuickTileUIs = new QuickTileUI[size];
-            var r0 = tileToggle.GetComponent<QuickTileUI>();
-            QuickTileUIs[0] = r0;
+            var firstQuickTileUI = tileToggle.GetComponent<QuickTileUI>();
+            QuickTileUIs[0] = firstQuickTileUI;
 
             for (var i = 1; i < size; i++)
             {
-                var go = Instantiate(quickTileResource, quickTilesHolder);
-                var r = go.GetComponent<QuickTileUI>();
-                r.badgeText.text = $"{i + 1}";
+                var quickTileObject = Instantiate(quickTileResource, quickTilesHolder);
+                var quickTileUI = quickTileObject.GetComponent<QuickTileUI>();
+                quickTileUI.badgeText.text = $"{i + 1}";
 
-                QuickTileUIs[i] = r;
-                r.button.onClick.AddListener(() =>
+                QuickTileUIs[i] = quickTileUI;
+                quickTileUI.button.onClick.AddListener(() =>
                 {
-                    var t = r.tileRendererUI;
-                    if (t.Parameters != null)
+                    var tileRendererUI = quickTileUI.tileRendererUI;
+                    if (tileRendererUI.Parameters != null)
                     {
-                        tools.SelectTile(t.Parameters, t.Properties);
+                        tools.SelectTile(tileRendererUI.Parameters, tileRendererUI.Properties);
                     }
                 });
             }
@@ -366,10 +366,10 @@ namespace GameModes.UI
         {
             for (int i = 0, n = QuickTileUIs.Length; i < n; i++)
             {
-                var q = QuickTileUIs[i];
-                q.tileRendererUI.Parameters = null;
-                q.tileRendererUI.Properties = null;
-                q.propertiesChangedBadge.SetActive(false);
+                var quickTileUI = QuickTileUIs[i];
+                quickTileUI.tileRendererUI.Parameters = null;
+                quickTileUI.tileRendererUI.Properties = null;
+                quickTileUI.propertiesChangedBadge.SetActive(false);
             }
         }
 
@@ -660,12 +660,12 @@ namespace GameModes.UI
             {
                 for (int i = QuickTileUIs.Length - 1; i >= 1; i--)
                 {
-                    var t = QuickTileUIs[i - 1].tileRendererUI;
-                    var t1 = QuickTileUIs[i].tileRendererUI;
-                    if (t.Parameters != null)
+                    var previousTileRendererUI = QuickTileUIs[i - 1].tileRendererUI;
+                    var nextTileRendererUI = QuickTileUIs[i].tileRendererUI;
+                    if (previousTileRendererUI.Parameters != null)
                     {
-                        SwapQuickTiles(t, t1);
-                        t1.gameObject.SetActive(true);
+                        SwapQuickTiles(previousTileRendererUI, nextTileRendererUI);
+                        nextTileRendererUI.gameObject.SetActive(true);
                     }
                 }
 
@@ -676,8 +676,8 @@ namespace GameModes.UI
 
             for (int i = QuickTileUIs.Length - 1; i >= 0; i--)
             {
-                var t0 = QuickTileUIs[i];
-                t0.propertiesChangedBadge.SetActive(t0.tileRendererUI.Properties != null);
+                var quickTileUI = QuickTileUIs[i];
+                quickTileUI.propertiesChangedBadge.SetActive(quickTileUI.tileRendererUI.Properties != null);
             }
         }
 
@@ -778,11 +778,11 @@ namespace GameModes.UI
             ToggleSettings(!settings.activeInHierarchy);
         }
 
-        private void ToggleSettings(bool b)
+        private void ToggleSettings(bool active)
         {
             tools.EditorMode.WorldMode.LoadBackground(tools.World.WorldDatum.BackgroundId);
 
-            if (b)
+            if (active)
             {
                 settingsNameInputField.text = tools.World.WorldDatum.Name;
                 settingsStatusToggle.isOn = tools.World.WorldDatum.Status == WorldDatumStatus.Public;
@@ -792,7 +792,7 @@ namespace GameModes.UI
                 settingsResetScoresToggle.gameObject.SetActive(tools.World.WorldDatum.Mode == WorldDatumMode.Runner);
             }
 
-            settings.SetActive(b);
+            settings.SetActive(active);
         }
 
         private void OnSave()
