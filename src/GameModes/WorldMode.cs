@@ -668,9 +668,7 @@ namespace GameModes
 
         private void OrderPlayers()
         {
-            List<Player> list = Players.Values.ToList();
-
-            var orderedPlayers = list
+            var orderedPlayers = Players.Values
                 .OrderBy(p => p.PlayerNetwork.Id == PlayerController.PlayerNetwork.Id)
                 .ThenBy(p => p.PlayerNetwork.Id)
                 .ToList();

@@ -122,11 +122,10 @@ namespace Tiles
             if (frame >= 0 && !skipMaskFrames.Contains(frame))
             {
                 var sprite = sprites[frame];
-                var texture = new Texture2D(32, 32, TextureFormat.ARGB32, false)
+                var texture2D = new Texture2D(32, 32, TextureFormat.ARGB32, false)
                 {
                     filterMode = FilterMode.Point
                 };
-                var texture2D = texture;
                 texture2D.SetPixels(sprite.texture.GetPixels((int) sprite.textureRect.x, (int) sprite.textureRect.y, 32, 32));
                 texture2D.Apply(false, true);
                 (ownMaterial = SpriteRenderer.material).SetTexture(shaderMaskTexture, maskTexture = texture2D);

@@ -261,7 +261,7 @@ namespace GameModes.UI
 
             var center = cam.ScreenToWorldPoint(new Vector2(selectDown.x + diff.x / 2 * dir.x, selectDown.y + diff.y / 2 * dir.y));
 
-            TileSelector.sizeDelta = diff / (float) DVCamera2D.Instance.Scale;
+            TileSelector.sizeDelta = diff / DVCamera2D.Instance.Scale;
             TileSelector.transform.position = new Vector2(center.x, center.y);
         }
 
@@ -459,7 +459,7 @@ namespace GameModes.UI
             tools.World.WorldDatum.Name = settingsNameInputField.text;
             tools.World.WorldDatum.Status = settingsStatusToggle.isOn ? WorldDatumStatus.Public : WorldDatumStatus.Private;
             tools.World.WorldDatum.BackgroundId = backgroundDropdown.value + 1;
-            tools.World.WorldDatum.Mode = (WorldDatumMode) (byte) worldModeDropdown.value;
+            tools.World.WorldDatum.Mode = (WorldDatumMode) worldModeDropdown.value;
 
             if (settingsResetScoresToggle.isOn)
             {
