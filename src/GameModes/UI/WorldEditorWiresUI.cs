@@ -103,9 +103,9 @@ namespace GameModes.UI
 			var angle = Mathf.Atan2(to.Row - from.Row, to.Column - from.Column) * 180f / Mathf.PI;
 			go.transform.localRotation = Quaternion.Euler(0.0f, 0.0f, angle);
 
-			var sprite = go.GetComponent<SpriteRenderer>();
-			sprite.size = new Vector2(Vector2.Distance(new Vector2(from.Column, from.Row), new Vector2(to.Column, to.Row)), sprite.size.y);
-			sprite.color = color;
+			var spriteRenderer = go.GetComponent<SpriteRenderer>();
+			spriteRenderer.size = new Vector2(Vector2.Distance(new Vector2(from.Column, from.Row), new Vector2(to.Column, to.Row)), spriteRenderer.size.y);
+			spriteRenderer.color = color;
 
 			go.transform.position = new Vector2(from.Column, from.Row);
 		}
