@@ -200,12 +200,12 @@ namespace GameModes
 
 		private void SaveUserStats(PlayerServerController controller)
 		{
-			var userAuthDatumHolder = MainServerClientToMasterServer.UserAuthDatumHolder.Auths;
-			foreach (KeyValuePair<string, UserAuthDatum> pair in userAuthDatumHolder)
+			var auths = MainServerClientToMasterServer.UserAuthDatumHolder.Auths;
+			foreach (KeyValuePair<string, UserAuthDatum> pair in auths)
 			{
 				if (pair.Value.Connection == controller.Connection)
 				{
-					userAuthDatumHolder.Remove(pair.Key);
+					auths.Remove(pair.Key);
 					var userDatum = pair.Value.UserDatum;
 					if (userDatum != null)
 					{
