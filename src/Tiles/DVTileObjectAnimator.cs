@@ -114,19 +114,18 @@ namespace Tiles
         private void AddSpriteMask()
         {
             var sprites = DVResources<Sprite>.LoadAll("Art/bg_tile_mask");
-            var animjson = GameData.Instance.BackgroundMaskAnimator;
-            var j = DVTileObjectSmart.GetSmartAnimation(World, Tile.Row, Tile.Column, World.GetLayer(Tile.Layer), new DVTileParameters() { ForceMerge = true }, animjson).Item1;
-            var aminator = DVTileObjectSmart.CreateAndPlayAnimator(World, animjson, null, sprites, j, animationFrameIndex: -1);
-            aminator.UpdateDirtyRandomFrame();
-            var frame = aminator.Frame;
+            var maskAnimatorDatum = GameData.Instance.BackgroundMaskAnimator;
+            var animationDatum = DVTileObjectSmart.GetSmartAnimation(World, Tile.Row, Tile.Column, World.GetLayer(Tile.Layer), new DVTileParameters() { ForceMerge = true }, maskAnimatorDatum).Item1;
+            var animator = DVTileObjectSmart.CreateAndPlayAnimator(World, maskAnimatorDatum, null, sprites, animationDatum, animationFrameIndex: -1);
+            animator.UpdateDirtyRandomFrame();
+            var frame = animator.Frame;
             if (frame >= 0 && !skipMaskFrames.Contains(frame))
             {
                 var sprite = sprites[frame];
-                var texture = new Texture2D(32, 32, TextureFormat.ARGB32, false)
+                var texture2D = new Texture2D(32, 32, TextureFormat.ARGB32, false)
                 {
                     filterMode = FilterMode.Point
                 };
-                var texture2D = texture;
                 texture2D.SetPixels(sprite.texture.GetPixels((int) sprite.textureRect.x, (int) sprite.textureRect.y, 32, 32));
                 texture2D.Apply(false, true);
                 (ownMaterial = SpriteRenderer.material).SetTexture(shaderMaskTexture, maskTexture = texture2D);

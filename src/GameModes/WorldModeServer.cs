@@ -200,12 +200,12 @@ namespace GameModes
 
 		private void SaveUserStats(PlayerServerController controller)
 		{
-			var userAuthDatumHolder = MainServerClientToMasterServer.UserAuthDatumHolder.Auths;
-			foreach (KeyValuePair<string, UserAuthDatum> pair in userAuthDatumHolder)
+			var auths = MainServerClientToMasterServer.UserAuthDatumHolder.Auths;
+			foreach (KeyValuePair<string, UserAuthDatum> pair in auths)
 			{
 				if (pair.Value.Connection == controller.Connection)
 				{
-					userAuthDatumHolder.Remove(pair.Key);
+					auths.Remove(pair.Key);
 					var userDatum = pair.Value.UserDatum;
 					if (userDatum != null)
 					{
@@ -264,12 +264,12 @@ namespace GameModes
 			var ids = connections.Select(c => c.Id).ToList();
 			List<bool> areAFK = new List<bool>();
 
-			foreach (DVNConnection connection2 in connections)
+			foreach (DVNConnection otherConnection in connections)
 			{
 				bool isAFK = false;
-				if (PlayerServerControllers.TryGetValue(connection2, out var playerServerController2))
+				if (PlayerServerControllers.TryGetValue(otherConnection, out var otherPlayerServerController))
 				{
-					isAFK = playerServerController2.IsAFK;
+					isAFK = otherPlayerServerController.IsAFK;
 				}
 				else
 				{
@@ -327,15 +327,15 @@ namespace GameModes
 			PlayerUnitServer playerUnitServer
 			)
 		{
-			var o = new GameObject("Weapon");
-			var weapon = o.AddComponent<ShootingWeaponServer>();
+			var weaponObject = new GameObject("Weapon");
+			var weapon = weaponObject.AddComponent<ShootingWeaponServer>();
 			weapon.Init(MatchServer, World, controller);
 			weapon.Init(playerUnitServer, WorldModeNetwork);
 			if (MatchServer.MatchDatum.WorldDatum.IsShooter)
 			{
 				weapon.Init(WeaponData.Get(0), 0);
 			}
-			o.transform.SetParent(controller.PlayerNetwork.transform, false);
+			weaponObject.transform.SetParent(controller.PlayerNetwork.transform, false);
 			weapon.Attacked += () =>
 			{
 				UserStatEvents.Invoke(UserStatEvents.ProjectileShot, controller);
@@ -536,7 +536,7 @@ namespace GameModes
 		{
 			WorldSyncMessage msg = message.ReadMessage<WorldSyncMessage>();
 			var ids = msg.ids;
-			msg.ids = msg.syncKinds.Select((kind, i) => kind != 7 && kind != 8 ? connection.Id : i < ids?.Length ? ids[i] : 0).ToArray();
+			msg.ids = msg.syncKinds.Select((kind, i) => kind != (int)WorldSyncKind.TileUnitAlive && kind != (int)WorldSyncKind.SpawnerSpawnTileUnit ? connection.Id : i < ids?.Length ? ids[i] : 0).ToArray();
 			PlayerServerControllers.TryGetValue(connection, out PlayerServerController playerServerController);
 			if (playerServerController != null)
 			{
@@ -565,57 +565,57 @@ namespace GameModes
 				worldSyncHistories.Add(worldSyncHistory);
 				switch (msg.syncKinds[i])
 				{ //Type
-					case 0:
+					case (int)WorldSyncKind.Interact:
 						{ //Interact
 							WorldSyncInteract(msg, i, worldSyncHistory);
 							break;
 						}
-					case 1:
+					case (int)WorldSyncKind.PickupPowerup:
 						{ //Pickup Powerup
 							WorldSyncPickupPowerup(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 2:
+					case (int)WorldSyncKind.PickupWeapon:
 						{ //Pickup Weapon
 							WorldSyncPickupWeapon(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 3:
+					case (int)WorldSyncKind.PickupCoin:
 						{ //Pickup Coin
 							WorldSyncPickupCoin(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 4:
+					case (int)WorldSyncKind.PickupExperience:
 						{ //Pickup Experience
 							WorldSyncPickupExperience(msg, playerServerController, i, worldSyncHistory);
 							break;
 						}
-					case 5:
+					case (int)WorldSyncKind.SpawnTile:
 						{ //Spawn Tile
 							WorldSyncSpawnTile(msg, i, worldSyncHistory);
 							break;
 						}
-					case 6:
+					case (int)WorldSyncKind.PickupCheckpoint:
 						{ //Pickup Checkpoint
 							WorldSyncPickupCheckpoint(msg, playerServerController, i);
 							break;
 						}
-					case 7:
+					case (int)WorldSyncKind.TileUnitAlive:
 						{ // TileUnitAlive
 							WorldSyncTileUnitAlive(msg, i, worldSyncHistory);
 							break;
 						}
-					case 8:
+					case (int)WorldSyncKind.SpawnerSpawnTileUnit:
 						{ // SpawnerSpawnTileUnit
 							WorldSyncSpawnerSpawnTileUnit(msg, i, worldSyncHistory);
 							break;
 						}
-					case 9:
+					case (int)WorldSyncKind.RemoveBuff:
 						{ // RemoveBuff
 							WorldSyncRemoveBuff(msg, playerServerController, i);
 							break;
 						}
-					case 10:
+					case (int)WorldSyncKind.PickupFinish:
 						{ // Pickup Finish
 							WorldSyncPickupFinish(msg, playerServerController, i);
 							break;
