@@ -381,9 +381,9 @@ namespace Units
             }
 
             syncTime += Time.deltaTime;
-            while (syncTime >= 0.016666668f)
+            while (syncTime >= DVTileWorld.SyncRate)
             {
-                syncTime -= 0.016666668f;
+                syncTime -= DVTileWorld.SyncRate;
                 Sync();
             }
 
@@ -407,7 +407,7 @@ namespace Units
                 lastKeyTime = Time.time;
                 IsAFK = false;
             }
-            else if (Time.time - lastKeyTime > 60)
+            else if (Time.time - lastKeyTime > AFKThreshold)
             {
                 IsAFK = true;
             }

@@ -324,7 +324,7 @@ namespace Units {
         }
 
         protected void Move(UnitMovementSnapshot snapshot) {
-            Move(snapshot, 1f / 60f);
+            Move(snapshot, DVTileWorld.SyncRate);
         }
 
         private void Move() {
