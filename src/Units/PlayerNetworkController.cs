@@ -578,7 +578,7 @@ namespace Units {
                 ClampVelocityDeltaY(30f);
                 Controller.Move(VelocityDelta * DeltaTime, UnitInput.Down);
 
-                if(movesApplied % AFKThreshold == 0 && IsPlayerOutsideWorld()) {
+                if(movesApplied % 60 == 0 && IsPlayerOutsideWorld()) {
                     PlayerUnitNetwork.Kill(new HealthTick {
                         Source = "Out of World"
                     });

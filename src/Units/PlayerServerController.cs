@@ -265,12 +265,12 @@ namespace Units
                     UserStatsSession.Coins += 2;
                     userStatsGameModeSession.CoinsGainedKillstreak += 2;
 
-                    UserStatsSession.Experience += DropChanceMultiplier;
-                    userStatsGameModeSession.ExperienceGainedKillstreak += DropChanceMultiplier;
+                    UserStatsSession.Experience += 10;
+                    userStatsGameModeSession.ExperienceGainedKillstreak += 10;
                     break;
                 case 10:
-                    UserStatsSession.Coins += DropChanceMultiplier;
-                    userStatsGameModeSession.CoinsGainedKillstreak += DropChanceMultiplier;
+                    UserStatsSession.Coins += 10;
+                    userStatsGameModeSession.CoinsGainedKillstreak += 10;
 
                     UserStatsSession.Experience += 50;
                     userStatsGameModeSession.ExperienceGainedKillstreak += 50;
@@ -324,7 +324,7 @@ namespace Units
 
         public void TryDropItem(float chance, string source)
         {
-            WorldModeServer.MatchServer.TryDropItem(this, chance * 10, source);
+            WorldModeServer.MatchServer.TryDropItem(this, chance * DropChanceMultiplier, source);
         }
     }
 }
