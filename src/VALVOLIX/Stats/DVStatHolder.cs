@@ -49,8 +49,8 @@ namespace VALVOLIX.Stats
             ModifierAnimatorInit = animator => { ModifierAnimators.Add(animator); };
             ModifierAnimatorEnd = animator => { ModifierAnimators.Remove(animator); };
 
-            ModifierParticlesInit = animator => { ModifierParticles.Add(animator); };
-            ModifierParticlesEnd = animator => { ModifierParticles.Remove(animator); };
+            ModifierParticlesInit = particles => { ModifierParticles.Add(particles); };
+            ModifierParticlesEnd = particles => { ModifierParticles.Remove(particles); };
 
             ApplyDamageImpl = (statHolder, value, modifier, isHeal, isPercentageCurrent) =>
             {

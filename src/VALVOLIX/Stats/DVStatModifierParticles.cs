@@ -43,10 +43,10 @@ namespace VALVOLIX.Stats
 
             var go = Pool.Get();
 
-            var characterDecalsAnimator = go.GetComponent<DVStatModifierParticles>();
-            characterDecalsAnimator.Init(modifier);
+            var modifierParticles = go.GetComponent<DVStatModifierParticles>();
+            modifierParticles.Init(modifier);
 
-            return characterDecalsAnimator;
+            return modifierParticles;
         }
 
         private void Init(DVStatModifier modifier)

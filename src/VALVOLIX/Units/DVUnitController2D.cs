@@ -79,10 +79,10 @@ namespace VALVOLIX.Units {
 
 			for (int i = 0; i < TotalHorizontalRays; i++) {
 				Vector2 ray = new Vector2(rayOrigin.x, rayOrigin.y + i * verticalDistanceBetweenRays);
-				var platformTileLayerMask = this.tileLayerMask & ~this.platformTileLayerMask;
+				var nonPlatformTileLayerMask = this.tileLayerMask & ~this.platformTileLayerMask;
                 RaycastHitsLength = (i == 0 && !ignorePlatforms && deltaMovement.y <= 0) ? 
 							Physics2D.RaycastNonAlloc(ray, rayDirection, RaycastHits, rayDistance, this.tileLayerMask) :
-							Physics2D.RaycastNonAlloc(ray, rayDirection, RaycastHits, rayDistance, platformTileLayerMask);
+							Physics2D.RaycastNonAlloc(ray, rayDirection, RaycastHits, rayDistance, nonPlatformTileLayerMask);
 				
 				bool reachedSkin = false;
                 for (int j = 0, hitLength = RaycastHitsLength; j < hitLength; j++) {
