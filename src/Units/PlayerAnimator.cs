@@ -83,48 +83,48 @@ public class PlayerAnimator : MonoBehaviour
         playerAnimatorMasks.Clear();
 
         // Order is Important
-        var apa = Data.PlayerDatum.Instance.Animators;
+        var animators = Data.PlayerDatum.Instance.Animators;
 
         // Init Skin
         SkinLegsBAnimator = AddPart(Data.ApparelSlot.legs, apparelDatum.Skin,
             Data.ApparelSlot.skin.ToString(),
-            apa.LegsB,
+            animators.LegsB,
             "legs_b");
         LegsBAnimator = AddPart(Data.ApparelSlot.legs, apparelDatum.Legs,
-            apa.LegsB, "legs_b");
+            animators.LegsB, "legs_b");
         FeetBAnimator = AddPart(Data.ApparelSlot.feet, apparelDatum.Feet,
-            apa.LegsB, "feet_b");
+            animators.LegsB, "feet_b");
 
         SkinTorsoBAnimator = AddPart(Data.ApparelSlot.torso, apparelDatum.Skin,
             Data.ApparelSlot.skin.ToString(),
-            apa.TorsoB,
+            animators.TorsoB,
             "torso_b");
         TorsoBAnimator = AddPart(Data.ApparelSlot.torso, apparelDatum.Torso,
-            apa.TorsoB, "torso_b");
+            animators.TorsoB, "torso_b");
 
 
         SkinHeadAnimator = AddPart(Data.ApparelSlot.head, apparelDatum.Skin,
             Data.ApparelSlot.skin.ToString(),
-            apa.Head);
-        HeadAnimator = AddPart(Data.ApparelSlot.head, apparelDatum.Head, apa.Head);
+            animators.Head);
+        HeadAnimator = AddPart(Data.ApparelSlot.head, apparelDatum.Head, animators.Head);
         FaceAccessoryAnimator =
-            AddPart(Data.ApparelSlot.face_accessory, apparelDatum.FaceAccessory, apa.Head);
+            AddPart(Data.ApparelSlot.face_accessory, apparelDatum.FaceAccessory, animators.Head);
         HeadAccessoryAnimator =
-            AddPart(Data.ApparelSlot.head_accessory, apparelDatum.HeadAccessory, apa.Head);
+            AddPart(Data.ApparelSlot.head_accessory, apparelDatum.HeadAccessory, animators.Head);
         SkinLegsAnimator = AddPart(Data.ApparelSlot.legs, apparelDatum.Skin,
             Data.ApparelSlot.skin.ToString(),
-            apa.Legs);
-        LegsAnimator = AddPart(Data.ApparelSlot.legs, apparelDatum.Legs, apa.Legs);
-        FeetAnimator = AddPart(Data.ApparelSlot.feet, apparelDatum.Feet, apa.Legs);
+            animators.Legs);
+        LegsAnimator = AddPart(Data.ApparelSlot.legs, apparelDatum.Legs, animators.Legs);
+        FeetAnimator = AddPart(Data.ApparelSlot.feet, apparelDatum.Feet, animators.Legs);
 
         SkinTorsoAnimator = AddPart(Data.ApparelSlot.torso, apparelDatum.Skin,
             Data.ApparelSlot.skin.ToString(),
-            apa.Torso);
-        TorsoAnimator = AddPart(Data.ApparelSlot.torso, apparelDatum.Torso, apa.Torso);
+            animators.Torso);
+        TorsoAnimator = AddPart(Data.ApparelSlot.torso, apparelDatum.Torso, animators.Torso);
 
         // Init flipped
-        HeadFAnimator = AddPart(Data.ApparelSlot.head_f, apparelDatum.Head, apa.Head, "head_f", "_f");
-        FaceAccessoryFAnimator = AddPart(Data.ApparelSlot.face_accessory_f, apparelDatum.FaceAccessory, apa.Head,
+        HeadFAnimator = AddPart(Data.ApparelSlot.head_f, apparelDatum.Head, animators.Head, "head_f", "_f");
+        FaceAccessoryFAnimator = AddPart(Data.ApparelSlot.face_accessory_f, apparelDatum.FaceAccessory, animators.Head,
             "face_accessory_f", "_f");
         if (HeadFAnimator is not null && HeadAnimator is not null &&
             playerAnimatorMasks.TryGetValue(HeadAnimator.DVRenderer, out var playerAnimatorMask))

@@ -107,12 +107,12 @@ namespace Units
 
         public override List<DVStatEffect> AddStatEffect(DVStatEffectDatum datum, int ownerId, System.Action<DVStatEffect> statEffectAction, float startTime)
         {
-            var list = base.AddStatEffect(datum, ownerId, statEffectAction, startTime);
+            var statEffects = base.AddStatEffect(datum, ownerId, statEffectAction, startTime);
             var dvStatEffects = new DVStatEffects(datum, startTime);
 
-            foreach (var item in list)
+            foreach (var statEffect in statEffects)
             {
-                dvStatEffects.AssignStatEffect(this, item);
+                dvStatEffects.AssignStatEffect(this, statEffect);
             }
 
             if (worldMode.PlayerController.PlayerNetwork.Id == player.PlayerNetwork.Id)
@@ -120,7 +120,7 @@ namespace Units
                 worldMode.BuffsUI.AddBuffIconFromModifiers(dvStatEffects, datum);
             }
             
-            return list;
+            return statEffects;
         }
 
         protected override void ApplyHealth(DVStatHolder statHolder, float value)

@@ -62,10 +62,10 @@ namespace Units {
 		}
 
 		public static DVStatEffectDatum GetRandom(string weapon) {
-			var list = DVStatEffectData.Instance.StatEffects.Where(statEffect =>
+			var powerups = DVStatEffectData.Instance.StatEffects.Where(statEffect =>
 				statEffect.Kind == DVStatEffectKind.powerup && (weapon != null || statEffect.Modifiers.Any(m => m.GetTargets.Any(target => target != DVStatModifierTarget.weapon)))).ToList();
 
-			return list[Random.Range(0, list.Count)];
+			return powerups[Random.Range(0, powerups.Count)];
 		}
 	}
 }
