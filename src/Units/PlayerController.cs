@@ -731,24 +731,24 @@ namespace Units
             {
                 if (tile.Properties.Wires is {Count: > 0})
                 {
-                    var linkedWirePortals = tile.Properties.Wires.Select(position => World.Get(position)).Where(linkedPortal => linkedPortal != null && linkedPortal.Parameters.Effect == tile.Parameters.Effect).ToList();
+                    var linkedWireDoors = tile.Properties.Wires.Select(position => World.Get(position)).Where(linkedDoor => linkedDoor != null && linkedDoor.Parameters.Effect == tile.Parameters.Effect).ToList();
 
-                    if (linkedWirePortals.Count > 0)
+                    if (linkedWireDoors.Count > 0)
                     {
                         ChannelInteract(tile, syncFrame, () =>
                         {
-                            transform.position = linkedWirePortals[UnityEngine.Random.Range(0, linkedWirePortals.Count)].Position.AsVector2;
+                            transform.position = linkedWireDoors[UnityEngine.Random.Range(0, linkedWireDoors.Count)].Position.AsVector2;
                         });
                     }
                 }
                 else if ((tile.PropertiesSession.WiredBy ?? new List<DVTilePosition>()).Count > 0)
                 {
-                    var linkedWiredByPortals = tile.PropertiesSession.WiredBy.Select(position => World.Get(position)).Where(linkedPortal => linkedPortal != null && linkedPortal.Parameters.Effect == tile.Parameters.Effect).ToList();
-                    if (linkedWiredByPortals.Count > 0)
+                    var linkedWiredByDoors = tile.PropertiesSession.WiredBy.Select(position => World.Get(position)).Where(linkedDoor => linkedDoor != null && linkedDoor.Parameters.Effect == tile.Parameters.Effect).ToList();
+                    if (linkedWiredByDoors.Count > 0)
                     {
                         ChannelInteract(tile, syncFrame, () =>
                         {
-                            transform.position = linkedWiredByPortals[UnityEngine.Random.Range(0, linkedWiredByPortals.Count)].Position.AsVector2;
+                            transform.position = linkedWiredByDoors[UnityEngine.Random.Range(0, linkedWiredByDoors.Count)].Position.AsVector2;
                         });
                     }
                 }
