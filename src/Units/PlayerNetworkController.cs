@@ -417,7 +417,7 @@ namespace Units {
             VerticalAcceleration = Mathf.Clamp(UpAccelerationStep - DownAccelerationStep, -AccelerationSteps, AccelerationSteps) / (float)AccelerationSteps;
         }
         private int FastAcceleration(int accelerationStep) {
-            return Mathf.CeilToInt((((float)AccelerationSteps - accelerationStep) * 0.2f));
+            return Mathf.CeilToInt(((AccelerationSteps - accelerationStep) * 0.2f));
         }
 
         private float Sprint(float staminaConsumption, float acceleration) {
