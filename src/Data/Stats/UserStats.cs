@@ -24,7 +24,7 @@ namespace Data.Stats
         [JsonProperty("lobby_last_checkpoint")] public int? LobbyLastCheckpoint { get; set; }
         [JsonProperty("lobby_last_weapon")] public int? LobbyLastWeapon { get; set; }
 
-        // Level curve (nothing in the game fixes it): level L (0-based) needs 50·L·(L+1) experience in total.
+        // Level curve: level L (0-based) needs 50·L·(L+1) experience in total.
         public static int GetExpForLevel(int level)
         {
             return 50 * level * (level + 1);
