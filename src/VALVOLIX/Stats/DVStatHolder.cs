@@ -132,14 +132,14 @@ namespace VALVOLIX.Stats
 
         private bool CanApplyStack(DVStatEffect statEffect)
         {
-            if (!statEffectStacks.TryGetValue(statEffect.Datum.Id, out var list))
+            if (!statEffectStacks.TryGetValue(statEffect.Datum.Id, out var stack))
             {
-                statEffectStacks.Add(statEffect.Datum.Id, list = new List<DVStatEffect>());
+                statEffectStacks.Add(statEffect.Datum.Id, stack = new List<DVStatEffect>());
             }
 
-            list.Add(statEffect);
+            stack.Add(statEffect);
 
-            return statEffect.Datum.Stacks >= list.Count;
+            return statEffect.Datum.Stacks >= stack.Count;
         }
 
         private void UpdateRemoveStatEffects()
