@@ -324,7 +324,7 @@ namespace Units {
         }
 
         protected void Move(UnitMovementSnapshot snapshot) {
-            Move(snapshot, 1f / 60f);
+            Move(snapshot, DVTileWorld.SyncRate);
         }
 
         private void Move() {
@@ -417,7 +417,7 @@ namespace Units {
             VerticalAcceleration = Mathf.Clamp(UpAccelerationStep - DownAccelerationStep, -AccelerationSteps, AccelerationSteps) / (float)AccelerationSteps;
         }
         private int FastAcceleration(int accelerationStep) {
-            return Mathf.CeilToInt((((float)AccelerationSteps - accelerationStep) * 0.2f));
+            return Mathf.CeilToInt(((AccelerationSteps - accelerationStep) * 0.2f));
         }
 
         private float Sprint(float staminaConsumption, float acceleration) {
@@ -578,7 +578,7 @@ namespace Units {
                 ClampVelocityDeltaY(30f);
                 Controller.Move(VelocityDelta * DeltaTime, UnitInput.Down);
 
-                if(movesApplied % AFKThreshold == 0 && IsPlayerOutsideWorld()) {
+                if(movesApplied % 60 == 0 && IsPlayerOutsideWorld()) {
                     PlayerUnitNetwork.Kill(new HealthTick {
                         Source = "Out of World"
                     });
