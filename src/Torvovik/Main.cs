@@ -74,18 +74,18 @@ namespace Torvovik
             Locale.Add("GAME_VERSION", Application.version + " alpha");
 
             DVN = GetComponent<DVNManager>();
-            if (!DVCL.AsDictionary.TryGetValue("--dvn-address", out string dvnAddress))
+            if (!DVCL.AsDictionary.TryGetValue(DVCLArg.DVN_ADDRESS, out string dvnAddress))
             {
                 dvnAddress = DefaultDVNAddress;
             }
             DVNManager.Init(DVN, dvnAddress);
-            if (DVCL.AsDictionary.TryGetValue("--dvdb-address", out string dvnDBAddress))
+            if (DVCL.AsDictionary.TryGetValue(DVCLArg.DVDB_ADDRESS, out string dvnDBAddress))
             {
                 DVDBManager.DB_ADDRESS = dvnDBAddress;
                 DVConsole.Log("[Main] DVDB Address changed to: " + dvnDBAddress);
             }
 
-            if (DVCL.TryGetValueAndIntParse("--master-server-port", out int dvnMasterServerPort))
+            if (DVCL.TryGetValueAndIntParse(DVCLArg.MASTER_SERVER_PORT, out int dvnMasterServerPort))
             {
                 MasterServerPort = dvnMasterServerPort;
             }
@@ -171,7 +171,7 @@ namespace Torvovik
 
             Data.GameData.FromJson(Data.GameData.GetJsonFromFile(), true);
 
-            if (DVCL.AsDictionary.TryGetValue("--sqlx-server-port", out string sqlxServerPort) == true && int.TryParse(sqlxServerPort, out int sqlxServerPortInt) == true)
+            if (DVCL.AsDictionary.TryGetValue(DVCLArg.SERVER_PORT, out string sqlxServerPort) == true && int.TryParse(sqlxServerPort, out int sqlxServerPortInt) == true)
             {
                 MainServerClientToMasterServer = new MainServerClientToMasterServer();
                 MainServerClientToMasterServer.Init(MasterServerPort, sqlxServerPortInt);

@@ -12,8 +12,8 @@ namespace Torvovik
         {
             Dictionary<string, string> commandLineArgs = DVCL.AsDictionary;
 
-            Main.IsMasterServer |= commandLineArgs.ContainsKey("-sqlx-master-server");
-            Main.IsServer |= commandLineArgs.ContainsKey("-sqlx-server") && !Main.IsMasterServer;
+            Main.IsMasterServer |= commandLineArgs.ContainsKey(DVCLArg.MASTER_SERVER);
+            Main.IsServer |= commandLineArgs.ContainsKey(DVCLArg.SERVER) && !Main.IsMasterServer;
             Main.IsClient = !Main.IsServer && !Main.IsMasterServer;
 
             InitSentry();

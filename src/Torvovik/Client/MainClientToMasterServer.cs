@@ -278,9 +278,9 @@ namespace Torvovik.Client
 
         private void AutoJoin()
         {
-            if (DVCL.AsDictionary.TryGetValue("--sqlx-match-world", out string worldId))
+            if (DVCL.AsDictionary.TryGetValue(DVCLArg.MATCH_WORLD, out string worldId))
             {
-                if (DVCL.TryGetValueAndIntParse("--sqlx-server-port", out int port))
+                if (DVCL.TryGetValueAndIntParse(DVCLArg.SERVER_PORT, out int port))
                 {
                     MainClient.Network.Send(new DBLoadWorldMessage() {worldId = worldId}, true);
                     SQMessageHandler onDBLoadedWorldMessage = null;
@@ -293,7 +293,7 @@ namespace Torvovik.Client
                         {
                             Port = port,
                             WorldDatum = DVJson.FromJson<WorldDatum>(DVDataCompressor.Decompress(dbLoadedWorldMessage.loadedWorldJson)),
-                            Editor = DVCL.AsDictionary.ContainsKey("-sqlx-match-editor")
+                            Editor = DVCL.AsDictionary.ContainsKey(DVCLArg.MATCH_EDITOR)
                         }));
                     };
                     MainClient.DBLoadedWorldMessage += onDBLoadedWorldMessage;
@@ -303,7 +303,7 @@ namespace Torvovik.Client
                     JoinWorld(new JoinWorldMessage()
                     {
                         worldId = worldId,
-                        editor = DVCL.AsDictionary.ContainsKey("-sqlx-match-editor")
+                        editor = DVCL.AsDictionary.ContainsKey(DVCLArg.MATCH_EDITOR)
                     });
                 }
             }

@@ -113,13 +113,13 @@ namespace Torvovik.UI {
 			int masterServerPort = int.Parse(serverIPPortSplit[1]);
 			bool changed = false;
 
-			if ((DVNManager.Instance.Address != address && !DVCL.AsDictionary.TryGetValue("--dvn-address", out string _)) || string.IsNullOrEmpty(DVNManager.Instance.Address)) {
+			if ((DVNManager.Instance.Address != address && !DVCL.AsDictionary.TryGetValue(DVCLArg.DVN_ADDRESS, out string _)) || string.IsNullOrEmpty(DVNManager.Instance.Address)) {
 				DVNManager.Instance.Address = address;
 
 				changed = true;
 			}
 
-			if ((Main.MasterServerPort != masterServerPort && !DVCL.TryGetValueAndIntParse("--master-server-port", out int _)) || Main.MasterServerPort == -1) {
+			if ((Main.MasterServerPort != masterServerPort && !DVCL.TryGetValueAndIntParse(DVCLArg.MASTER_SERVER_PORT, out int _)) || Main.MasterServerPort == -1) {
 				Main.MasterServerPort = masterServerPort;
 
 				changed = true;
