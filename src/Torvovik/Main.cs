@@ -71,7 +71,7 @@ namespace Torvovik
             }
 
             Locale.Init("enUS");
-            Locale.Add("GAME_VERSION", Application.version + " alpha");
+            Locale.Add(LocaleKey.GAME_VERSION, Application.version + " alpha");
 
             DVN = GetComponent<DVNManager>();
             if (!DVCL.AsDictionary.TryGetValue(DVCLArg.DVN_ADDRESS, out string dvnAddress))

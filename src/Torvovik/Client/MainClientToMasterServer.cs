@@ -81,7 +81,7 @@ namespace Torvovik.Client
             {
                 DVConsole.LogError("[MainClient] Game client is out of date!");
 
-                SceneManager.LoadScene("TorvovikOutOfDate");
+                SceneManager.LoadScene(Main.OutOfDateSceneName);
                 return;
             }
 
@@ -273,7 +273,7 @@ namespace Torvovik.Client
 
         public void JoinLoginMenuDisconnected()
         {
-            LoginMenuUI.Show(Locale.Get("DISCONNECTED"));
+            LoginMenuUI.Show(Locale.Get(LocaleKey.DISCONNECTED));
         }
 
         private void AutoJoin()

@@ -77,7 +77,7 @@ namespace Torvovik.UI {
 			if (inventoryItems.Count == 0) {
 				DisableScrollLoading();
 
-				paginationStatusText.SetText(Locale.Get(Page == 1 ? "INVENTORY_PAGINATION_NO_ITEMS" : "INVENTORY_PAGINATION_NO_PAGES"));
+				paginationStatusText.SetText(Locale.Get(Page == 1 ? LocaleKey.INVENTORY_PAGINATION_NO_ITEMS : LocaleKey.INVENTORY_PAGINATION_NO_PAGES));
 			}
 			else {
 				foreach (Data.InventoryItem inventoryItem in inventoryItems) CreateItemBox(inventoryItem, inventoryMessage.inventoryKind == 0);

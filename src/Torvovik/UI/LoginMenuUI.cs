@@ -39,7 +39,7 @@ namespace Torvovik.UI {
 		void Awake() {
 			Instance = this;
 
-			versionText.text = Locale.Get("GAME_VERSION");
+			versionText.text = Locale.Get(LocaleKey.GAME_VERSION);
 
 			Main.ClientToMasterServer.Connected += OnConnected;
 			Main.ClientToMasterServer.Disconnected += OnDisconnected;
@@ -76,7 +76,7 @@ namespace Torvovik.UI {
 		}
 
 		void Startup() {
-			statusText.text = Locale.Get("REQUEST_STARTUP");
+			statusText.text = Locale.Get(LocaleKey.REQUEST_STARTUP);
 
 			DVDBManager.GETJson("startup", json => {
 				StartupDatum startupDatum = DVJson.FromJson<StartupDatum>(json);
@@ -84,7 +84,7 @@ namespace Torvovik.UI {
 				if (Application.version != startupDatum.Version) {
 					DVConsole.LogError("[Main] Game client is out of date!");
 					
-					SceneManager.LoadScene("TorvovikOutOfDate");
+					SceneManager.LoadScene(Main.OutOfDateSceneName);
 					
 					return;
 				}
@@ -146,7 +146,7 @@ namespace Torvovik.UI {
 		public void TryConnectToMasterServer() {
 			Main.MainClientToMasterServer.Connect();
 
-			statusText.text = Locale.Get("CONNECTING_MASTER_SERVER");
+			statusText.text = Locale.Get(LocaleKey.CONNECTING_MASTER_SERVER);
 		}
 
 		public static void Show(string statusText) {
@@ -205,7 +205,7 @@ namespace Torvovik.UI {
 				currentGameAuthOSLanguage = Application.systemLanguage.ToString()
 			});
 
-			statusText.text = Locale.Get("SIGNING_IN");
+			statusText.text = Locale.Get(LocaleKey.SIGNING_IN);
 		}
 
 		void OnSignUpFormSubmit(string[] inputs) {
@@ -233,7 +233,7 @@ namespace Torvovik.UI {
 				currentGameAuthOSLanguage = Application.systemLanguage.ToString()
 			});
 
-			statusText.text = Locale.Get("SIGNING_IN");
+			statusText.text = Locale.Get(LocaleKey.SIGNING_IN);
 		}
 
 		void OnSignInGuestFormSubmit(string[] inputs) {
@@ -251,7 +251,7 @@ namespace Torvovik.UI {
 				currentGameAuthOSLanguage = Application.systemLanguage.ToString()
 			});
 
-			statusText.text = Locale.Get("SIGNING_IN");
+			statusText.text = Locale.Get(LocaleKey.SIGNING_IN);
 		}
 
 		void OnRecoverPasswordBtn() {
@@ -261,7 +261,7 @@ namespace Torvovik.UI {
 		void OnConnected(DVNConnection connection) {
 			if (!gameObject.activeSelf) return;
 
-			statusText.text = Locale.Get("CONNECTED");
+			statusText.text = Locale.Get(LocaleKey.CONNECTED);
 			
 			CancelInvoke(nameof(DisableLoadingScreen));
 			
@@ -271,7 +271,7 @@ namespace Torvovik.UI {
 		void OnDisconnected(DVNConnection connection) {
 			if (connection != null) DeleteAuthFiles();
 
-			string status = connection != null ? Locale.Get("DISCONNECTED") : Locale.Get("FAILED_CONNECT_MASTER_SERVER");
+			string status = connection != null ? Locale.Get(LocaleKey.DISCONNECTED) : Locale.Get(LocaleKey.FAILED_CONNECT_MASTER_SERVER);
 
 			if (MainUI.LoadingScreen) Show(status);
 			else {

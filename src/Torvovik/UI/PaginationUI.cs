@@ -75,7 +75,7 @@ namespace Torvovik.UI
             Page++;
             Loading = true;
             
-            paginationStatusText.SetText(Locale.Get("LOADING"));
+            paginationStatusText.SetText(Locale.Get(LocaleKey.LOADING));
             
             int pageSize = Mathf.CeilToInt(Screen.height / 64f) * Mathf.CeilToInt(Screen.width / 64f);
             LoadURL($"{url}{(url.Contains("?") ? "&" : "?")}per_page={pageSize}&page={Page}{searchArguments}");

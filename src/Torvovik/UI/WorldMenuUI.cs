@@ -131,7 +131,7 @@ namespace Torvovik.UI
         public void SignOut()
         {
             Main.MainClientToMasterServer.MainClient.Network.Disconnect();
-            LoginMenuUI.Show(Locale.Get("DISCONNECTED"));
+            LoginMenuUI.Show(Locale.Get(LocaleKey.DISCONNECTED));
         }
 
         [UsedImplicitly]

@@ -47,7 +47,7 @@ namespace Torvovik.UI
             if (worlds.Count == 0)
             {
                 DisableScrollLoading();
-                paginationStatusText.SetText(Locale.Get(Page == 1 ? "WORLDS_PAGINATION_NO_WORLDS" : "WORLDS_PAGINATION_NO_PAGES"));
+                paginationStatusText.SetText(Locale.Get(Page == 1 ? LocaleKey.WORLDS_PAGINATION_NO_WORLDS : LocaleKey.WORLDS_PAGINATION_NO_PAGES));
             }
             else
             {
