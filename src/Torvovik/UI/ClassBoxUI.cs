@@ -64,8 +64,8 @@ namespace Torvovik.UI
 
             if (playerClassDatum.Id != 0)
             {
-                classActiveAbilityIcon.sprite = DVResources<Sprite>.Load("Art/UI/Abilities/" +AbilityData.Get(a => a.Id == playerClassDatum.Abilities[0]).Art);
-                classPassiveAbilityIcon.sprite = DVResources<Sprite>.Load("Art/UI/Abilities/" +AbilityData.Get(a => a.Id == playerClassDatum.Abilities[1]).Art);
+                classActiveAbilityIcon.sprite = DVResources<Sprite>.Load(ClassUI.AbilityArtPath +AbilityData.Get(a => a.Id == playerClassDatum.Abilities[0]).Art);
+                classPassiveAbilityIcon.sprite = DVResources<Sprite>.Load(ClassUI.AbilityArtPath +AbilityData.Get(a => a.Id == playerClassDatum.Abilities[1]).Art);
 
                 statHealthText.text = playerClassDatum.Health.ToString();
                 statShieldText.text = playerClassDatum.Shield.ToString();

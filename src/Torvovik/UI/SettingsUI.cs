@@ -198,14 +198,14 @@ namespace Torvovik.UI
 
         private void UpdateScaleModeAvailability(int height)
         {
-            scaledWorldToggle.interactable = height >= 900;
+            scaledWorldToggle.interactable = height >= SCALING_WORLD_ENABLED_HEIGHT;
 
             if (!scaledWorldToggle.interactable)
                 scaledWorldToggle.isOn = false;
 
             scaledWorldToggle.gameObject.SetActive(scaledWorldToggle.interactable);
 
-            scaledUIToggle.interactable = height >= 900;
+            scaledUIToggle.interactable = height >= SCALING_UI_ENABLED_HEIGHT;
 
             if (!scaledUIToggle.interactable)
                 scaledUIToggle.isOn = false;
@@ -217,8 +217,8 @@ namespace Torvovik.UI
         {
             selectedResolution = resolutions[i];
             UpdateScaleModeAvailability(selectedResolution.height);
-            scaledWorldToggle.isOn = selectedResolution.height >= 900;
-            scaledUIToggle.isOn = selectedResolution.height >= 900;
+            scaledWorldToggle.isOn = selectedResolution.height >= SCALING_WORLD_ENABLED_HEIGHT;
+            scaledUIToggle.isOn = selectedResolution.height >= SCALING_UI_ENABLED_HEIGHT;
 
             DVConsole.Log($"[{nameof(SettingsUI)}] {selectedResolution.width}x{selectedResolution.height} ({selectedResolution.refreshRate}Hz) - {fullScreenMode}");
         }
