@@ -33,11 +33,11 @@ namespace Torvovik.UI {
 		protected override void LoadURL(string url) {
 			base.LoadURL(url);
 
-			int inventoryKing = url.Contains("collection") ? 1 : 0;
+			int inventoryKind = url.Contains("collection") ? 1 : 0;
 
 			DBLoadInventoryMessage loadInventoryMessage = new DBLoadInventoryMessage {
 				url = url,
-				inventoryKind = inventoryKing,
+				inventoryKind = inventoryKind,
 				userId = Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.Id
 			};
 

@@ -17,13 +17,13 @@ namespace Torvovik.UI
         public void Awake()
         {
             int frames = sprites.Length;
-            int[] f = new int[frames];
+            int[] frameIndices = new int[frames];
             for (int i = 0, l = frames; i < l; i++)
-                f[i] = i;
+                frameIndices[i] = i;
 
             DVAnimationDatum animation = new DVAnimationDatum()
             {
-                Frames = f
+                Frames = frameIndices
             };
 
             animator = new DVAnimator(spriteRenderer, sprites, new DVAnimatorDatum()

@@ -57,16 +57,16 @@ namespace Torvovik.UI
             likeDislikeValue = GetLikeDislikeValue;
         }
 
-        private void SetInLobby(bool b)
+        private void SetInLobby(bool inLobby)
         {
             foreach (Transform sidebarButton in sidebarButtonsParent)
             {
-                bool _ = worldMenuSidebarButtons.Contains(sidebarButton.gameObject);
-                bool __ = lobbyMenuSidebarButtons.Contains(sidebarButton.gameObject);
+                bool isWorldMenuButton = worldMenuSidebarButtons.Contains(sidebarButton.gameObject);
+                bool isLobbyMenuButton = lobbyMenuSidebarButtons.Contains(sidebarButton.gameObject);
 
-                if (_ || __)
+                if (isWorldMenuButton || isLobbyMenuButton)
                 {
-                    sidebarButton.gameObject.SetActive(b ? __ : _);
+                    sidebarButton.gameObject.SetActive(inLobby ? isLobbyMenuButton : isWorldMenuButton);
                 }
             }
         }
