@@ -57,7 +57,7 @@ namespace Torvovik.UI
         {
             DVRenderer dvRenderer = new DVRenderer(part.AddComponent<Image>());
             dvRenderer.Image.GetComponent<RectTransform>().sizeDelta = new Vector2(64, 64);
-            dvRenderer.Image.color = ColorUtils.HexToColor((uint)(DVJson.FromJson<ApparelItemDatumParameters>(itemDatum.Parameters)?.Color ?? 0xffffff), 255);
+            dvRenderer.Image.color = ColorUtils.HexToColor(DVJson.FromJson<ApparelItemDatumParameters>(itemDatum.Parameters)?.Color ?? 0xffffff, 255);
             dvRenderer.Image.raycastTarget = false;
             return dvRenderer;
         }

@@ -158,7 +158,7 @@ namespace Torvovik.UI
             {
                 string aspectRatioString = "";
 
-                int integerAspectRatio = (int)((float)r.width / (float)r.height * 100);
+                int integerAspectRatio = (int)((float)r.width / r.height * 100);
 
                 if (integerAspectRatio == 177)
                     aspectRatioString = "16:9";

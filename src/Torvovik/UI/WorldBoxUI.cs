@@ -59,14 +59,14 @@ namespace Torvovik.UI
 
         public void DeleteWorld()
         {
-            Popup.Create(PopupKind.YesNo, "WORLD_BOX_POPUP_DELETE_WORLD", new PopupButtonHandler((button, index) =>
+            Popup.Create(PopupKind.YesNo, "WORLD_BOX_POPUP_DELETE_WORLD", (button, index) =>
             {
                 if (index == 0)
                 {
                     Main.MainClientToMasterServer.DeleteWorld(new DeleteWorldMessage { worldId = worldDatum.Id });
                     Destroy(gameObject);
                 }
-            }));
+            });
         }
 
         public void OpenProfile()
