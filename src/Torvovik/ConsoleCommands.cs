@@ -4,7 +4,6 @@ using Torvovik.Network;
 using System.Linq;
 using UnityEngine;
 using Units;
-using VALVOLIX.Data;
 
 namespace Torvovik
 {

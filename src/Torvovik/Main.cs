@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using Torvovik.MasterServer;
 using UnityEngine;
 using Torvovik.Server;
-using VALVOLIX.Data;
 using Units;
 
 namespace Torvovik
