@@ -33,11 +33,11 @@ namespace Torvovik.UI {
 		protected override void LoadURL(string url) {
 			base.LoadURL(url);
 
-			int inventoryKing = url.Contains("collection") ? 1 : 0;
+			int inventoryKind = url.Contains("collection") ? 1 : 0;
 
 			DBLoadInventoryMessage loadInventoryMessage = new DBLoadInventoryMessage {
 				url = url,
-				inventoryKind = inventoryKing,
+				inventoryKind = inventoryKind,
 				userId = Data.UserAuthDatumHolder.UserAuthDatum.UserDatum.Id
 			};
 
@@ -77,7 +77,7 @@ namespace Torvovik.UI {
 			if (inventoryItems.Count == 0) {
 				DisableScrollLoading();
 
-				paginationStatusText.SetText(Locale.Get(Page == 1 ? "INVENTORY_PAGINATION_NO_ITEMS" : "INVENTORY_PAGINATION_NO_PAGES"));
+				paginationStatusText.SetText(Locale.Get(Page == 1 ? LocaleKey.INVENTORY_PAGINATION_NO_ITEMS : LocaleKey.INVENTORY_PAGINATION_NO_PAGES));
 			}
 			else {
 				foreach (Data.InventoryItem inventoryItem in inventoryItems) CreateItemBox(inventoryItem, inventoryMessage.inventoryKind == 0);
