@@ -8,19 +8,19 @@ namespace VALVOLIX {
         private static readonly Dictionary<string, T[]> CachedArrayResources = new Dictionary<string, T[]>();
 
         public static T Load(string path) {
-            if(!CachedResources.TryGetValue(path, out var assetAsset)) {
-                assetAsset = Resources.Load<T>(path);
-                CachedResources.Add(path, assetAsset);
+            if(!CachedResources.TryGetValue(path, out var asset)) {
+                asset = Resources.Load<T>(path);
+                CachedResources.Add(path, asset);
             }
-            return assetAsset;
+            return asset;
         }
 
         public static T[] LoadAll(string path) {
-            if(!CachedArrayResources.TryGetValue(path, out var assetAsset)) {
-                assetAsset = Resources.LoadAll<T>(path);
-                CachedArrayResources.Add(path, assetAsset);
+            if(!CachedArrayResources.TryGetValue(path, out var assets)) {
+                assets = Resources.LoadAll<T>(path);
+                CachedArrayResources.Add(path, assets);
             }
-            return assetAsset;
+            return assets;
         }
 
         public static void Clear() {

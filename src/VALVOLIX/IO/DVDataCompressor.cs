@@ -50,8 +50,7 @@ namespace VALVOLIX.IO {
 
                     DVConsole.Log($"[DVDataCompressor] Decompressed: {bytes.Length} bytes into {stringBuilder.Length} string");
 
-                    string text = stringBuilder.ToString();
-                    return text;
+                    return stringBuilder.ToString();
                 }
             }
         }

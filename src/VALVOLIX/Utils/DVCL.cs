@@ -20,8 +20,8 @@ namespace VALVOLIX.Utils {
                     var arg = CommandLineArgs[i];
 
                     if(arg.Contains('=')) {
-                        var argkv = arg.Split('=', 2);
-                        dict[argkv[0]] = argkv[1];
+                        var keyValue = arg.Split('=', 2);
+                        dict[keyValue[0]] = keyValue[1];
                     } else {
                         dict[arg] = true.ToString();
                     }
