@@ -57,14 +57,14 @@ namespace GameModes.Tools
                 for (int i = localWorldEditorDatum.QuickTileIds.Count - 1; i >= 0; i--)
                 {
                     DVTileProperties properties = GetQuickTileProperties(localWorldEditorDatum, i);
-                    int groupId = localWorldEditorDatum.QuickTileIds[i];
+                    int tileId = localWorldEditorDatum.QuickTileIds[i];
                     if (i == 0)
                     {
-                        Tools.SelectTile(groupId, properties);
+                        Tools.SelectTile(tileId, properties);
                     }
                     else
                     {
-                        Tools.EditorUI.UpdateQuickTile(TileData.GetParameters(groupId), properties);
+                        Tools.EditorUI.UpdateQuickTile(TileData.GetParameters(tileId), properties);
                     }
                 }
             }

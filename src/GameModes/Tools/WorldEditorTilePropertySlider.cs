@@ -36,18 +36,18 @@ namespace GameModes.Tools
             SliderNumberInputUI sliderNumberInput = GameObject.GetComponent<SliderNumberInputUI>();
             sliderNumberInput.SetValue(value(selectedTiles), true);
 
-            bool allSilbingsMatching = true;
+            bool allValuesMatching = true;
             DVTileBase firstSelectedTile = selectedTiles[0];
             for (int i = 1, l = selectedTiles.Count; i < l; i++)
             {
                 DVTileBase tile = selectedTiles[i];
                 if (!sameValue(firstSelectedTile, tile))
                 {
-                    allSilbingsMatching = false;
+                    allValuesMatching = false;
                     break;
                 }
             }
-            sliderNumberInput.AltInteractable = selectedTiles.Count > 1 && !allSilbingsMatching;
+            sliderNumberInput.AltInteractable = selectedTiles.Count > 1 && !allValuesMatching;
 
             sliderNumberInput.onValueChanged = (int i) =>
             {

@@ -30,17 +30,17 @@ namespace GameModes.Tools
 
         public int SiblingIndex { get; }
 
-        public WorldEditorTilePropertySpriteSelect(string propertyName, List<DVTileBase> selectedTiles, System.Array array, Action<WorldEditorTilePropertyAnimator, object> spriteSelectButtonInit, Action<DVTileBase, object, WorldEditorTilePropertyAnimator> onClick, bool animated = false)
+        public WorldEditorTilePropertySpriteSelect(string propertyName, List<DVTileBase> selectedTiles, System.Array values, Action<WorldEditorTilePropertyAnimator, object> spriteSelectButtonInit, Action<DVTileBase, object, WorldEditorTilePropertyAnimator> onClick, bool animated = false)
         {
             GameObject = Pool.Get();
             GameObject.transform.Find("Label").GetComponent<Text>().text = propertyName;
 
-            if (array == null)
+            if (values == null)
                 return;
 
-            for (int i = 0, l = array.Length; i < l; i++)
+            for (int i = 0, l = values.Length; i < l; i++)
             {
-                object value = array.GetValue(i);
+                object value = values.GetValue(i);
                 if (animated)
                 {
                     DVAnimationDatum datum = (DVAnimationDatum)value;

@@ -88,21 +88,20 @@ namespace GameModes.Tools
         }
         private void UpdateTileMouseOverPosition(int row, int column)
         {
-            var titleColumn = (float)column;
+            var tileColumn = (float)column;
             var tileRow = (float)row;
             var tile = World.Get(row, column, Tools.EditorState.ToolLayer);
             if (tile != null && CanBeInserted(Tools.EditorState.TileToolTile.Parameters, tile.Parameters) &&
                 tile.Parameters.SurfaceOffset != null)
             {
-                titleColumn = column + tile.Parameters.SurfaceOffset[0] / 32f;
+                tileColumn = column + tile.Parameters.SurfaceOffset[0] / 32f;
                 tileRow = row + tile.Parameters.SurfaceOffset[1] / 32f;
             }
-            Tools.EditorUI.TileMouseOverRenderer.SetWorldPosition(tileRow, titleColumn);
+            Tools.EditorUI.TileMouseOverRenderer.SetWorldPosition(tileRow, tileColumn);
         }
         private void OnScroll()
         {
-            var tilePropertiesTool = Tools.EditorState.TileToolTile;
-            Tools.PropertiesTool.Scroll(tilePropertiesTool);
+            Tools.PropertiesTool.Scroll(Tools.EditorState.TileToolTile);
         }
         public void OnTile(int row, int column)
         {
