@@ -45,7 +45,7 @@ namespace GameModes.Tools
 				return;
 			}
 
-			LineTool.Update(row, column, (r, c) => { var _ = OnEraser(r, c); });
+			LineTool.Update(row, column, (r, c) => OnEraser(r, c));
 
 			if (LineTool.RectFill)
 			{

@@ -80,7 +80,7 @@ namespace GameModes.Tools
                 List<DVTile> tiles = World.GetAllIn(row, column, World.MainLayer, World.BackgroundLayer);
                 if (tiles.Count != 0)
                 {
-                    SelectTool.DragTile = tiles[index: 0].MainPart;
+                    SelectTool.DragTile = tiles[0].MainPart;
                 }
 
                 if (SelectTool.DragTile != null && SelectTool.SelectedTiles.Contains(SelectTool.DragTile))

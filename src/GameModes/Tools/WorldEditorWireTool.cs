@@ -140,7 +140,7 @@ namespace GameModes.Tools
                     ? new DVTilePosition(SelectTool.DragStart.y, SelectTool.DragStart.x)
                     : SelectTool.SelectedTiles[0].Position,
                 new DVTilePosition(row, column),
-                new Color(1, 0, 0, 1));
+                Color.red);
         }
 
         private void RemoveWiresFromTile(int row, int column)
