@@ -138,11 +138,11 @@ namespace GameModes.Tools
         private int column;
         private void Update(int row, int column)
         {
-            var godProperties = IsGodOrHasNoWeapon;
-            Torvovik.UI.CursorUI.Instance.UpdateCursor(!godProperties);
-            EditorUI.wireBadge.SetActive(godProperties);
+            var godOrNoWeapon = IsGodOrHasNoWeapon;
+            Torvovik.UI.CursorUI.Instance.UpdateCursor(!godOrNoWeapon);
+            EditorUI.wireBadge.SetActive(godOrNoWeapon);
             if (!DVConsoleUI.IsActive && !EditorUI.EventSystem.IsPointerOverGameObject() && Torvovik.UI.MainUI.GameFocused
-                && godProperties)
+                && godOrNoWeapon)
             {
                 UpdateTool(row, column);
                 EditorUI.UpdateTool(row, column);
