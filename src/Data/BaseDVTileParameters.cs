@@ -30,7 +30,7 @@ namespace Data
         [JsonIgnore] public bool IsAlwaysCollidable => IsCollidable && !Gate && !Platform;
         [JsonIgnore] public bool HasManyParts => Width > 1 || Height > 1;
 
-        public string GetFullArtPath(string art) { return fullArtPath ?? (fullArtPath = $"Art/Tiles/{art}"); }
+        public string GetFullArtPath(string art) { return fullArtPath ?? (fullArtPath = $"{DVTileObjectAnimator.ArtPath}{art}"); }
 
         [JsonProperty("tile_id")] public int TileId { get; set; }
         [JsonProperty("art_display_index")] public int ArtDisplayIndex { get; set; }
