@@ -75,11 +75,11 @@ namespace Data
 
 		public static ApparelItemDatum AsApparel(InventoryItem inventoryItem)
 		{
-			foreach (var tile in GameData.Instance.Apparel.Data)
+			foreach (var apparel in GameData.Instance.Apparel.Data)
 			{
-				if (tile.Id == inventoryItem.ItemId)
+				if (apparel.Id == inventoryItem.ItemId)
 				{
-					return tile;
+					return apparel;
 				}
 			}
 
