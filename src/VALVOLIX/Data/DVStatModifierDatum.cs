@@ -41,7 +41,7 @@ namespace VALVOLIX.Data
         public int Ticks { get; set; }
 
         [JsonProperty("actions")]
-        public DVStatModifierActionDatum[] Action { get; set; }
+        public DVStatModifierActionDatum[] Actions { get; set; }
 
         [JsonProperty("triggers")]
         public DVStatModifierTriggerDatum[] Triggers { get; set; }

@@ -61,9 +61,9 @@ namespace VALVOLIX.Stats
         {
             Datum = datum;
 
-            if (Datum.Action != null)
+            if (Datum.Actions != null)
             {
-                actionApplyTimes = new int[Datum.Action.Length];
+                actionApplyTimes = new int[Datum.Actions.Length];
             }
 
             StatHolder = new DVStatHolder();
@@ -255,11 +255,11 @@ namespace VALVOLIX.Stats
 
         private void ApplyActions()
         {
-            if (Datum.Action != null)
+            if (Datum.Actions != null)
             {
-                for (int i = 0, count = Datum.Action.Length; i < count; i++)
+                for (int i = 0, count = Datum.Actions.Length; i < count; i++)
                 {
-                    var action = Datum.Action[i];
+                    var action = Datum.Actions[i];
                     if (action.RepeatTimes > 0 && actionApplyTimes[i] >= action.RepeatTimes)
                     {
                         continue;
