@@ -635,7 +635,7 @@ namespace Torvovik.MasterServer
                 return;
             }
 
-            var initParams = $"--args -sqlx-server --dvn-address={Main.Instance.DVN.Address} --sqlx-server-port={port} --dvdb-address={DVDBManager.DB_ADDRESS} --dvdb-password={dvdbPassword} --master-server-port={Main.MasterServerPort}";
+            var initParams = $"--args {DVCLArg.SERVER} {DVCLArg.DVN_ADDRESS}={Main.Instance.DVN.Address} {DVCLArg.SERVER_PORT}={port} {DVCLArg.DVDB_ADDRESS}={DVDBManager.DB_ADDRESS} {DVCLArg.DVDB_PASSWORD}={dvdbPassword} {DVCLArg.MASTER_SERVER_PORT}={Main.MasterServerPort}";
 
             path += "/Contents/MacOS/Torvovik";
 
