@@ -184,11 +184,11 @@ namespace Tiles
                 }
             }
         }
-        private static bool IsMergeable(DVTileParameters tileParameters, DVTileParameters tParameters)
+        private static bool IsMergeable(DVTileParameters tileParameters, DVTileParameters neighbourParameters)
         {
-            return tileParameters.ForceMerge && tParameters.IsAlwaysCollidable && tParameters.TileId != tileParameters.TileId
-                 || tileParameters.Mergeable && tParameters.Mergeable
-                 || tParameters.TileId == tileParameters.TileId && !tileParameters.MergeIgnoreSame;
+            return tileParameters.ForceMerge && neighbourParameters.IsAlwaysCollidable && neighbourParameters.TileId != tileParameters.TileId
+                 || tileParameters.Mergeable && neighbourParameters.Mergeable
+                 || neighbourParameters.TileId == tileParameters.TileId && !tileParameters.MergeIgnoreSame;
                 
         }
         public static void InitSmartAnimations()

@@ -397,11 +397,11 @@ namespace Tiles
 
         private void ApplyWiredBy(DVTile tile)
         {
-            if (tile.TileBase.Properties.Wires is { } wiredBy)
+            if (tile.TileBase.Properties.Wires is { } wiredTilePositions)
             {
-                for (var i = wiredBy.Count - 1; i >= 0; i--)
+                for (var i = wiredTilePositions.Count - 1; i >= 0; i--)
                 {
-                    var wiredTilePosition = wiredBy[i];
+                    var wiredTilePosition = wiredTilePositions[i];
                     var wiredTile = World.Get(wiredTilePosition);
                     (wiredTile.PropertiesSession.WiredBy ??= new List<DVTilePosition>()).Add(tile.Position);
                 }
@@ -676,9 +676,9 @@ namespace Tiles
             return tileOffPower;
         }
 
-        private int GetTilePowerDecay(float startTime, float divider, int fromPower, int toPower)
+        private int GetTilePowerDecay(float elapsedTime, float duration, int fromPower, int toPower)
         {
-            var rate = startTime / divider;
+            var rate = elapsedTime / duration;
             return UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Lerp(fromPower, toPower, rate));
         }
 
