@@ -624,12 +624,12 @@ namespace Units {
                     }
                 }
             } else if(HorizontalAcceleration < 0 && VerticalAcceleration > 0) {
-                DVTile rightTile = World.Get(Row, Mathf.RoundToInt(transform.position.x + 0.7f) - 1, World.MainLayer);
-                if(rightTile != null && rightTile.IsCurrentlyCollidable) {
+                DVTile leftTile = World.Get(Row, Mathf.RoundToInt(transform.position.x + 0.7f) - 1, World.MainLayer);
+                if(leftTile != null && leftTile.IsCurrentlyCollidable) {
                     DVTile topTile = World.Get(Row + 1, Column, World.MainLayer);
                     if(topTile == null || ((topCondition(topTile) && !topTile.IsCurrentlyCollidable) || topTile.Parameters.Platform)) {
-                        DVTile topRightTile = World.Get(Row + 1, Column - 1, World.MainLayer);
-                        if(topRightTile == null || !topRightTile.IsCurrentlyCollidable || topRightTile.Parameters.Platform) {
+                        DVTile topLeftTile = World.Get(Row + 1, Column - 1, World.MainLayer);
+                        if(topLeftTile == null || !topLeftTile.IsCurrentlyCollidable || topLeftTile.Parameters.Platform) {
                             return true;
                         }
                     }
