@@ -457,8 +457,8 @@ namespace GameModes
 			var worldMode = World.WorldDatum.Mode;
 			if (worldMode == WorldDatumMode.Deathmatch)
 			{
-				var worldModeServer = gameObject.AddComponent<WorldDeathmatchModeServer>();
-				worldModeServer.Init(MatchServer, this);
+				var deathmatchModeServer = gameObject.AddComponent<WorldDeathmatchModeServer>();
+				deathmatchModeServer.Init(MatchServer, this);
 			}
 		}
 
@@ -809,14 +809,14 @@ namespace GameModes
 
 			var powerup = new Powerup();
 			powerup.Init(World, datum, time);
-			foreach (var otherPlayerServerController in PlayerServerControllers.Values)
+			foreach (var playerServerController in PlayerServerControllers.Values)
 			{
-				var isSelf = ownerId == otherPlayerServerController.PlayerNetwork.Id;
-				if (!isSelf && isEnemyModifier && otherPlayerServerController.PlayerUnitServer.Get(UnitStat.damage_negation).CurrentBool)
+				var isSelf = ownerId == playerServerController.PlayerNetwork.Id;
+				if (!isSelf && isEnemyModifier && playerServerController.PlayerUnitServer.Get(UnitStat.damage_negation).CurrentBool)
 				{
 					continue;
 				}
-				powerup.TryApplyTo(otherPlayerServerController.PlayerUnitServer, ownerId, isSelf, true, datum);
+				powerup.TryApplyTo(playerServerController.PlayerUnitServer, ownerId, isSelf, true, datum);
 			}
 		}
 
