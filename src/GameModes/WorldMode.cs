@@ -706,7 +706,7 @@ namespace GameModes
                 client.RemovePlayerMessage += OnRemovePlayerMessage;
                 client.UserStatsSessionMessage += OnUserStatsSessionMessage;
                 client.DamagePlayerMessage += OnDamagePlayerMessage;
-                client.SyncMovementSnapshotMessage += OnSnapshotSyncMovementSnapshotMessage;
+                client.SyncMovementSnapshotMessage += OnSyncMovementSnapshotMessage;
                 client.PlayerStatusMessage += OnPlayerStatusMessage;
                 client.ScoreboardMessage += OnScoreboardMessage;
 
@@ -1036,7 +1036,7 @@ namespace GameModes
         }
 
         // Handles SyncMovementSnapshotMessage
-        private void OnSnapshotSyncMovementSnapshotMessage(DVNConnection connection, DVNMessage message)
+        private void OnSyncMovementSnapshotMessage(DVNConnection connection, DVNMessage message)
         {
             var syncMovementSnapshotMessage = message.ReadMessage<SyncMovementSnapshotMessage>();
             for (var index = 0; index < syncMovementSnapshotMessage.ids.Length; index++)
