@@ -75,7 +75,7 @@ public class PlayerAnimator : MonoBehaviour
         this.playerUnit = playerUnit;
 
         // Destroy Parts
-        foreach (var transformGO in transform) Destroy(((Transform)transformGO).gameObject);
+        foreach (Transform child in transform) Destroy(child.gameObject);
         Parts.Clear();
 
         // Destroy Masks
@@ -142,10 +142,10 @@ public class PlayerAnimator : MonoBehaviour
 
     private DVAnimator AddPart(Data.ApparelSlot slot, string itemId, string itemCategory, DVAnimatorDatum animatorDatum, string customId = null, string artSuffix = "")
     {
-        var apparelDatumDatabaseDatum = Data.ApparelItemDatum.GetOrDefault(slot, itemId, itemCategory);
-        if (apparelDatumDatabaseDatum is null) return null;
+        var apparelItemDatum = Data.ApparelItemDatum.GetOrDefault(slot, itemId, itemCategory);
+        if (apparelItemDatum is null) return null;
 
-        var artName = apparelDatumDatabaseDatum.Art ?? itemId;
+        var artName = apparelItemDatum.Art ?? itemId;
         artName += artSuffix;
         var sprites = LoadPart(slot.ToString(), artName);
 
@@ -162,16 +162,16 @@ public class PlayerAnimator : MonoBehaviour
             $"{slot}_{artName}{(customId is not null ? "_" + customId : "")}_{itemId}");
         partGameObject.transform.SetParent(transform, false);
 
-        Data.ApparelItemDatumParameters apparelDatumDatabaseParameters = null;
+        Data.ApparelItemDatumParameters apparelItemParameters = null;
 
-        if (!string.IsNullOrEmpty(apparelDatumDatabaseDatum.Parameters)) apparelDatumDatabaseParameters = DVJson.FromJson<Data.ApparelItemDatumParameters>(apparelDatumDatabaseDatum.Parameters);
+        if (!string.IsNullOrEmpty(apparelItemDatum.Parameters)) apparelItemParameters = DVJson.FromJson<Data.ApparelItemDatumParameters>(apparelItemDatum.Parameters);
 
         if (itemCategory != Data.ApparelSlot.skin.ToString()) 
-            if (apparelDatumDatabaseParameters is not null) 
-                animatorDatum = apparelDatumDatabaseParameters.Animator ?? animatorDatum;
+            if (apparelItemParameters is not null) 
+                animatorDatum = apparelItemParameters.Animator ?? animatorDatum;
         
 
-        var animator = new DVAnimator(GetDVRenderer(Parts.Count, partGameObject, slot, apparelDatumDatabaseDatum),
+        var animator = new DVAnimator(GetDVRenderer(Parts.Count, partGameObject, slot, apparelItemDatum),
             sprites,
             animatorDatum)
         {
@@ -180,17 +180,17 @@ public class PlayerAnimator : MonoBehaviour
         };
 
         if (slot == Data.ApparelSlot.head_accessory)
-            if (apparelDatumDatabaseDatum.Category != Data.ApparelSlot.skin.ToString())
+            if (apparelItemDatum.Category != Data.ApparelSlot.skin.ToString())
                 if (HeadAnimator is not null)
                 {
-                    var headApparelDatumDatabaseDatum = Data.ApparelItemDatum.GetOrDefault(Data.ApparelSlot.head, apparelDatum.Head, null);
-                    if (apparelDatumDatabaseParameters is not null)
-                        if (!string.IsNullOrEmpty(apparelDatumDatabaseParameters.HeadMask))
-                            if (headApparelDatumDatabaseDatum is null || string.IsNullOrEmpty(headApparelDatumDatabaseDatum.Parameters) ||
-                                !DVJson.FromJson<Data.ApparelItemDatumParameters>(headApparelDatumDatabaseDatum.Parameters).IgnoreMask) 
+                    var headApparelItemDatum = Data.ApparelItemDatum.GetOrDefault(Data.ApparelSlot.head, apparelDatum.Head, null);
+                    if (apparelItemParameters is not null)
+                        if (!string.IsNullOrEmpty(apparelItemParameters.HeadMask))
+                            if (headApparelItemDatum is null || string.IsNullOrEmpty(headApparelItemDatum.Parameters) ||
+                                !DVJson.FromJson<Data.ApparelItemDatumParameters>(headApparelItemDatum.Parameters).IgnoreMask) 
                                 CreateMask(HeadAnimator,
                                     DVResources<Sprite>.LoadAll(ART_PATH + "Masks/" +
-                                                                apparelDatumDatabaseParameters
+                                                                apparelItemParameters
                                                                     .HeadMask));
                 }
 
@@ -395,9 +395,9 @@ public class PlayerAnimatorMask : MonoBehaviour
             DVConsole.LogWarning($"[{nameof(PlayerAnimatorMask)}] Index: {index} for Array length: {Sprites.Length}");
         }
 
-        var sr = animator.DVRenderer.SpriteRenderer;
+        var spriteRenderer = animator.DVRenderer.SpriteRenderer;
 
-        if (sr != null)
+        if (spriteRenderer != null)
         {
             if (spriteMask == null)
             {
@@ -407,8 +407,8 @@ public class PlayerAnimatorMask : MonoBehaviour
             }
 
             spriteMask.sprite = sprite;
-            SortSpriteMask(sr);
-            sr.maskInteraction = SpriteMaskInteraction.VisibleInsideMask;
+            SortSpriteMask(spriteRenderer);
+            spriteRenderer.maskInteraction = SpriteMaskInteraction.VisibleInsideMask;
         }
         else
         {
