@@ -69,16 +69,16 @@ namespace Units
         
         public static void Spawn(Vector2 position, bool flipX)
         {
-            var gO = Instantiate(DVResources<GameObject>.Load("Prefabs/PlayerCorpse"));
-            gO.transform.position = position + new Vector2(0, -0.25f);
-            var corpse = gO.GetComponent<PlayerCorpse>();
+            var corpseObject = Instantiate(DVResources<GameObject>.Load("Prefabs/PlayerCorpse"));
+            corpseObject.transform.position = position + new Vector2(0, -0.25f);
+            var corpse = corpseObject.GetComponent<PlayerCorpse>();
 
-            var rot = Random.Range(0, corpse.sprites.Length);
+            var spriteIndex = Random.Range(0, corpse.sprites.Length);
 
             corpse.spriteRenderer.flipX = flipX;
-            corpse.spriteRenderer.sprite = corpse.sprites[rot];
+            corpse.spriteRenderer.sprite = corpse.sprites[spriteIndex];
 
-            if (rot != 0)
+            if (spriteIndex != 0)
             {
                 Vector2 offset = corpse.controller.BoxCollider2D.offset;
                 corpse.controller.BoxCollider2D.offset = new Vector2(offset.x, offset.y - 0.5f);

@@ -15,9 +15,9 @@ namespace Units {
 		public DVStatEffects StatEffects { get; private set; }
 		
 		public void Init(DVTileWorld world, DVStatEffectDatum datum, float time) {
-			var newTime = world.Time - time;
+			var elapsedTime = world.Time - time;
 			
-			StatEffects = new DVStatEffects(datum, newTime);
+			StatEffects = new DVStatEffects(datum, elapsedTime);
 
 			PowerupsDict.Add(this, StatEffects);
 		}
