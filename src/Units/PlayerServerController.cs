@@ -87,7 +87,7 @@ namespace Units
             {
                 if (MultiKills > 0)
                 {
-                    var multiKills = Mathf.Clamp(MultiKills, 0, DropChanceMultiplier);
+                    var multiKills = Mathf.Clamp(MultiKills, 0, 10);
 
                     UserStatsGameMode userStats = WorldModeServer.Server.WorldModeUserStatsServer.GetUserStatsGameModeSession(this);
                     UserStatsSession.Coins += multiKills;
@@ -242,7 +242,7 @@ namespace Units
             KillstreakToStats(userStatsGameModeSession);
             MultiKillsToStats(userStatsGameModeSession);
 
-            var chance = 0.0001f * Mathf.Clamp(Killstreak, 0, DropChanceMultiplier);
+            var chance = 0.0001f * Mathf.Clamp(Killstreak, 0, 10);
             TryDropItem(chance, "Kill");
 
             UserStatsSessionDirty = true;
