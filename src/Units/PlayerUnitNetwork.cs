@@ -216,7 +216,7 @@ namespace Units {
 
 		public void SetSpawnPositionAndRevive() {
 			var position = SpawnPosition != null && SpawnPosition.ExistsInWorld ? SpawnPosition : DefaultSpawnPosition();
-			PlayerNetworkController.transform.position = new Vector2(position?.Column ?? 500, position?.Row ?? 500);
+			PlayerNetworkController.transform.position = new Vector2(position?.Column ?? DVTileWorld.HalfColumns, position?.Row ?? DVTileWorld.HalfRows);
 			if (position == null) DVConsole.Log($"[Player] No Spawn position found, spawning at {(Vector2)PlayerNetworkController.transform.position}");
 			
 			Invoke(nameof(Revive), 0.5f);
