@@ -806,24 +806,24 @@ namespace GameModes.UI
             {
                 case WorldSaveState.NotSaved:
                     saveButtonImage.color = Color.red;
-                    saveButtonTooltip.SetText(Locale.Get("EDIT_TOOL_SAVE"));
+                    saveButtonTooltip.SetText(Locale.Get(LocaleKey.EDIT_TOOL_SAVE));
                     break;
 
                 case WorldSaveState.Saving:
                     saveButtonImage.color = Color.yellow;
-                    saveButtonTooltip.SetText(Locale.Get("EDIT_TOOL_SAVING"));
+                    saveButtonTooltip.SetText(Locale.Get(LocaleKey.EDIT_TOOL_SAVING));
                     break;
 
                 case WorldSaveState.Saved:
                     saveButtonImage.color = Color.green;
-                    saveButtonTooltip.SetText(Locale.Get("EDIT_TOOL_SAVED"));
+                    saveButtonTooltip.SetText(Locale.Get(LocaleKey.EDIT_TOOL_SAVED));
                     break;
 
                 case WorldSaveState.SavedLocal:
                     if (overrideIfs || saveButtonImage.color == savingLocalColor)
                     {
                         saveButtonImage.color = new Color32(255, 127, 0, 255);
-                        saveButtonTooltip.SetText(Locale.Get("EDIT_TOOL_SAVE"));
+                        saveButtonTooltip.SetText(Locale.Get(LocaleKey.EDIT_TOOL_SAVE));
                     }
 
                     break;
@@ -832,7 +832,7 @@ namespace GameModes.UI
                     if (overrideIfs || saveButtonImage.color == Color.red)
                     {
                         saveButtonImage.color = savingLocalColor;
-                        saveButtonTooltip.SetText(Locale.Get("EDIT_TOOL_SAVE"));
+                        saveButtonTooltip.SetText(Locale.Get(LocaleKey.EDIT_TOOL_SAVE));
                     }
 
                     break;
