@@ -247,7 +247,7 @@ namespace GameModes.Tools
         public void LoadLocal(LocalWorldEditorDatum localWorldEditorDatum)
         {
             World.Load(Tools.EditorMode.WorldMode.Match, localWorldEditorDatum.WorldDatum, fullRefresh: true);
-            Tools.EditorUI.ChangeSaveState(WorldSaveState.SavedLocal, overrideIfs: true);
+            Tools.EditorUI.ChangeSaveState(WorldSaveState.SavedLocal, force: true);
             worldSaved = false;
 
             DVConsole.Log("[WorldEditor] Loaded world from local draft");

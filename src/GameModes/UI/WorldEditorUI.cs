@@ -800,7 +800,7 @@ namespace GameModes.UI
             tools.Saver.Save();
         }
 
-        public void ChangeSaveState(WorldSaveState saveState, bool overrideIfs = false)
+        public void ChangeSaveState(WorldSaveState saveState, bool force = false)
         {
             switch (saveState)
             {
@@ -820,7 +820,7 @@ namespace GameModes.UI
                     break;
 
                 case WorldSaveState.SavedLocal:
-                    if (overrideIfs || saveButtonImage.color == savingLocalColor)
+                    if (force || saveButtonImage.color == savingLocalColor)
                     {
                         saveButtonImage.color = new Color32(255, 127, 0, 255);
                         saveButtonTooltip.SetText(Locale.Get(LocaleKey.EDIT_TOOL_SAVE));
@@ -829,7 +829,7 @@ namespace GameModes.UI
                     break;
 
                 case WorldSaveState.SavingLocal:
-                    if (overrideIfs || saveButtonImage.color == Color.red)
+                    if (force || saveButtonImage.color == Color.red)
                     {
                         saveButtonImage.color = savingLocalColor;
                         saveButtonTooltip.SetText(Locale.Get(LocaleKey.EDIT_TOOL_SAVE));
