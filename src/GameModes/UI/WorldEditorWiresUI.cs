@@ -67,13 +67,13 @@ namespace GameModes.UI
 
 			EditorUI.showWiresToggle.gameObject.SetActive(true);
 
-			var normalColor = Tools.SelectTool.WireSelectedColor;
+			var wireColor = Tools.SelectTool.WireSelectedColor;
 
 			foreach (var wireTile in Tools.World.Cache.GetOrCreate(DVTileCacheId.Wire))
-				RefreshWireUI(wireTile, normalColor);
+				RefreshWireUI(wireTile, wireColor);
 
 			foreach (var wireableTile in Tools.World.Cache.GetOrCreate(DVTileCacheId.Wirable))
-				RefreshWireUI(wireableTile, normalColor);
+				RefreshWireUI(wireableTile, wireColor);
 
 			if (displayedWiresUI > MaxDisplayedWiresUI)
 				DVConsole.LogWarning($"[{nameof(WorldEditorWiresUI)}] Too many wires, displaying only: {displayedWiresUI}");
