@@ -31,7 +31,7 @@ namespace Tiles
         public void Update(float deltaTime)
         {
             var amountPlayers = 0;
-            var hasActivePlayers = false;
+            var hasActiveGuests = false;
             foreach (var playerServerController in worldModeServer.PlayerServerControllers.Values)
             {
                 if(playerServerController.IsAFK || playerServerController.UserAuthDatum == null)
@@ -43,10 +43,10 @@ namespace Tiles
                 }
                 else
                 {
-                    hasActivePlayers = true;
+                    hasActiveGuests = true;
                 }
             }
-            if(hasActivePlayers)
+            if(hasActiveGuests)
                 amountPlayers++;
 
             timer += deltaTime * amountPlayers;
