@@ -72,8 +72,8 @@ namespace GameModes.UI
 			foreach (var wireTile in Tools.World.Cache.GetOrCreate(DVTileCacheId.Wire))
 				RefreshWireUI(wireTile, wireColor);
 
-			foreach (var wireableTile in Tools.World.Cache.GetOrCreate(DVTileCacheId.Wirable))
-				RefreshWireUI(wireableTile, wireColor);
+			foreach (var wirableTile in Tools.World.Cache.GetOrCreate(DVTileCacheId.Wirable))
+				RefreshWireUI(wirableTile, wireColor);
 
 			if (displayedWiresUI > MaxDisplayedWiresUI)
 				DVConsole.LogWarning($"[{nameof(WorldEditorWiresUI)}] Too many wires, displaying only: {displayedWiresUI}");
