@@ -111,7 +111,7 @@ namespace GameModes
             World.Load(match, MatchDatum.WorldDatum);
             World.Chunks.Views.Add(DVCamera2D.Instance.transform);
 
-            DVCamera2D.Instance.UpdateOrtographicScale(Settings.SavedSettingsData.WorldScale);
+            DVCamera2D.Instance.UpdateOrthographicScale(Settings.SavedSettingsData.WorldScale);
 
             if (MainUI.Instance.worldUI == null)
             {
@@ -189,7 +189,7 @@ namespace GameModes
             {
                 if (TorvovikInput.ScrollDown || TorvovikInput.ScrollUp)
                 {
-                    DVCamera2D.Instance.UpdateOrtographicScale(DVCamera2D.Instance.Scale + (TorvovikInput.ScrollUp ? 1 : -1));
+                    DVCamera2D.Instance.UpdateOrthographicScale(DVCamera2D.Instance.Scale + (TorvovikInput.ScrollUp ? 1 : -1));
                 }
             }
         }

@@ -91,7 +91,7 @@ namespace Torvovik
             SavedSettingsData.WorldScale = worldScale;
             SavedSettingsData.UIScale = uiScale;
 
-            DVCamera2D.Instance.UpdateOrtographicSize(screenWidth, screenHeight, SavedSettingsData.WorldScale);
+            DVCamera2D.Instance.UpdateOrthographicSize(screenWidth, screenHeight, SavedSettingsData.WorldScale);
 
             UIScaleChanged?.Invoke();
         }

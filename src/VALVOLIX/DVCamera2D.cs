@@ -42,23 +42,23 @@ namespace VALVOLIX {
         private void Awake() {
             Instance = this;
             viewDestination = new Vector3(0, 0, -10);
-            UpdateOrtographicSize(Screen.width, Screen.height);
+            UpdateOrthographicSize(Screen.width, Screen.height);
         }
 
-        public void UpdateOrtographicSize(int screenWidth, int screenHeight, int scale = 1) {
+        public void UpdateOrthographicSize(int screenWidth, int screenHeight, int scale = 1) {
             scale = Mathf.Clamp(scale, 1, 5);
             Scale = scale;
-            cam.orthographicSize = GetOrtographicSize(screenHeight, scale);
+            cam.orthographicSize = GetOrthographicSize(screenHeight, scale);
             SetWorldBounds(rawBounds);
             SizeChanged?.Invoke(screenWidth, screenHeight);
             Torvovik.Settings.ChangeWorldScale(scale);
         }
 
-        public void UpdateOrtographicScale(int scale = 1) {
-            UpdateOrtographicSize(Screen.width, Screen.height, scale);
+        public void UpdateOrthographicScale(int scale = 1) {
+            UpdateOrthographicSize(Screen.width, Screen.height, scale);
         }
 
-        public float GetOrtographicSize(float screenHeight, int scale = 1) {
+        public float GetOrthographicSize(float screenHeight, int scale = 1) {
             return screenHeight / 2f / 32f / scale;
         }
 
