@@ -291,7 +291,7 @@ namespace GameModes.Tools
                     if (!localWorldEditorDatum.Saved)
                     {
                         Popup.Create(PopupKind.YesNo,
-                            Locale.Get("WORLD_EDITOR_POPUP_LOAD_LOCAL_DRAFT"), (button, i) =>
+                            Locale.Get(LocaleKey.WORLD_EDITOR_POPUP_LOAD_LOCAL_DRAFT), (button, i) =>
                             {
                                 if (i == 0)
                                 {

@@ -168,7 +168,7 @@ namespace GameModes.Tools
                         Tools.EditorUI.WiresUI.RefreshWireUI(tile, Tools.SelectTool.WireSelectedColor);
                     }
                 }
-                if (tile.Id == 33)
+                if (tile.Id == (int)TileId.Door)
                 {
                     PostSetDoorTile(tile);
                 }

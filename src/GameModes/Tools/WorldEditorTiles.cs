@@ -12,7 +12,7 @@ namespace GameModes.Tools
         }
         private DVTileWorld World { get; }
         private readonly List<DVTile> editorTiles = new List<DVTile>();
-        private readonly bool[] updateTilesArray = new bool[1000000];
+        private readonly bool[] updateTilesArray = new bool[DVTileWorld.MaxRows * DVTileWorld.MaxColumns];
         public void Deactivate()
         {
             RemoveEditorTiles();
