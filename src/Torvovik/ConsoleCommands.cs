@@ -82,10 +82,10 @@ namespace Torvovik
             VALVOLIX.DVConsole.AddCommand(DevBuffCommandFull, VALVOLIX.DVConsoleCommand.dev_remove_buff);
             VALVOLIX.DVConsole.AddCommand((id, values) =>
             {
-                VALVOLIX.DVConsoleCommand godId = worldMode.PlayerController.PlayerUnit.Get(UnitStat.god).CurrentBool ? VALVOLIX.DVConsoleCommand.dev_remove_god : VALVOLIX.DVConsoleCommand.dev_god;
+                VALVOLIX.DVConsoleCommand godCommand = worldMode.PlayerController.PlayerUnit.Get(UnitStat.god).CurrentBool ? VALVOLIX.DVConsoleCommand.dev_remove_god : VALVOLIX.DVConsoleCommand.dev_god;
                 VALVOLIX.DVConsole.Command(VALVOLIX.DVConsoleCommand.dev_send.ToString(), new string[]
                 {
-                    string.Format("{0}", godId),
+                    string.Format("{0}", godCommand),
                     string.Format("{0}",322),
                     string.Format("{0}",worldMode.PlayerController.PlayerNetwork.Id)
                 });

@@ -78,15 +78,15 @@ namespace Torvovik
                 dvnAddress = DefaultDVNAddress;
             }
             DVNManager.Init(DVN, dvnAddress);
-            if (DVCL.AsDictionary.TryGetValue(DVCLArg.DVDB_ADDRESS, out string dvnDBAddress))
+            if (DVCL.AsDictionary.TryGetValue(DVCLArg.DVDB_ADDRESS, out string dvdbAddress))
             {
-                DVDBManager.DB_ADDRESS = dvnDBAddress;
-                DVConsole.Log("[Main] DVDB Address changed to: " + dvnDBAddress);
+                DVDBManager.DB_ADDRESS = dvdbAddress;
+                DVConsole.Log("[Main] DVDB Address changed to: " + dvdbAddress);
             }
 
-            if (DVCL.TryGetValueAndIntParse(DVCLArg.MASTER_SERVER_PORT, out int dvnMasterServerPort))
+            if (DVCL.TryGetValueAndIntParse(DVCLArg.MASTER_SERVER_PORT, out int masterServerPort))
             {
-                MasterServerPort = dvnMasterServerPort;
+                MasterServerPort = masterServerPort;
             }
 
             if (IsClient)

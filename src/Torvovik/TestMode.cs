@@ -40,20 +40,20 @@ namespace Torvovik
 
             WorldMode worldMode = FindObjectOfType<WorldMode>();
 
-            foreach (Data.WeaponDatum weaponsDatum in Data.WeaponData.WeaponsDict.Values)
+            foreach (Data.WeaponDatum weaponDatum in Data.WeaponData.WeaponsDict.Values)
             {
                 ShootingWeaponTest shootingWeaponTest = new GameObject("ShootingWeaponTest").AddComponent<ShootingWeaponTest>();
-                shootingWeaponTest.Init(weaponsDatum, 0);
+                shootingWeaponTest.Init(weaponDatum, 0);
                 shootingWeaponTest.Init(worldMode);
                 shootingWeaponTest.transform.SetParent(transform, false);
 
                 shootingWeaponTests.Add(shootingWeaponTest);
             }
 
-            foreach (Data.WeaponDatum weaponsDatum in Data.WeaponData.WeaponsDict.Values)
+            foreach (Data.WeaponDatum weaponDatum in Data.WeaponData.WeaponsDict.Values)
             {
                 ShootingWeaponTest shootingWeaponTest = new GameObject("ShootingWeaponTestStatic").AddComponent<ShootingWeaponTest>();
-                shootingWeaponTest.Init(weaponsDatum, 0);
+                shootingWeaponTest.Init(weaponDatum, 0);
                 shootingWeaponTest.Init(worldMode);
                 shootingWeaponTest.transform.SetParent(transform, false);
 

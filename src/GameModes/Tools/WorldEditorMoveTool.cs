@@ -116,12 +116,12 @@ namespace GameModes.Tools
 
             SelectTool.ResetSelect();
             DVTilePosition tilePosition = tile.Position;
-            foreach ((int R, int C) in World.GetLinkedTilePositions(tilePosition.Row, tilePosition.Column,
+            foreach ((int linkedRow, int linkedColumn) in World.GetLinkedTilePositions(tilePosition.Row, tilePosition.Column,
                          tilePosition.Layer,
                          (r, c, layer)
                              => Tools.FillTool.FillCondition(r, c, layer, tilePosition, tile.Id, maxDistance: 0)))
             {
-                DVTile filledTile = World.Get(R, C, Tools.EditorState.ToolLayer);
+                DVTile filledTile = World.Get(linkedRow, linkedColumn, Tools.EditorState.ToolLayer);
                 SelectTool.SelectedTiles.Add(filledTile);
             }
 

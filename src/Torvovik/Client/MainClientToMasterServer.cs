@@ -75,9 +75,9 @@ namespace Torvovik.Client
 
         private void OnVersionResponseMessage(DVNConnection connection, DVNMessage message)
         {
-            VersionResponseMessage vrm = message.ReadMessage<VersionResponseMessage>();
+            VersionResponseMessage versionResponseMessage = message.ReadMessage<VersionResponseMessage>();
             
-            if (vrm.isOutOfDate)
+            if (versionResponseMessage.isOutOfDate)
             {
                 DVConsole.LogError("[MainClient] Game client is out of date!");
 
@@ -85,9 +85,9 @@ namespace Torvovik.Client
                 return;
             }
 
-            if (vrm.isOutOfDateGameData)
+            if (versionResponseMessage.isOutOfDateGameData)
             {
-                GameData gameData = GameData.FromJson(DVDataCompressor.Decompress(vrm.gameDataJson), true);
+                GameData gameData = GameData.FromJson(DVDataCompressor.Decompress(versionResponseMessage.gameDataJson), true);
                 gameData.SaveToFile();
                 DVConsole.Log("[MainClient] Game Data is out of date - updating from Master Server");
             }

@@ -162,9 +162,9 @@ namespace Torvovik.UI
 		{
 			SetApparel(slot, apparelDatum);
 			
-			foreach (var o in apparelBoxesUI)
+			foreach (var otherApparelBoxUI in apparelBoxesUI)
 			{
-				o.button.interactable = true;
+				otherApparelBoxUI.button.interactable = true;
 			}
 
 			apparelBoxUI.button.interactable = false;

@@ -179,8 +179,8 @@ namespace Torvovik.UI
         private UserApparelDatum EquipRandomSlot(ApparelSlot slot, UserApparelDatum current)
         {
             var userApparelItems = UserAuthDatumHolder.UserAuthDatum.UserDatum.ApparelItems;
-            var userApparelItemDatum = GameData.Instance.Apparel.Data.FindAll((ApparelItemDatum item) => item.Category == slot.ToString() && (userApparelItems.Contains(item.Id) ? new InventoryItem{ItemId = item.Id} : null) != null);
-            var apparelItemDatum = userApparelItemDatum.Count > 0 ? userApparelItemDatum[UnityEngine.Random.Range(0, userApparelItemDatum.Count)] : null;
+            var userApparelItemData = GameData.Instance.Apparel.Data.FindAll((ApparelItemDatum item) => item.Category == slot.ToString() && (userApparelItems.Contains(item.Id) ? new InventoryItem{ItemId = item.Id} : null) != null);
+            var apparelItemDatum = userApparelItemData.Count > 0 ? userApparelItemData[UnityEngine.Random.Range(0, userApparelItemData.Count)] : null;
 
             if (slot == ApparelSlot.head_accessory && UnityEngine.Random.value <= 0.5f || slot == ApparelSlot.face_accessory && UnityEngine.Random.value <= 0.8f)
             {
