@@ -49,13 +49,13 @@ namespace Torvovik.UI
             classDefaultFrame = classFrame.sprite;
         }
 
-        public void Init(PlayerClassDatum playerClassDatum, int selectedClass)
+        public void Init(PlayerClassDatum playerClassDatum, int selectedClassId)
         {
             this.playerClassDatum = playerClassDatum;
 
             name.text = GetClassName(playerClassDatum);
             
-            if (selectedClass == playerClassDatum.Id)
+            if (selectedClassId == playerClassDatum.Id)
             {
                 ApplySelectedClass();
             }

@@ -25,13 +25,13 @@ namespace Torvovik.UI
             }
         }
 
-        void ToggleGUI(bool b)
+        void ToggleGUI(bool value)
         {
-            if (GUIEnabled == b)
+            if (GUIEnabled == value)
             {
                 return;
             }
-            GUIHolder.SetActive(GUIEnabled = b);
+            GUIHolder.SetActive(GUIEnabled = value);
         }
     }
 }

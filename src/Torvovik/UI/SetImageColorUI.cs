@@ -15,7 +15,7 @@ namespace Torvovik.UI
         {
             defaultColor = image.color;
             
-            toggle.onValueChanged.AddListener((bool b) => { image.color = b ? color : defaultColor; });
+            toggle.onValueChanged.AddListener((bool isOn) => { image.color = isOn ? color : defaultColor; });
         }
     }
 }

@@ -46,9 +46,9 @@ namespace Torvovik.UI
             netStatsToggle.onValueChanged.AddListener(OnNetStatsChanged);
         }
 
-        private void OnNetStatsChanged(bool b)
+        private void OnNetStatsChanged(bool value)
         {
-            DVConsole.Command(DVConsoleCommand.net_stats.ToString(), b.ToString());
+            DVConsole.Command(DVConsoleCommand.net_stats.ToString(), value.ToString());
         }
 
         // Update while this component is enabled.
