@@ -87,13 +87,13 @@ namespace Torvovik.Client
 		{
 			transform.localScale = new Vector3(Screen.width / 32f > SpriteRenderer.size.x ? 2 : 1, 1, 1);
 			Vector2 camPosition = cam.transform.position;
-			float camAx = (camPosition.x - cam.WorldBounds.x) / (cam.WorldBounds.width - cam.WorldBounds.x);
+			float camPercentageX = (camPosition.x - cam.WorldBounds.x) / (cam.WorldBounds.width - cam.WorldBounds.x);
 			float heightOffset = cam.GetOrthographicSize(Screen.height) - cam.cam.orthographicSize;
 			float offsetX =
 				(SpriteRenderer.size.x * transform.localScale.x - Screen.width / 32f) /
 				2f + heightOffset - index * IndexOffset;
-			float distanceLeft = offsetX * (1 - camAx);
-			float distanceRight = offsetX * camAx;
+			float distanceLeft = offsetX * (1 - camPercentageX);
+			float distanceRight = offsetX * camPercentageX;
 			return camPosition.x + distanceLeft - distanceRight;
 		}
 
@@ -101,13 +101,13 @@ namespace Torvovik.Client
 		{
 			transform.localScale = new Vector3(transform.localScale.x, Screen.height / 32f > SpriteRenderer.size.y ? 2 : 1, 1);
 			Vector2 camPosition = cam.transform.position;
-			float camAy = (camPosition.y - cam.WorldBounds.y) / (cam.WorldBounds.height - cam.WorldBounds.y);
+			float camPercentageY = (camPosition.y - cam.WorldBounds.y) / (cam.WorldBounds.height - cam.WorldBounds.y);
 			float heightOffset = cam.GetOrthographicSize(Screen.height) - cam.cam.orthographicSize;
 			float offsetY =
 				(SpriteRenderer.size.y * transform.localScale.y - Screen.height / 32f) /
 				2f + heightOffset - index * IndexOffset;
-			float distanceLeft = offsetY * (1 - camAy);
-			float distanceRight = offsetY * camAy;
+			float distanceLeft = offsetY * (1 - camPercentageY);
+			float distanceRight = offsetY * camPercentageY;
 			return camPosition.y + distanceLeft - distanceRight;
 		}
 	}
