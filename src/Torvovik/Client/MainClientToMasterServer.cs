@@ -183,13 +183,13 @@ namespace Torvovik.Client
             
             if (Match.MatchDatum.RequireServer)
             {
-                MainClient c = new MainClient();
-                Main.Client = c;
+                MainClient matchClient = new MainClient();
+                Main.Client = matchClient;
                 
-                c.Connected += OnMatchConnected;
-                c.Disconnected += OnMatchDisconnected;
+                matchClient.Connected += OnMatchConnected;
+                matchClient.Disconnected += OnMatchDisconnected;
 
-                c.Connect(matchDatum.Port);
+                matchClient.Connect(matchDatum.Port);
             }
             else
             {
