@@ -136,8 +136,7 @@ namespace GameModes.Tools
             {
                 if (tile.Parameters.EditableProperties != null)
                 {
-                    DVTileBase tileBase = tile.TileBase;
-                    Tools.PropertiesTool.Scroll(tileBase);
+                    Tools.PropertiesTool.Scroll(tile.TileBase);
                 }
             }
         }
