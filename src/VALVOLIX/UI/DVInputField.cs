@@ -12,8 +12,8 @@ namespace VALVOLIX.UI {
         
         public static bool FocusedAny {
             get {
-                foreach (var inputField in DVInputFields) {
-                    if (inputField.inputField.isFocused) {
+                foreach (var dvInputField in DVInputFields) {
+                    if (dvInputField.inputField.isFocused) {
                         return true;
                     }
                 }
