@@ -76,11 +76,11 @@ namespace Torvovik.UI
 
 		private void CreateApparelBox(ApparelSlot slot, InventoryItem inventoryItem, ApparelItemDatum apparelItem)
 		{
-			var (apparelDatum, isEquipped) = EquipApparelItem(slot, apparelItem, UserAuthDatumHolder.UserAuthDatum.UserDatum.Apparel);
+			var (apparelDatum, changed) = EquipApparelItem(slot, apparelItem, UserAuthDatumHolder.UserAuthDatum.UserDatum.Apparel);
 
 			var apparelBoxUI = Instantiate(apparelBox, apparelBoxes).GetComponent<ApparelBoxUI>();
 			
-			apparelBoxUI.Init(apparelDatum, slot, isEquipped);
+			apparelBoxUI.Init(apparelDatum, slot, changed);
 
 			if (apparelItem != null)
 			{
@@ -99,63 +99,63 @@ namespace Torvovik.UI
 		public static (UserApparelDatum, bool) EquipApparelItem(ApparelSlot slot, ApparelItemDatum apparelItem, UserApparelDatum current)
 		{
 			var apparelDatum = UserApparelDatum.Clone(current);
-			var isEquipped = false;
+			var changed = false;
 
 			switch (slot)
 			{
 				case ApparelSlot.skin:
 					if (apparelDatum.Skin != apparelItem.Id)
 					{
-						isEquipped = true;
+						changed = true;
 						apparelDatum.Skin = apparelItem.Id;
 					}
 					break;
 				case ApparelSlot.head_accessory:
 					if (apparelDatum.HeadAccessory != apparelItem?.Id)
 					{
-						isEquipped = true;
+						changed = true;
 						apparelDatum.HeadAccessory = apparelItem?.Id;
 					}
 					break;
 				case ApparelSlot.face_accessory:
 					if (apparelDatum.FaceAccessory != apparelItem?.Id)
 					{
-						isEquipped = true;
+						changed = true;
 						apparelDatum.FaceAccessory = apparelItem?.Id;
 					}
 					break;
 				case ApparelSlot.head:
 					if (apparelDatum.Head != apparelItem?.Id)
 					{
-						isEquipped = true;
+						changed = true;
 						apparelDatum.Head = apparelItem?.Id;
 					}
 					break;
 				case ApparelSlot.torso:
 					if (apparelDatum.Torso != apparelItem.Id)
 					{
-						isEquipped = true;
+						changed = true;
 						apparelDatum.Torso = apparelItem.Id;
 					}
 					break;
 				case ApparelSlot.legs:
 					if (apparelDatum.Legs != apparelItem.Id)
 					{
-						isEquipped = true;
+						changed = true;
 						apparelDatum.Legs = apparelItem.Id;
 					}
 					break;
 				case ApparelSlot.feet:
 					if (apparelDatum.Feet != apparelItem?.Id)
 					{
-						isEquipped = true;
+						changed = true;
 						apparelDatum.Feet = apparelItem?.Id;
 					}
 					break;
 			
 			}
 
-			return (apparelDatum, isEquipped);
+			return (apparelDatum, changed);
 		}
 
 		private void OnApparelBoxBtnClick(ApparelSlot slot, UserApparelDatum apparelDatum, ApparelBoxUI apparelBoxUI)
