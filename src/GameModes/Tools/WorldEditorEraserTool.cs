@@ -69,7 +69,7 @@ namespace GameModes.Tools
 				Tools.EditorUI.TileSelectedPool.PoolAll();
 		}
 
-		private bool CanUpdateSelectedTiles => Time.time - lastUpdateSelectedTime > 0.1f;
+		private bool CanUpdateSelectedTiles => Time.time - lastUpdateSelectedTime > WorldEditorSelectTool.UpdateSelectInterval;
 
 		private void OnFillEraser(List<(int, int)> linkedTiles)
 		{
